@@ -1,0 +1,30 @@
+// The stand-in host's start-up: the registry holding the stand-in services over one simulated
+// target. It is not the real host.
+using System;
+
+using Intel.Composite.Interface;
+using Intel.DAL.Services.Job;
+using Intel.DAL.Services.TargetTopology;
+
+namespace Simulation
+{
+    /// <summary>
+    /// Builds the host registry over a simulated target.
+    /// </summary>
+    public static class StandInHost
+    {
+        /// <summary>
+        /// A registry with the event broker, job service and topology over the target.
+        /// </summary>
+        public static ServiceRegistry CreateRegistry(SimTarget target)
+        {
+            ServiceRegistry registry = new ServiceRegistry();
+            registry.RegisterServiceType<IEventBroker, EventBroker>(EMultiplicity.SingleInstance);
+            JobService jobService = new JobService(registry);
+            registry.RegisterInstance<IJobService>(jobService);
+            registry.RegisterInstance<IJobServicePriviledged>(jobService);
+            registry.RegisterInstance<IServiceTargetTopology>(new TargetTopologyService(registry, target));
+            return registry;
+        }
+    }
+}
