@@ -262,6 +262,8 @@ namespace Intel.DAL.Builders
     {
         None,
         NONE = None,
+        Off = None,
+        Global,
         Unknown,
     }
 

@@ -3,6 +3,7 @@
 using System;
 
 using Intel.Composite.Interface;
+using Intel.DAL.Services.Calibration;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
 
@@ -14,7 +15,8 @@ namespace Simulation
     public static class StandInHost
     {
         /// <summary>
-        /// A registry with the event broker, job service and topology over the target.
+        /// A registry with the event broker, job service, topology (forwarding the target's run-state
+        /// changes as host notifications) and calibration service over the target.
         /// </summary>
         public static ServiceRegistry CreateRegistry(SimTarget target)
         {
@@ -23,7 +25,10 @@ namespace Simulation
             JobService jobService = new JobService(registry);
             registry.RegisterInstance<IJobService>(jobService);
             registry.RegisterInstance<IJobServicePriviledged>(jobService);
-            registry.RegisterInstance<IServiceTargetTopology>(new TargetTopologyService(registry, target));
+            TargetTopologyService topology = new TargetTopologyService(registry, target);
+            topology.ForwardTargetEvents();
+            registry.RegisterInstance<IServiceTargetTopology>(topology);
+            registry.RegisterServiceType<ICalibrationService, CalibrationService>(EMultiplicity.SingleInstance);
             return registry;
         }
     }
