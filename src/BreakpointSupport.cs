@@ -30,7 +30,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         /// the ID, and a missing Enabled becomes true. Only a null address, or a null ID when
         /// breakIdRequired is set, throws.
         /// </summary>
-        public static void ValidateBreakpointStruct(ref Breakpoint breakpoint, bool breakIdRequired)
+        public static void ValidateBreakpointStruct(ref Breakpoint breakpoint, bool breakIdRequired = false)
         {
             if (breakpoint.BreakAddress == null)
             {
@@ -237,7 +237,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
         }
 
-        public static string FormatBreakInfo(Break br, int? nameLength)
+        public static string FormatBreakInfo(Break br, int? nameLength = null)
         {
             StringBuilder sb = new StringBuilder();
             string pad = string.Empty;

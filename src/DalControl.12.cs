@@ -70,7 +70,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             try
             {
                 IServiceTargetTopology sttService = ServiceBroker.GetService<IServiceTargetTopology>();
-                List<LNode> globalContextThreads = GetGlobalContextThreads();
+                List<LNode> globalContextThreads = GetGlobalContextThreads().ToList<LNode>();
 
                 // Only the first global context thread is used to find the domain, so this assumes
                 // all of them share one domain; an empty list throws here and goes through the
@@ -127,7 +127,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 _log.ErrorFormat("ExecuteJob() error: {0}{1}", Environment.NewLine, e);
                 _HandleBrokenWriteBackException(e);
-                _HandleBrokenTDefException(e);
+                _HandleBrokenTDefException(e, null);
                 throw;
             }
             finally

@@ -542,6 +542,32 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
+        /// Gets a control variable for a core group: isrunning, ishalted and targpower cover the
+        /// group's threads and their debug ports as the global values cover the global context;
+        /// any other variable reads as it does globally.
+        /// </summary>
+        protected virtual string _GetControlVariableCoreGroup(string varName, GNodeCoreGroup coreGroup)
+        {
+            var cv = _GetControlVariableDefinition(varName);
+            List<LNodeThread> threads = coreGroup.FindRelatedLNodeThreads(EEnabledType.False);
+            if (string.Compare(cv.Name, "isrunning") == 0)
+            {
+                return _AllThreadsInState(threads, EExecutionState.Running) ? "1" : "0";
+            }
+            if (string.Compare(cv.Name, "ishalted") == 0)
+            {
+                return _AllThreadsInState(threads, EExecutionState.Halted) ? "1" : "0";
+            }
+            if (string.Compare(cv.Name, "targpower") == 0)
+            {
+                var ss = ServiceBroker.GetService<IServiceTargetTopology>();
+                return threads.Select(t => GetDebugPortForDevice(t)).Where(p => p != null).Distinct()
+                              .All(p => ss.QueryPinAsserted(p, "PwrGood")).ToString();
+            }
+            return _GetControlVariableGlobal(varName);
+        }
+
+        /// <summary>
         /// Gets a named Control Variable (CV)'s string value for output purposes specific to a given node.
         /// </summary>
         /// <param name="varName">The variable name</param>

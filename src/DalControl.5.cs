@@ -384,7 +384,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 StringBuilder buffer = new StringBuilder();
                 foreach (LNodeThread thread in threads)
                 {
-                    EUseMode mode = thread.GetService<IServiceExecutionControl>().UseMode;
+                    AsmDasm.EInstrType mode = thread.GetService<IServiceExecutionControl>().UseMode;
                     string useMode = ControlVariableHelpers._GetAsmModeAliasByType(mode);
                     buffer.AppendFormat("[{0}] {1}{2}", thread.Name, useMode, Environment.NewLine);
                 }
@@ -442,6 +442,30 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Formats a control variable for a core group: isrunning and ishalted list the group's
+        /// threads as the global values list the global context; targpower reads as unformatted;
+        /// any other variable formats as it does globally.
+        /// </summary>
+        protected virtual string _GetControlVariableFormattedCoreGroup(string varName, GNodeCoreGroup coreGroup)
+        {
+            ControlVariableDefinition controlVariableDef = _GetControlVariableDefinition(varName);
+            List<LNodeThread> threads = coreGroup.FindRelatedLNodeThreads(EEnabledType.False);
+            if (string.Compare(controlVariableDef.Name, "isrunning") == 0)
+            {
+                return _FormattedAllThreadsInState(threads, EExecutionState.Running);
+            }
+            if (string.Compare(controlVariableDef.Name, "ishalted") == 0)
+            {
+                return _FormattedAllThreadsInState(threads, EExecutionState.Halted);
+            }
+            if (string.Compare(controlVariableDef.Name, "targpower") == 0)
+            {
+                return _GetControlVariableCoreGroup(varName, coreGroup);
+            }
+            return _GetControlVariableFormattedGlobal(varName);
         }
 
         private Intel.DAL.Services.CommandsLibrary.Common.TraceType _GetEtraceFromDfxHooks(LNodeThread thread)

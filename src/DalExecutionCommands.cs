@@ -2403,7 +2403,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
         oldBreakpoint.Enabled = breakpoint.Enabled;
       }
 
-      BreakpointSupport.ValidateBreakpointStruct(ref oldBreakpoint, checkBreakIDValid: true);
+      BreakpointSupport.ValidateBreakpointStruct(ref oldBreakpoint, breakIdRequired: true);
       _ChangeBreakpoint(ref oldBreakInfo, ref oldBreakpoint);
     }
 

@@ -2299,7 +2299,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 StringBuilder output = new StringBuilder();
 
                 // iterate over the threads
-                List<LNodeThread> globalThreads = _control.GetThreads();
+                List<LNodeThread> globalThreads = _control.GetThreads().ToList();
                 foreach (LNodeThread item in globalThreads)
                 {
                     _StatusForDevice(item, output, null);
