@@ -796,7 +796,8 @@ namespace Intel.DAL.Builders
 
     /// <summary>
     /// An address on the target. Text forms: "&lt;hex&gt;L" linear, "&lt;hex&gt;P" physical,
-    /// "&lt;hex&gt;GP" guest physical, "&lt;seg&gt;:&lt;offset&gt;" and "&lt;ldt&gt;:&lt;seg&gt;:&lt;offset&gt;" virtual.
+    /// "&lt;hex&gt;GP" guest physical, "cs:", "ds:" or "ss:&lt;offset&gt;" in the
+    /// thread's current segment, "&lt;seg&gt;:&lt;offset&gt;" and "&lt;ldt&gt;:&lt;seg&gt;:&lt;offset&gt;" virtual.
     /// </summary>
     [Serializable]
     public abstract class TargAddr
@@ -824,6 +825,18 @@ namespace Intel.DAL.Builders
         {
             string text = (address ?? "").Trim();
             string[] fields = text.Split(':');
+            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "cs", StringComparison.OrdinalIgnoreCase))
+            {
+                return new TargAddr1FldCodeVirtual(_Hex(fields[1], address));
+            }
+            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "ds", StringComparison.OrdinalIgnoreCase))
+            {
+                return new TargAddr1FldDataVirtual(_Hex(fields[1], address));
+            }
+            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "ss", StringComparison.OrdinalIgnoreCase))
+            {
+                return new TargAddr1FldStackVirtual(_Hex(fields[1], address));
+            }
             if (fields.Length == 2)
             {
                 return new TargAddr2FldVirtual((uint)_Hex(fields[0], address), _Hex(fields[1], address));
@@ -909,6 +922,9 @@ namespace Intel.DAL.Builders
     {
         /// <summary>Creates the address.</summary>
         public TargAddr1FldCodeVirtual(ulong offset) : base(EAddressType.CODE_VIRTUAL, offset) { AccessType = EAccessType.Code; }
+
+        /// <inheritdoc/>
+        public override string ToString() { return "cs:" + base.ToString(); }
     }
 
     /// <summary>A data address whose segment is the thread's ds.</summary>
@@ -917,6 +933,9 @@ namespace Intel.DAL.Builders
     {
         /// <summary>Creates the address.</summary>
         public TargAddr1FldDataVirtual(ulong offset) : base(EAddressType.DATA_VIRTUAL, offset) { AccessType = EAccessType.Data; }
+
+        /// <inheritdoc/>
+        public override string ToString() { return "ds:" + base.ToString(); }
     }
 
     /// <summary>A stack address whose segment is the thread's ss.</summary>
@@ -925,6 +944,9 @@ namespace Intel.DAL.Builders
     {
         /// <summary>Creates the address.</summary>
         public TargAddr1FldStackVirtual(ulong offset) : base(EAddressType.STACK_VIRTUAL, offset) { AccessType = EAccessType.Stack; }
+
+        /// <inheritdoc/>
+        public override string ToString() { return "ss:" + base.ToString(); }
     }
 
     /// <summary>A segment:offset address.</summary>

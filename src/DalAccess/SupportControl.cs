@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Intel.Composite.Interface;
 using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.CommandsLibrary.Private.DalCommands;
 using Intel.DAL.Services.TargetTopology;
@@ -114,16 +115,48 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalAccess
             _log.DebugFormat("GetDevices() out: {0} devices", devices.Count);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Hands the host's run-control, break, reconfiguration and hardware notifications to the
+        /// control's event handlers, with the control's own debug port numbers.
+        /// </summary>
         public void EnableAsyncRCEvents()
         {
-            // wired to the host's notifications in the start
+            _log.Debug("EnableAsyncRCEvents() in");
+            IEventBroker broker = _control.ServiceBroker.GetService<IEventBroker>();
+            broker.GetEvent<TargetRunControlNotification>().Subscribe(_OnRunControl);
+            broker.GetEvent<TargetBreakNotification>().Subscribe(_control.BreakEventOccurred);
+            broker.GetEvent<TargetReconfigNotification>().Subscribe(_OnReconfig);
+            broker.GetEvent<TargetHardwareNotification>().Subscribe(_OnHardware);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Stops handing the host's notifications to the control.
+        /// </summary>
         public void Terminate()
         {
-            // wired to the host's notifications in the start
+            _log.Debug("Terminate() in");
+            IEventBroker broker = _control.ServiceBroker.GetService<IEventBroker>();
+            broker.GetEvent<TargetRunControlNotification>().Unsubscribe(_OnRunControl);
+            broker.GetEvent<TargetBreakNotification>().Unsubscribe(_control.BreakEventOccurred);
+            broker.GetEvent<TargetReconfigNotification>().Unsubscribe(_OnReconfig);
+            broker.GetEvent<TargetHardwareNotification>().Unsubscribe(_OnHardware);
+        }
+
+        private void _OnRunControl(TargetRunControlNotification.Args args)
+        {
+            LNodeThread thread = args.Thread;
+            _control.RunControlEventOccurred(args.Event, _control.GetIDForDebugPort(args.DebugPort), 0,
+                (thread != null && thread.LegacyDID.HasValue) ? (int)thread.LegacyDID.Value : -1);
+        }
+
+        private void _OnReconfig(TargetReconfigNotification.Args args)
+        {
+            _control.ReconfigEventOccurred(args.Event, args.Domain, args.TreesChanged);
+        }
+
+        private void _OnHardware(TargetHardwareNotification.Args args)
+        {
+            _control.HardwareEventOccurred(args.Event, _control.GetIDForDebugPort(args.DebugPort), args.PModeValue);
         }
     }
 }
