@@ -1,0 +1,276 @@
+// The simulated target's JTAG logic (not a real target): each TAP has an instruction register
+// that captures ...01, an IDCODE register (unless it is bypass-only), BYPASS and a data register
+// per defined instruction; a shift gives back the bits captured and keeps the bits shifted in.
+// The chain methods shift one TAP (the others in BYPASS) or every TAP in chain order.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+using Intel.DAL.Common.BinaryUtilities;
+
+namespace Simulation
+{
+    /// <summary>
+    /// The JTAG registers of a simulated TAP.
+    /// </summary>
+    public partial class SimTap
+    {
+        /// <summary>
+        /// The instruction that selects the IDCODE register; BYPASS is all ones.
+        /// </summary>
+        public const uint IdcodeInstruction = 0x02;
+
+        // Data registers by instruction (their lengths are the TAP's design); contents persist.
+        private readonly Dictionary<ulong, BitData> _dataRegisters = new Dictionary<ulong, BitData>
+        {
+            { 0x10, new BitData(16) },
+            { 0x11, new BitData(40) },
+        };
+
+        // Null while the TAP holds its reset instruction.
+        private BitData _instruction;
+
+        /// <summary>
+        /// The instruction in effect: IDCODE after a test-logic reset, BYPASS for a bypass-only TAP.
+        /// </summary>
+        public ulong Instruction
+        {
+            get
+            {
+                lock (Target.Lock)
+                {
+                    return _instruction == null ? _ResetInstruction() : _instruction.Extract64(0, Math.Min(64, IrLength));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds (or resizes) the data register an instruction selects; its contents start at 0.
+        /// </summary>
+        public void DefineRegister(ulong instruction, int length)
+        {
+            if (_IsBypass(instruction) || instruction == IdcodeInstruction)
+            {
+                throw new ArgumentException(String.Format("Instruction 0x{0:x} of {1} is IDCODE or BYPASS", instruction, Name));
+            }
+            lock (Target.Lock)
+            {
+                _dataRegisters[instruction] = new BitData(length);
+            }
+        }
+
+        /// <summary>
+        /// Test-logic reset: the instruction register goes back to IDCODE (BYPASS without one).
+        /// </summary>
+        public void Reset()
+        {
+            lock (Target.Lock)
+            {
+                _instruction = null;
+            }
+        }
+
+        /// <summary>
+        /// Loads BYPASS into the instruction register.
+        /// </summary>
+        public void SelectBypass()
+        {
+            lock (Target.Lock)
+            {
+                _instruction = new BitData(IrLength);
+                _instruction.Initialize(0, IrLength, 1);
+            }
+        }
+
+        /// <summary>
+        /// Shifts bits through a register that captured the given value: the result is the bits that
+        /// come out (the captured ones first, then the shifted-in ones); kept is what stays inside.
+        /// </summary>
+        public static BitData SerialShift(BitData captured, BitData data, out BitData kept)
+        {
+            BitData stream = captured.Copy(0, captured.BitSize);
+            stream.Append(data);
+            kept = stream.Copy(data.BitSize, captured.BitSize);
+            return stream.Copy(0, data.BitSize);
+        }
+
+        internal BitData CaptureIr()
+        {
+            return new BitData(IrLength, 1UL);
+        }
+
+        internal void UpdateIr(BitData kept)
+        {
+            _instruction = kept;
+        }
+
+        internal BitData CaptureDr()
+        {
+            bool writable;
+            BitData register = _CaptureDr(out writable);
+            return register.Copy(0, register.BitSize);
+        }
+
+        internal void UpdateDr(BitData kept)
+        {
+            bool writable;
+            BitData register = _CaptureDr(out writable);
+            if (writable)
+            {
+                register.Write(kept, 0, register.BitSize);
+            }
+        }
+
+        // The selected register itself for a data register, a fresh capture value otherwise.
+        private BitData _CaptureDr(out bool writable)
+        {
+            ulong instruction = Instruction;
+            writable = false;
+            if (instruction == IdcodeInstruction && IdCode.HasValue)
+            {
+                return new BitData(32, IdCode.Value);
+            }
+            BitData register;
+            if (!_IsBypass(instruction) && _dataRegisters.TryGetValue(instruction, out register))
+            {
+                writable = true;
+                return register;
+            }
+            return new BitData(1);
+        }
+
+        private ulong _ResetInstruction()
+        {
+            return IdCode.HasValue ? IdcodeInstruction : _AllOnes(IrLength);
+        }
+
+        private bool _IsBypass(ulong instruction)
+        {
+            return instruction == _AllOnes(Math.Min(64, IrLength));
+        }
+
+        private static ulong _AllOnes(int bits)
+        {
+            return bits >= 64 ? ulong.MaxValue : (1UL << bits) - 1;
+        }
+    }
+
+    /// <summary>
+    /// The JTAG chain of the simulated platform (its TAPs in chain order, position 0 nearest TDI).
+    /// </summary>
+    public partial class SimTarget
+    {
+        /// <summary>
+        /// The TAP controller state the chain was last moved to (a name of the host's JTAG states).
+        /// </summary>
+        public string JtagState { get; private set; } = "RunTestIdle";
+
+        /// <summary>
+        /// Moves the TAP controllers of the chain to a state; "RESET" is a test-logic reset.
+        /// </summary>
+        public void GoToJtagState(string state)
+        {
+            lock (Lock)
+            {
+                DebugPort.RequireTransport();
+                if (String.Equals(state, "RESET", StringComparison.OrdinalIgnoreCase))
+                {
+                    Taps.ForEach(t => t.Reset());
+                }
+                JtagState = state;
+            }
+        }
+
+        /// <summary>
+        /// Shifts the instruction register of one TAP; the other TAPs are loaded with BYPASS.
+        /// </summary>
+        public BitData ShiftIr(SimTap tap, BitData data)
+        {
+            lock (Lock)
+            {
+                if (!_ScanReady(data))
+                {
+                    return _Ones(data.BitSize);
+                }
+                BitData kept;
+                BitData captured = SimTap.SerialShift(tap.CaptureIr(), data, out kept);
+                tap.UpdateIr(kept);
+                Taps.Where(t => t != tap).ToList().ForEach(t => t.SelectBypass());
+                return captured;
+            }
+        }
+
+        /// <summary>
+        /// Shifts the data register one TAP selects; the other TAPs sit in BYPASS.
+        /// </summary>
+        public BitData ShiftDr(SimTap tap, BitData data)
+        {
+            lock (Lock)
+            {
+                if (!_ScanReady(data))
+                {
+                    return _Ones(data.BitSize);
+                }
+                BitData kept;
+                BitData captured = SimTap.SerialShift(tap.CaptureDr(), data, out kept);
+                tap.UpdateDr(kept);
+                return captured;
+            }
+        }
+
+        /// <summary>
+        /// Shifts bits through the instruction (ir) or data registers of every TAP, TDI to TDO.
+        /// </summary>
+        public BitData RawShift(bool ir, BitData data)
+        {
+            lock (Lock)
+            {
+                if (!_ScanReady(data))
+                {
+                    return _Ones(data.BitSize);
+                }
+                // The TAP nearest TDO (the last one) gives its bits first.
+                List<SimTap> tdoFirst = Enumerable.Reverse(Taps).ToList();
+                BitData captured = new BitData();
+                tdoFirst.ForEach(t => captured.Append(ir ? t.CaptureIr() : t.CaptureDr()));
+                BitData kept;
+                BitData result = SimTap.SerialShift(captured, data, out kept);
+                int offset = 0;
+                foreach (SimTap tap in tdoFirst)
+                {
+                    int length = ir ? tap.IrLength : tap.CaptureDr().BitSize;
+                    BitData part = kept.Copy(offset, length);
+                    if (ir)
+                    {
+                        tap.UpdateIr(part);
+                    }
+                    else
+                    {
+                        tap.UpdateDr(part);
+                    }
+                    offset += length;
+                }
+                return result;
+            }
+        }
+
+        // A refused transport throws; a target without power shifts nothing (TDO reads high).
+        private bool _ScanReady(BitData data)
+        {
+            if (data == null)
+            {
+                throw new ArgumentNullException("data");
+            }
+            DebugPort.RequireTransport();
+            JtagState = "RunTestIdle";
+            return DebugPort.PowerGood;
+        }
+
+        private static BitData _Ones(int bits)
+        {
+            BitData ones = new BitData(bits);
+            ones.Initialize(0, bits, 1);
+            return ones;
+        }
+    }
+}
