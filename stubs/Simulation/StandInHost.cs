@@ -3,6 +3,7 @@
 using System;
 
 using Intel.Composite.Interface;
+using Intel.DAL.Services.ExpressionEvaluator;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
 
@@ -14,7 +15,7 @@ namespace Simulation
     public static class StandInHost
     {
         /// <summary>
-        /// A registry with the event broker, job service and topology over the target.
+        /// A registry with the event broker, job service, topology over the target and expression evaluator.
         /// </summary>
         public static ServiceRegistry CreateRegistry(SimTarget target)
         {
@@ -24,6 +25,7 @@ namespace Simulation
             registry.RegisterInstance<IJobService>(jobService);
             registry.RegisterInstance<IJobServicePriviledged>(jobService);
             registry.RegisterInstance<IServiceTargetTopology>(new TargetTopologyService(registry, target));
+            registry.RegisterServiceType<IServiceExpressionEvaluator, ExpressionEvaluatorService>(EMultiplicity.SingleInstance);
             return registry;
         }
     }
