@@ -870,6 +870,10 @@ namespace Intel.DAL.Builders
         private static ulong _Hex(string text, string address)
         {
             text = text.Trim();
+            if (text.Length == 0 || !Char.IsDigit(text[0]))
+            {
+                throw new FormatException(String.Format("'{0}' is not an address literal", address));
+            }
             if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
             {
                 text = text.Substring(2);
