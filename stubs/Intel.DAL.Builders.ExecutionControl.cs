@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 
+using Intel.DAL.Builders.MemAddr;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.ExecutionControl;
 using Intel.DAL.Services.ExecutionControl.Common;
@@ -225,7 +226,7 @@ namespace Intel.DAL.Builders.ExecutionControl
     }
 
     /// <summary>
-    /// Resets the platform.
+    /// Resets the platform by pulsing the reset pin of its debug port.
     /// </summary>
     [Serializable]
     internal class ResetOperation : Operation
@@ -243,7 +244,11 @@ namespace Intel.DAL.Builders.ExecutionControl
         /// <inheritdoc/>
         public override void Run(OperationContext context)
         {
-            context.Target.Reset(_stopAtResetVector);
+            lock (context.Target.Lock)
+            {
+                context.Target.StopAtNextReset = _stopAtResetVector;
+            }
+            context.Target.DebugPort.PulseReset();
         }
     }
 
@@ -281,7 +286,7 @@ namespace Intel.DAL.Builders.ExecutionControl
                     }
                     else
                     {
-                        halted.SetCodeLinearAddress(halted.LinearAddressOf(_address));
+                        halted.SetCodeLinearAddress(SimAddressing.Linear(halted, _address));
                     }
                     return;
                 }

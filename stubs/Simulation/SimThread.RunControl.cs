@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 
 using Iced.Intel;
 using Intel.DAL.Builders;
+using Intel.DAL.Builders.MemAddr;
 
 namespace Simulation
 {
@@ -77,6 +78,8 @@ namespace Simulation
         public const uint BranchStep = 0x000e;
         /// <summary>A single step.</summary>
         public const uint SingleStep = 0x0019;
+        /// <summary>A fault (here: the code could not be fetched).</summary>
+        public const uint Fault = 0x0033;
         /// <summary>Another thread's break with break-all set.</summary>
         public const uint BreakAll = 0x0022;
 
@@ -177,16 +180,23 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Resets the platform: every thread gets its reset register values and then either stops
-        /// at the reset vector (when asked, or when an armed reset break is set) or runs.
+        /// Whether the threads stop at the reset vector on the next reset (then cleared).
         /// </summary>
-        public void Reset(bool stopAtResetVector)
+        public bool StopAtNextReset { get; set; }
+
+        /// <summary>
+        /// The threads leave reset (reset pin released, power on): every thread gets its reset
+        /// register values and then either stops at the reset vector (when asked for this reset, or
+        /// when an armed reset break is set) or runs.
+        /// </summary>
+        public void ResetThreads()
         {
             List<SimRunEventArgs> changes = new List<SimRunEventArgs>();
             lock (Lock)
             {
                 RedirectionBreak resetBreak = PlatformBreaks.FindActive("RESETBREAK") as RedirectionBreak;
-                bool stop = stopAtResetVector || (resetBreak != null && resetBreak.Action != EBreakAction.Continue && resetBreak.Action != EBreakAction.Restart);
+                bool stop = StopAtNextReset || (resetBreak != null && resetBreak.Action != EBreakAction.Continue && resetBreak.Action != EBreakAction.Restart);
+                StopAtNextReset = false;
                 foreach (SimThread thread in Threads)
                 {
                     thread.ResetLocked(stop, changes);
@@ -330,42 +340,12 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Base of a segment: selector * 16 in real and virtual-8086 mode; flat (0) otherwise.
-        /// </summary>
-        public ulong SegmentBase(uint selector)
-        {
-            return RealMode || V8086 ? (ulong)(ushort)selector << 4 : 0;
-        }
-
-        /// <summary>
-        /// The linear address of a target address as this thread sees it (no paging).
-        /// </summary>
-        public ulong LinearAddressOf(TargAddr address)
-        {
-            switch (address)
-            {
-                case TargAddr2FldVirtual virt:
-                    return SegmentBase(virt.SegSelector) + virt.Offset;
-                case TargAddr3FldVirtual virt:
-                    return SegmentBase(virt.SegSelector) + virt.Offset;
-                case TargAddr1FldCodeVirtual code:
-                    return SegmentBase(Cs) + code.Offset;
-                case TargAddr1FldDataVirtual data:
-                    return SegmentBase(Registers["ds"].ToUInt32()) + data.Offset;
-                case TargAddr1FldStackVirtual stack:
-                    return SegmentBase(Registers["ss"].ToUInt32()) + stack.Offset;
-                default:
-                    return address.Offset;
-            }
-        }
-
-        /// <summary>
         /// Moves the instruction pointer to a linear address, keeping cs when the address lies in
-        /// its 64 KiB window (real and virtual-8086 mode).
+        /// its 64 KiB window (real mode).
         /// </summary>
         public void SetCodeLinearAddress(ulong linear)
         {
-            if ((RealMode || V8086) && (linear < SegmentBase(Cs) || linear - SegmentBase(Cs) > 0xFFFF))
+            if (RealMode && (linear < SegmentBase(Cs) || linear - SegmentBase(Cs) > 0xFFFF))
             {
                 Cs = (ushort)((linear >> 4) & 0xF000);
             }
@@ -373,11 +353,11 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Decodes the instruction at the instruction pointer.
+        /// Decodes the instruction at the instruction pointer (a page fault throws).
         /// </summary>
         public Instruction DecodeAtIp()
         {
-            byte[] bytes = Target.Memory.Read(CodeLinearAddress, 15);
+            byte[] bytes = Target.Memory.Read(LinearToPhysical(CodeLinearAddress), 15);
             Decoder decoder = Decoder.Create(Bitness, new ByteArrayCodeReader(bytes), Eip);
             Instruction instruction;
             decoder.Decode(out instruction);
@@ -436,7 +416,8 @@ namespace Simulation
                     {
                         return;
                     }
-                    for (int i = 0; i < _instructionsPerSlice && !Halted; i++)
+                    // Without power (or once disabled) the thread makes no progress.
+                    for (int i = 0; i < _instructionsPerSlice && RunState == SimRunState.Running; i++)
                     {
                         _StepLocked(changes);
                     }
@@ -450,10 +431,21 @@ namespace Simulation
         // resumed at), else move past it and stop when a step break is satisfied.
         private void _StepLocked(List<SimRunEventArgs> changes)
         {
-            Instruction instruction = DecodeAtIp();
+            Instruction instruction;
+            ulong physical;
+            try
+            {
+                physical = LinearToPhysical(CodeLinearAddress);
+                instruction = DecodeAtIp();
+            }
+            catch (BuilderException)
+            {
+                HaltLocked(SimBreakReason.Fault, "Fault break", true, changes);
+                return;
+            }
             bool resumed = _resumeAtBreak;
             _resumeAtBreak = false;
-            if (!resumed && _HitBreakLocked(instruction, changes))
+            if (!resumed && _HitBreakLocked(physical, instruction, changes))
             {
                 return;
             }
@@ -471,10 +463,9 @@ namespace Simulation
             }
         }
 
-        private bool _HitBreakLocked(Instruction instruction, List<SimRunEventArgs> changes)
+        private bool _HitBreakLocked(ulong physical, Instruction instruction, List<SimRunEventArgs> changes)
         {
-            ulong linear = CodeLinearAddress;
-            foreach (HardwareBreak hardware in Breaks.Breaks.OfType<HardwareBreak>().Where(b => b.Enabled && b.BreakAddress != null && LinearAddressOf(b.BreakAddress) == linear))
+            foreach (HardwareBreak hardware in Breaks.Breaks.OfType<HardwareBreak>().Where(b => b.Enabled && _IsAt(b.BreakAddress, physical)))
             {
                 if (_Triggers(hardware.BreakType, instruction))
                 {
@@ -484,12 +475,26 @@ namespace Simulation
                     return true;
                 }
             }
-            if (Target.PlatformBreaks.Breaks.OfType<SoftwareBreak>().Any(b => b.Enabled && b.BreakAddress != null && LinearAddressOf(b.BreakAddress) == linear))
+            if (Target.PlatformBreaks.Breaks.OfType<SoftwareBreak>().Any(b => b.Enabled && _IsAt(b.BreakAddress, physical)))
             {
                 HaltLocked(SimBreakReason.SoftwareBreak, "Software break", true, changes);
                 return true;
             }
             return false;
+        }
+
+        // Whether a break address names the physical address (addresses this thread cannot
+        // translate name nothing).
+        private bool _IsAt(TargAddr address, ulong physical)
+        {
+            try
+            {
+                return address != null && SimAddressing.Physical(this, address) == physical;
+            }
+            catch (BuilderException)
+            {
+                return false;
+            }
         }
 
         // Execution breaks trigger on any instruction; change-of-flow breaks on their kind only.

@@ -4,6 +4,7 @@ using System;
 
 using Intel.Composite.Interface;
 using Intel.DAL.Services.Calibration;
+using Intel.DAL.Services.ExpressionEvaluator;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
 
@@ -15,8 +16,8 @@ namespace Simulation
     public static class StandInHost
     {
         /// <summary>
-        /// A registry with the event broker, job service, topology (forwarding the target's run-state
-        /// changes as host notifications) and calibration service over the target.
+        /// A registry with the event broker, job service, topology over the target (forwarding the
+        /// target's run-state changes as host notifications), expression evaluator and calibration service.
         /// </summary>
         public static ServiceRegistry CreateRegistry(SimTarget target)
         {
@@ -28,6 +29,7 @@ namespace Simulation
             TargetTopologyService topology = new TargetTopologyService(registry, target);
             topology.ForwardTargetEvents();
             registry.RegisterInstance<IServiceTargetTopology>(topology);
+            registry.RegisterServiceType<IServiceExpressionEvaluator, ExpressionEvaluatorService>(EMultiplicity.SingleInstance);
             registry.RegisterServiceType<ICalibrationService, CalibrationService>(EMultiplicity.SingleInstance);
             return registry;
         }
