@@ -737,6 +737,14 @@ namespace Intel.DAL.Services.TargetTopology
         {
             get { return SimTap.Position; }
         }
+
+        /// <summary>
+        /// The IDCODE the TAP reports; null for a bypass-only TAP.
+        /// </summary>
+        public uint? IdCode
+        {
+            get { return SimTap.IdCode; }
+        }
     }
 
     /// <summary>
@@ -850,6 +858,9 @@ namespace Intel.DAL.Services.TargetTopology
 
         /// <summary>Root of the physical tree.</summary>
         PNodeRoot PhysicalRoot { get; }
+
+        /// <summary>Root of the group tree.</summary>
+        GNodeRoot GroupRoot { get; }
 
         /// <summary>Milliseconds run control waits for a halt.</summary>
         int HaltTimeout { get; set; }
