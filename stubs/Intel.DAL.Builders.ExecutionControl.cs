@@ -9,7 +9,6 @@ using System.Threading;
 
 using Intel.DAL.Builders.MemAddr;
 using Intel.DAL.Common.BinaryUtilities;
-using Intel.DAL.Services.ExecutionControl;
 using Intel.DAL.Services.ExecutionControl.Common;
 using Intel.DAL.Services.PreScan;
 using Intel.DAL.Services.TargetTopology;

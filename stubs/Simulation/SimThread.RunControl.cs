@@ -57,6 +57,10 @@ namespace Simulation
 
         /// <summary>"[thread] cause at cs:ip" when the thread halted; null otherwise.</summary>
         public string BreakMessage { get; private set; }
+
+        // Starts the run loop of a started thread once the change has been raised, so that the
+        // loop's own changes come after it.
+        internal Action Launch { get; set; }
     }
 
     /// <summary>
@@ -130,36 +134,44 @@ namespace Simulation
     public partial class SimTarget
     {
         /// <summary>
-        /// Raised after a thread halted or started (outside the target lock, on the thread that
-        /// caused the change).
+        /// Raised after a thread halted or started, on the thread that caused the change. Handlers
+        /// must not block: a reset raises it while its caller still holds the target lock.
         /// </summary>
         public event EventHandler<SimRunEventArgs> RunStateChanged;
 
         /// <summary>
         /// Starts halted threads at their instruction pointers. With break-all global every
         /// halted thread starts, except when a thread steps (then only the steppers start, or all
-        /// when the stepper's break manager releases all threads while stepping). Returns the
-        /// number of threads started.
+        /// when the stepper's break manager releases all threads while stepping). Returns how many
+        /// of the given threads started, counting one that runs because another thread's start
+        /// took it along (the go that names it next joins that start).
         /// </summary>
         public int Go(IEnumerable<SimThread> threads)
         {
             List<SimRunEventArgs> changes = new List<SimRunEventArgs>();
+            int count;
             lock (Lock)
             {
-                List<SimThread> started = threads.Where(t => t.Halted && t.Enabled).ToList();
+                List<SimThread> given = threads.Where(t => t.Enabled).ToList();
+                List<SimThread> joined = given.Where(t => !t.Halted && t.JoinedStart).ToList();
+                joined.ForEach(t => t.JoinedStart = false);
+                List<SimThread> started = given.Where(t => t.Halted).ToList();
                 bool stepping = started.Any(t => t.ActiveStep != null);
                 bool releaseAll = started.Any(t => t.ActiveStep != null && t.Breaks.ReleaseAllThreadsWhileStepping);
+                List<SimThread> along = new List<SimThread>();
                 if (started.Count > 0 && ((BreakAllGlobal && !stepping) || releaseAll))
                 {
-                    started = started.Concat(Threads.Where(t => t.Halted && t.Enabled)).Distinct().ToList();
+                    along = Threads.Where(t => t.Halted && t.Enabled).Except(started).ToList();
                 }
-                foreach (SimThread thread in started)
+                foreach (SimThread thread in started.Concat(along))
                 {
                     thread.StartLocked(true, changes);
+                    thread.JoinedStart = along.Contains(thread);
                 }
+                count = started.Count + joined.Count;
             }
             RaiseRunStateChanged(changes);
-            return changes.Count;
+            return count;
         }
 
         /// <summary>
@@ -220,16 +232,21 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Raises RunStateChanged for each change, in order.
+        /// Raises RunStateChanged for each change, in order, and starts the run loops of the
+        /// started threads.
         /// </summary>
         internal void RaiseRunStateChanged(List<SimRunEventArgs> changes)
         {
             EventHandler<SimRunEventArgs> handler = RunStateChanged;
-            if (handler != null)
+            foreach (SimRunEventArgs change in changes)
             {
-                foreach (SimRunEventArgs change in changes)
+                if (handler != null)
                 {
                     handler(this, change);
+                }
+                if (change.Launch != null)
+                {
+                    change.Launch();
                 }
             }
         }
@@ -242,6 +259,9 @@ namespace Simulation
 
         private int _runGeneration;
         private bool _resumeAtBreak;
+
+        // Whether the thread runs because another thread's start took it along (break-all).
+        internal bool JoinedStart { get; set; }
 
         /// <summary>
         /// Why the thread stopped last.
@@ -371,13 +391,15 @@ namespace Simulation
             Halted = false;
             _resumeAtBreak = resume;
             int generation = ++_runGeneration;
-            changes.Add(new SimRunEventArgs(this, SimRunChange.Started, null));
-            Task.Factory.StartNew(() => _Run(generation), TaskCreationOptions.LongRunning);
+            SimRunEventArgs started = new SimRunEventArgs(this, SimRunChange.Started, null);
+            started.Launch = () => Task.Factory.StartNew(() => _Run(generation), TaskCreationOptions.LongRunning);
+            changes.Add(started);
         }
 
         internal void HaltLocked(uint code, string cause, bool owner, List<SimRunEventArgs> changes)
         {
             Halted = true;
+            JoinedStart = false;
             _runGeneration++;
             LastBreak = new SimBreakReason(code, cause, Location);
             BreakMessageOwner = owner;
@@ -391,6 +413,7 @@ namespace Simulation
         internal void ResetLocked(bool stop, List<SimRunEventArgs> changes)
         {
             _runGeneration++;
+            JoinedStart = false;
             ResetRegisters();
             if (stop || !Enabled)
             {
