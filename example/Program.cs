@@ -1,10 +1,56 @@
-// The start: a short console host (to be filled in by the start issue).
+using System;
+using System.Linq;
+using System.Reflection;
+
+using Intel.Composite.Interface;
+using Intel.DAL.Services.CommandsLibrary;
+using Intel.DAL.Services.CommandsLibrary.Common;
+using Intel.DAL.Services.CommandsLibrary.Private.DalCommands;
+using Simulation;
+
 namespace Example
 {
-    internal static class Program
+    /// <summary>
+    /// The start: does the host framework's part over the stand-in host and a simulated target,
+    /// then reads typed commands from standard input, one a line.
+    /// </summary>
+    public static class Program
     {
+        /// <summary>
+        /// Builds the registry, loads the module, starts the library and subscribes to its events.
+        /// </summary>
+        public static DalControl Start(SimTarget target, Action<string> print)
+        {
+            ServiceRegistry registry = StandInHost.CreateRegistry(target);
+            new CommandsLibraryModule(registry).Initialize();
+            DalControl control = (DalControl)registry.GetService<IServiceCommandsLibrary>();
+            IEventBroker broker = registry.GetService<IEventBroker>();
+            broker.GetEventByDiscriminatorInstance<BreakEventTopic, ICmdLibControl>(control).Subscribe(e => print("break event: " + _Describe(e)));
+            broker.GetEventByDiscriminatorInstance<RunControlEventTopic, ICmdLibControl>(control).Subscribe(e => print("run control event: " + _Describe(e)));
+            broker.GetEventByDiscriminatorInstance<MessageEventTopic, ICmdLibControl>(control).Subscribe(e => print("message: " + _Describe(e)));
+            broker.GetEventByDiscriminatorInstance<ErrorEventTopic, ICmdLibControl>(control).Subscribe(e => print("error event: " + _Describe(e)));
+            broker.GetEventByDiscriminatorInstance<ReconfigEventTopic, ICmdLibControl>(control).Subscribe(e => print("reconfig event: " + _Describe(e)));
+            broker.GetEvent<MessageEvent>().Subscribe(message => print("message: " + message));
+            control.Initialize();
+            return control;
+        }
+
         private static void Main(string[] args)
         {
+            DalControl control = Start(new SimTarget(), Console.WriteLine);
+            CommandShell shell = new CommandShell(control);
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                Console.WriteLine(shell.Execute(line));
+            }
+            control.Terminate();
+        }
+
+        private static string _Describe(object args)
+        {
+            return String.Join(", ", args.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => f.Name + "=" + f.GetValue(args))
+                .Concat(args.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Select(p => p.Name + "=" + p.GetValue(args))));
         }
     }
 }

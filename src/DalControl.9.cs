@@ -682,13 +682,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
-        /// The filter uses the names in the 'coregroups' variable, not _coreGroupsActive. No lock
-        /// is held, and because this is lazily evaluated, enumeration happens when ToArray runs.
+        /// The threads of the active core groups. No lock is held, and because this is lazily
+        /// evaluated, enumeration happens when ToArray runs.
         /// </summary>
         private IEnumerable<LNodeThread> _GetGlobalContextThreads(EEnabledType eEnabledType)
         {
             // Global context should not allow accessing threads in uncore, so only return core threads
-            foreach (GNodeCoreGroup group in _coreGroups.Where((Group) => { return CoreGroupsControlVariable.Contains(Group.Name); }))
+            foreach (GNodeCoreGroup group in _coreGroupsActive)
             {
                 foreach (LNodeThread t in group.FindRelatedLNodeThreads(eEnabledType))
                 {
@@ -733,7 +733,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             try
             {
-                foreach (GNodeCoreGroup group in _coreGroups.Where((Group) => { return coreGroupsSelected.Contains(Group.Name); }))
+                foreach (GNodeCoreGroup group in _coreGroupsActive)
                 {
                     foreach (LNodeCore core in group.FindRelatedLNodeCores(eEnabledType))
                     {

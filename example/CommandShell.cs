@@ -1,0 +1,285 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+using Intel.DAL.Common.BinaryUtilities;
+using Intel.DAL.Services.CommandsLibrary;
+using Intel.DAL.Services.CommandsLibrary.Common;
+using Intel.DAL.Services.CommandsLibrary.Private.DalCommands;
+using Intel.DAL.Services.TargetTopology;
+
+namespace Example
+{
+    /// <summary>
+    /// Runs typed commands, one a line: "&lt;set&gt; &lt;Method&gt; &lt;args...&gt;". The set names a command set
+    /// ("general" for GetGeneralCommands(), ...) or "control" for DalControl itself; the method is
+    /// called by reflection with each argument converted from its text by the parameter's type.
+    /// </summary>
+    public class CommandShell
+    {
+        private readonly DalControl _control;
+        private readonly Dictionary<string, object> _sets = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// A shell over a started library.
+        /// </summary>
+        public CommandShell(DalControl control)
+        {
+            _control = control;
+        }
+
+        /// <summary>
+        /// Runs one command line and gives back what it printed: the result, the out values, or
+        /// the error message.
+        /// </summary>
+        public string Execute(string line)
+        {
+            List<string> words = _Split(line);
+            if (words.Count < 2)
+            {
+                return words.Count == 0 ? "" : "usage: <set> <Method> <args...>";
+            }
+            object target;
+            try
+            {
+                target = _GetSet(words[0]);
+            }
+            catch (Exception e)
+            {
+                return "error: " + e.Message;
+            }
+            string[] args = words.Skip(2).ToArray();
+            List<MethodInfo> methods = _PublicMethods(target.GetType())
+                .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
+                .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
+                .ToList();
+            if (methods.Count == 0)
+            {
+                return String.Format("error: {0} has no method {1} taking {2} argument(s)", words[0], words[1], args.Length);
+            }
+            string conversionError = null;
+            foreach (MethodInfo method in methods)
+            {
+                ParameterInfo[] parameters = method.GetParameters();
+                object[] values = new object[parameters.Length];
+                int next = 0;
+                try
+                {
+                    for (int i = 0; i < parameters.Length; i++)
+                    {
+                        values[i] = parameters[i].IsOut ? null : Convert(args[next++], parameters[i].ParameterType);
+                    }
+                }
+                catch (Exception e)
+                {
+                    conversionError = e.Message;
+                    continue;
+                }
+                return _Invoke(target, method, values);
+            }
+            return "error: " + conversionError;
+        }
+
+        /// <summary>
+        /// Converts an argument's text to a parameter type.
+        /// </summary>
+        public object Convert(string text, Type type)
+        {
+            if (type.IsByRef)
+            {
+                type = type.GetElementType();
+            }
+            Type underlying = Nullable.GetUnderlyingType(type);
+            if (underlying != null)
+            {
+                return text == "null" ? null : Convert(text, underlying);
+            }
+            if (type == typeof(string) || type == typeof(object))
+            {
+                return text == "null" ? null : text;
+            }
+            if (typeof(Node).IsAssignableFrom(type))
+            {
+                return _FindNode(text, type);
+            }
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, text.Replace('|', ','), true);
+            }
+            if (type == typeof(bool))
+            {
+                return Boolean.Parse(text);
+            }
+            if (type == typeof(BitData))
+            {
+                string digits = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? text.Substring(2) : text;
+                return new BitData(digits.Length * 4, "0x" + digits);
+            }
+            if (type == typeof(Address))
+            {
+                return new Address(text);
+            }
+            if (type.IsArray)
+            {
+                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                Array array = Array.CreateInstance(type.GetElementType(), items.Length);
+                for (int i = 0; i < items.Length; i++)
+                {
+                    array.SetValue(Convert(items[i], type.GetElementType()), i);
+                }
+                return array;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                IList list = (IList)Activator.CreateInstance(type);
+                foreach (object item in (Array)Convert(text, type.GetGenericArguments()[0].MakeArrayType()))
+                {
+                    list.Add(item);
+                }
+                return list;
+            }
+            if (type.IsPrimitive || type == typeof(decimal))
+            {
+                bool hex = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+                if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
+                {
+                    return System.Convert.ChangeType(Double.Parse(text, CultureInfo.InvariantCulture), type);
+                }
+                if (text.StartsWith("-"))
+                {
+                    return System.Convert.ChangeType(Int64.Parse(text, CultureInfo.InvariantCulture), type);
+                }
+                ulong number = hex ? UInt64.Parse(text.Substring(2), NumberStyles.HexNumber) : UInt64.Parse(text, CultureInfo.InvariantCulture);
+                return System.Convert.ChangeType(number, type);
+            }
+            throw new ArgumentException(String.Format("cannot convert '{0}' to {1}", text, type.Name));
+        }
+
+        /// <summary>
+        /// A value as the shell prints it.
+        /// </summary>
+        public static string Format(object value)
+        {
+            if (value == null)
+            {
+                return "(null)";
+            }
+            if (value is string)
+            {
+                return (string)value;
+            }
+            if (value is IEnumerable)
+            {
+                return String.Join(Environment.NewLine, ((IEnumerable)value).Cast<object>().Select(Format));
+            }
+            if (value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object))
+            {
+                return String.Join(", ", value.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(value)));
+            }
+            return value.ToString();
+        }
+
+        private string _Invoke(object target, MethodInfo method, object[] values)
+        {
+            object result;
+            try
+            {
+                result = method.Invoke(target, values);
+            }
+            catch (TargetInvocationException e)
+            {
+                return "error: " + e.InnerException.Message;
+            }
+            StringBuilder output = new StringBuilder();
+            if (method.ReturnType != typeof(void))
+            {
+                output.Append(Format(result));
+            }
+            ParameterInfo[] parameters = method.GetParameters();
+            for (int i = 0; i < parameters.Length; i++)
+            {
+                if (parameters[i].ParameterType.IsByRef)
+                {
+                    if (output.Length > 0)
+                    {
+                        output.AppendLine();
+                    }
+                    output.AppendFormat("{0} = {1}", parameters[i].Name, Format(values[i]));
+                }
+            }
+            return output.Length == 0 ? "ok" : output.ToString();
+        }
+
+        private object _GetSet(string name)
+        {
+            if (String.Equals(name, "control", StringComparison.OrdinalIgnoreCase))
+            {
+                return _control;
+            }
+            object set;
+            if (!_sets.TryGetValue(name, out set))
+            {
+                MethodInfo getter = typeof(ICommandSets).GetMethods().FirstOrDefault(m => String.Equals(m.Name, "Get" + name + "Commands", StringComparison.OrdinalIgnoreCase));
+                if (getter == null)
+                {
+                    throw new ArgumentException(String.Format("no command set '{0}'", name));
+                }
+                _sets[name] = set = getter.Invoke(_control.CommandSets, null);
+            }
+            return set;
+        }
+
+        private static IEnumerable<MethodInfo> _PublicMethods(Type type)
+        {
+            return type.GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => !m.IsSpecialName || m.Name.StartsWith("get_") || m.Name.StartsWith("set_"));
+        }
+
+        private Node _FindNode(string name, Type type)
+        {
+            IEnumerable<Node> roots = new Node[] { _control.GetLogicalDeviceTree(), _control.GetPhysicalDeviceTree(), _control.GetGroupDeviceTree() };
+            Node node = roots.SelectMany(r => new[] { r }.Concat(r.FindDescendants<Node>(EEnabledType.All)))
+                .FirstOrDefault(n => type.IsInstanceOfType(n) && String.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase));
+            if (node == null)
+            {
+                throw new ArgumentException(String.Format("no {0} named '{1}'", type.Name, name));
+            }
+            return node;
+        }
+
+        private static List<string> _Split(string line)
+        {
+            List<string> words = new List<string>();
+            StringBuilder word = null;
+            bool quoted = false;
+            foreach (char c in line ?? "")
+            {
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    word = word ?? new StringBuilder();
+                }
+                else if (Char.IsWhiteSpace(c) && !quoted)
+                {
+                    if (word != null)
+                    {
+                        words.Add(word.ToString());
+                        word = null;
+                    }
+                }
+                else
+                {
+                    word = (word ?? new StringBuilder()).Append(c);
+                }
+            }
+            if (word != null)
+            {
+                words.Add(word.ToString());
+            }
+            return words;
+        }
+    }
+}
