@@ -56,6 +56,7 @@ namespace Example
             List<MethodInfo> methods = _PublicMethods(target.GetType())
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
                 .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
+                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -123,6 +124,10 @@ namespace Example
             {
                 return new Address(text);
             }
+            if (type == typeof(MsgHandle))
+            {
+                return new TypedMsgHandle((int)Convert(text, typeof(int)));
+            }
             if (type.IsArray)
             {
                 string[] items = text.Length == 0 ? new string[0] : text.Split(',');
@@ -171,6 +176,10 @@ namespace Example
             if (value is string)
             {
                 return (string)value;
+            }
+            if (value is MsgHandle)
+            {
+                return ((MsgHandle)value).Handle.ToString(CultureInfo.InvariantCulture);
             }
             if (value is IEnumerable)
             {
@@ -248,6 +257,27 @@ namespace Example
                 throw new ArgumentException(String.Format("no {0} named '{1}'", type.Name, name));
             }
             return node;
+        }
+
+        // A scan message handle typed by its number; the scan commands refuse numbers they did not hand out.
+        private sealed class TypedMsgHandle : MsgHandle
+        {
+            private readonly int _handle;
+
+            public TypedMsgHandle(int handle)
+            {
+                _handle = handle;
+            }
+
+            public override int Handle
+            {
+                get { return _handle; }
+            }
+
+            public override bool IsValid
+            {
+                get { return true; }
+            }
         }
 
         private static List<string> _Split(string line)

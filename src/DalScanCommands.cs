@@ -1253,6 +1253,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             ScanObjects scanObject = _HandleToScanObjects(msgHandle.Handle);
 
             // Shift in the write data
+            scanObject.scanDataSize += bitCount;
             scanObject.builder.Shift(EJtagState.ShiftDR, bitCount, wv, true);
 
             scanObject.lastState = STATE_RTI;
@@ -1295,6 +1296,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             ScanObjects scanObject = _HandleToScanObjects(msgHandle.Handle);
 
             // Shift
+            scanObject.scanDataSize += bitCount;
             scanObject.builder.Shift(EJtagState.ShiftDR, bitCount, writeValue, true);
 
             scanObject.lastState = STATE_RTI;
@@ -1647,10 +1649,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             ScanObjects scanObject = _HandleToScanObjects(msgHandle.Handle);
 
-            if ((scanTriggerByte == STATE_CAPTURERTI) || (scanTriggerByte == STATE_CAPTUREPAUSE))
+            if ((stopStateByte == STATE_CAPTURERTI) || (stopStateByte == STATE_CAPTUREPAUSE))
             {
                 // Shift to Capture-IR
-                if (scanTriggerByte == STATE_CAPTURERTI)
+                if (stopStateByte == STATE_CAPTURERTI)
                 {
                     scanObject.builder.GoToState(EJtagState.CaptureIR, 0, EWait.None);
                 }
@@ -1658,7 +1660,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 {
                     scanObject.builder.GoToState(EJtagState.PauseIR, 0, EWait.None);
                 }
-                scanObject.lastState = scanTriggerByte;
+                scanObject.lastState = stopStateByte;
                 return;
             }
 
@@ -1697,11 +1699,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     break;
 
                 case READWRITE:
+                    scanObject.scanDataSize += bitCount;
                     scanObject.builder.Shift(EJtagState.ShiftIR, (uint)wv.BitSize, wv, true);
                     break;
 
                 case READ_ONLY0:
                 case READ_ONLY1:
+                    scanObject.scanDataSize += bitCount;
                     scanObject.builder.Shift(EJtagState.ShiftIR, bitCount, null, true);
                     break;
 
@@ -1709,11 +1713,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     throw new CommandsErrorException(String.Format("Unknown readwrite mode: {0}", readwrite));
             }
 
-            if (scanTriggerByte == STATE_PAUSE)
+            if (stopStateByte == STATE_PAUSE)
             {
                 scanObject.builder.GoToState(EJtagState.PauseIR, 0, EWait.None);
             }
-            scanObject.lastState = scanTriggerByte;
+            scanObject.lastState = stopStateByte;
         }
 
         public void Msgir(MsgHandle msgHandle, uint bitCount, BitData writeValue, Byte? readwrite, Byte? scanChain, Byte? scanTrigger, Byte? stopState, Byte? broadcastMode)
@@ -1728,10 +1732,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             ScanObjects scanObject = _HandleToScanObjects(msgHandle.Handle);
 
-            if ((scanTriggerByte == STATE_CAPTURERTI) || (scanTriggerByte == STATE_CAPTUREPAUSE))
+            if ((stopStateByte == STATE_CAPTURERTI) || (stopStateByte == STATE_CAPTUREPAUSE))
             {
                 // Shift to Capture-IR
-                if (scanTriggerByte == STATE_CAPTURERTI)
+                if (stopStateByte == STATE_CAPTURERTI)
                 {
                     scanObject.builder.GoToState(EJtagState.CaptureIR, 0, EWait.None);
                 }
@@ -1739,7 +1743,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 {
                     scanObject.builder.GoToState(EJtagState.PauseIR, 0, EWait.None);
                 }
-                scanObject.lastState = scanTriggerByte;
+                scanObject.lastState = stopStateByte;
                 return;
             }
 
@@ -1777,11 +1781,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     break;
 
                 case READWRITE:
+                    scanObject.scanDataSize += bitCount;
                     scanObject.builder.Shift(EJtagState.ShiftIR, (uint)wv.BitSize, wv, true);
                     break;
 
                 case READ_ONLY0:
                 case READ_ONLY1:
+                    scanObject.scanDataSize += bitCount;
                     scanObject.builder.Shift(EJtagState.ShiftIR, bitCount, null, true);
                     break;
 
@@ -1789,11 +1795,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     throw new CommandsErrorException(String.Format("Unknown readwrite mode: {0}", readwrite));
             }
 
-            if (scanTriggerByte == STATE_PAUSE)
+            if (stopStateByte == STATE_PAUSE)
             {
                 scanObject.builder.GoToState(EJtagState.PauseIR, 0, EWait.None);
             }
-            scanObject.lastState = scanTriggerByte;
+            scanObject.lastState = stopStateByte;
         }
 
         public void Msgir(MsgHandle msgHandle, uint bitCount, uint writeValue, Byte? readwrite, Byte? scanChain, Byte? scanTrigger, Byte? stopState, Byte? broadcastMode)
@@ -1812,7 +1818,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             MsgHandle msgHandle = null;
             if (String.IsNullOrEmpty(filename))
             {
-                throw new ArgumentNullException("Filename cannot be empty or null", "filename");
+                throw new ArgumentNullException("filename", "Filename cannot be empty or null");
             }
             if (!File.Exists(filename))
             {
@@ -1835,6 +1841,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 scanObject.job = jobService.CreateJob(name);
                 scanObject.scanDataSize = scanDataSize;
                 scanObject.job.Main = main;
+                scanObject.builder = jobService.GetBuilder<IBuilderJtag>(main);
 
                 // Create the message
                 msgHandle = new MessageScan(_NewHandle(scanObject));
