@@ -170,7 +170,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     }
                     if (portNumber > maxPortNumber)
                     {
-                        throw new ArgumentOutOfRangeException(string.Format("port number for access width {0} must be in the range 0x0000 to {1}.",
+                        throw new ArgumentOutOfRangeException("portNumber", string.Format("port number for access width {0} must be in the range 0x0000 to {1}.",
                                                                             accessWidth, maxPortNumber));
                     }
                 }
