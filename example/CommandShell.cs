@@ -56,6 +56,7 @@ namespace Example
             List<MethodInfo> methods = _PublicMethods(target.GetType())
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
                 .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
+                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -125,7 +126,8 @@ namespace Example
             }
             if (type.IsArray)
             {
-                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                // ';' separates the items when one holds commas ("mov eax, 1;ret").
+                string[] items = text.Length == 0 ? new string[0] : text.Split(text.Contains(';') ? ';' : ',');
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
                 {

@@ -115,7 +115,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 else if ((operatingMode & EOperatingMode.Real) == EOperatingMode.Real ||
                          (operatingMode & EOperatingMode.V8086) == EOperatingMode.V8086)
                 {
-                    instrType = EInstrType.eLEGACY32;
+                    instrType = EInstrType.eLEGACY16;
                 }
             }
 
@@ -261,8 +261,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             // Only whole copies that end at or before the end offset are placed; with start
             // 0x1000, end 0x1008 and a 3-byte instruction two copies fit, filling 0x1000 to
-            // 0x1005.
-            for (ulong addr = start; addr + size <= end; addr += size)
+            // 0x1005. An empty assembly places none.
+            for (ulong addr = start; size > 0 && addr + size <= end; addr += size)
             {
                 asmBits.Append(bits);
             }

@@ -304,6 +304,9 @@ namespace Simulation
             new SimRegisterDefinition("ss", 16, 0),
             new SimRegisterDefinition("fs", 16, 0),
             new SimRegisterDefinition("gs", 16, 0),
+            // The code segment's attributes; d (bit 0) set marks 16-bit code in protected mode, as
+            // the asm/dasm commands read it.
+            new SimRegisterDefinition("csar", 32, 0, Field("d", 0, 1)),
             new SimRegisterDefinition("cr0", 32, 0x60000010,
                 Field("pe", 0, 1), Field("pg", 31, 1)),
             new SimRegisterDefinition("cr3", 32, 0),

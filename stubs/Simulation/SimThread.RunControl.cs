@@ -319,10 +319,10 @@ namespace Simulation
             get { return !RealMode && Registers["eflags"].IsBitOn(17); }
         }
 
-        /// <summary>Code size of the current mode: 16 in real and virtual-8086 mode, else 32.</summary>
+        /// <summary>Code size of the current mode: 16 in real and virtual-8086 mode and with csar.d set, else 32.</summary>
         public int Bitness
         {
-            get { return RealMode || V8086 ? 16 : 32; }
+            get { return RealMode || V8086 || Registers["csar"].IsBitOn(0) ? 16 : 32; }
         }
 
         /// <summary>The code segment selector.</summary>
