@@ -57,6 +57,7 @@ namespace Example
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
                 .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
                 .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
+                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -130,7 +131,8 @@ namespace Example
             }
             if (type.IsArray)
             {
-                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                // ';' separates the items when one holds commas ("mov eax, 1;ret").
+                string[] items = text.Length == 0 ? new string[0] : text.Split(text.Contains(';') ? ';' : ',');
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
                 {
