@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 
+using Intel.DAL.Builders;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary;
 using Intel.DAL.Services.CommandsLibrary.Common;
@@ -122,6 +123,10 @@ namespace Example
             if (type == typeof(Address))
             {
                 return new Address(text);
+            }
+            if (typeof(TargAddr).IsAssignableFrom(type))
+            {
+                return TargAddr.FromString(text);
             }
             if (type.IsArray)
             {

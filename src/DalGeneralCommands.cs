@@ -920,7 +920,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 uint memorychunksize = (uint)MAX_MEMORY_CHUNK_SIZE;
                 // read memory in chunks
                 ulong bytesread = 0;
-                ulong maxBytesToRead = count;
+                ulong maxBytesToRead = (ulong)count * ((dataSize == 0) ? 1 : dataSize);
                 if (dataSize == 0)  // specific error checking
                 {   // With dataSize 0, we'll read up to count number of bytes as if dataSize = 1.  We need to check that we don't overflow when converting bytes to bits.
                     // A byte count is later held as a bit count in an int. For example, 0x10000000
@@ -934,7 +934,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 
                 try
                 {
-                    // Reads in chunks of up to 1 MiB until count bytes are read, a chunk comes
+                    // Reads in chunks of up to 1 MiB until count units are read, a chunk comes
                     // back empty, or the operation is canceled.
                     while ((bytesread < maxBytesToRead) && (!_control.IsOperationCanceled))
                     {
@@ -951,7 +951,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         }
                         else
                         {
-                            chunk = ma.ReadMemory(thread, addr, memorychunksize, dataSize);
+                            chunk = ma.ReadMemory(thread, addr, memorychunksize / dataSize, dataSize);
                         }
                         if (chunk == null)
                         {   // We have no more data, just return what we've got
@@ -1012,7 +1012,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // trim the bits to dataSize*8 if we are read from a register or variable
                 if ((dataSize == 0) || (values.BitCapacity >= (Int64)(ulong)(dataSize * 8 * count)))
                 {
-                    data = values;
+                    data = (dataSize == 0) ? values : (BitData)values.Read(0, (int)(dataSize * 8 * count));
                 }
                 else
                 {

@@ -64,6 +64,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 case EAddressType.LINEAR:
                     newAddr = new TargAddrLinear(orig.Offset);
                     break;
+                case EAddressType.PHYSICAL_DATA:
+                    newAddr = new TargAddrPhysical(orig.Offset);
+                    break;
             }
             return newAddr;
         }

@@ -387,11 +387,13 @@ namespace Simulation
     }
 
     /// <summary>
-    /// Sparse byte-addressed memory; bytes never written read as 0.
+    /// Sparse byte-addressed memory kept in 4 KiB pages made on first write; bytes never
+    /// written read as 0.
     /// </summary>
     public class SimMemory
     {
-        private readonly Dictionary<ulong, byte> _bytes = new Dictionary<ulong, byte>();
+        private const int _pageSize = 0x1000;
+        private readonly Dictionary<ulong, byte[]> _pages = new Dictionary<ulong, byte[]>();
 
         /// <summary>
         /// Reads count bytes from an address.
@@ -399,13 +401,19 @@ namespace Simulation
         public byte[] Read(ulong address, int count)
         {
             byte[] data = new byte[count];
-            lock (_bytes)
+            lock (_pages)
             {
-                for (int i = 0; i < count; i++)
+                for (int done = 0; done < count;)
                 {
-                    byte value;
-                    _bytes.TryGetValue(address + (ulong)i, out value);
-                    data[i] = value;
+                    byte[] page;
+                    ulong at = address + (ulong)done;
+                    int offset = (int)(at % _pageSize);
+                    int n = Math.Min(count - done, _pageSize - offset);
+                    if (_pages.TryGetValue(at - (ulong)offset, out page))
+                    {
+                        Array.Copy(page, offset, data, done, n);
+                    }
+                    done += n;
                 }
             }
             return data;
@@ -416,11 +424,20 @@ namespace Simulation
         /// </summary>
         public void Write(ulong address, byte[] data)
         {
-            lock (_bytes)
+            lock (_pages)
             {
-                for (int i = 0; i < data.Length; i++)
+                for (int done = 0; done < data.Length;)
                 {
-                    _bytes[address + (ulong)i] = data[i];
+                    byte[] page;
+                    ulong at = address + (ulong)done;
+                    int offset = (int)(at % _pageSize);
+                    int n = Math.Min(data.Length - done, _pageSize - offset);
+                    if (!_pages.TryGetValue(at - (ulong)offset, out page))
+                    {
+                        _pages[at - (ulong)offset] = page = new byte[_pageSize];
+                    }
+                    Array.Copy(data, done, page, offset, n);
+                    done += n;
                 }
             }
         }
