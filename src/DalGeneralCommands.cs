@@ -1739,7 +1739,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
                         if (!thread_timeout)
                         {
-                            WaitLoss.Abort();
+                            WaitLoss.Interrupt();
                             StringBuilder sb = new StringBuilder();
                             if (debugPort.HardwareType == "Intel DbC")
                             {
@@ -1853,11 +1853,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         Thread.Sleep(10);   // 10ms sleep
                     }
                 }
-                catch (ThreadAbortException)
+                catch (ThreadInterruptedException)
                 {
-                    // ResetAbort stops the abort from spreading past this method when the caller
-                    // gives up after its Join timeout.
-                    Thread.ResetAbort();
+                    // The caller gave up after its Join timeout and interrupted the wait.
                 }
             }
 

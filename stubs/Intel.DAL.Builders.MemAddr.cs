@@ -228,7 +228,8 @@ namespace Intel.DAL.Builders.MemAddr
         }
 
         /// <summary>
-        /// Writes bytes at an address, page by page; bytes above the top of memory fail.
+        /// Writes bytes at an address, page by page, through the cache of the thread's core; bytes
+        /// above the top of memory fail.
         /// </summary>
         public static void Write(SimThread thread, TargAddr address, byte[] data)
         {
@@ -244,7 +245,7 @@ namespace Intel.DAL.Builders.MemAddr
                 }
                 byte[] part = new byte[n];
                 Array.Copy(data, done, part, 0, n);
-                thread.Target.Memory.Write(physical, part);
+                thread.Target.Memory.Write(physical, part, thread.Core);
                 done += n;
             }
         }
@@ -412,7 +413,7 @@ namespace Intel.DAL.Builders.MemAddr
     }
 
     /// <summary>
-    /// Invalidates the caches; the simulated memory has none, so nothing changes.
+    /// Empties the cache of the thread's core (INVD drops its modified bytes, WBINVD writes them back).
     /// </summary>
     [Serializable]
     public class InvalidateOperation : Operation
@@ -431,7 +432,9 @@ namespace Intel.DAL.Builders.MemAddr
         {
             lock (context.Target.Lock)
             {
-                context.RequireThread().AssertProbeModeAccess();
+                SimThread thread = context.RequireThread();
+                thread.AssertProbeModeAccess();
+                thread.Target.Memory.Invalidate(thread.Core, WriteBack);
             }
         }
     }

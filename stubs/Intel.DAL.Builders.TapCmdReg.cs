@@ -1,10 +1,12 @@
 // Stand-in for the host framework's TAP command-register builder. It is not the real host: the
 // recorded operation reads the command registers of the simulated TAP (stubs/Simulation) that
-// reaches the device the job runs on.
+// reaches the device the job runs on; IDCODE is scanned out of the TAP after a test-logic reset.
 using System;
 
+using Intel.DAL.Builders.Jtag;
 using Intel.DAL.Builders.RegBus;
 using Intel.DAL.Common.BinaryUtilities;
+using Intel.DAL.Services.TargetTopology;
 using Simulation;
 
 namespace Intel.DAL.Builders.TapCmdReg
@@ -50,7 +52,14 @@ namespace Intel.DAL.Builders.TapCmdReg
             switch ((_register ?? "").ToLowerInvariant())
             {
                 case "idcode":
-                    context.Add(_register, tap.IdCode.HasValue ? new BitData(32, tap.IdCode.Value) : null);
+                    // After a test-logic reset the TAP holds IDCODE (bit 0 set) or BYPASS (one 0 bit).
+                    context.Node.Topology.CheckScanPower(TargetTopologyService.FindDebugPort(context.Node));
+                    BitData captured = JtagShiftOperation.Sim(() =>
+                    {
+                        tap.Target.GoToJtagState("RESET");
+                        return tap.Target.ShiftDr(tap, new BitData(32));
+                    });
+                    context.Add(_register, captured.IsBitOn(0) ? captured : null);
                     break;
                 case "bypass":
                     context.Add(_register, new BitData(1));

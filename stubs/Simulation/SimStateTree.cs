@@ -124,15 +124,15 @@ namespace Simulation
         }
 
         /// <summary>
-        /// The "Pins" node of a debug port: one read-only 1-bit child per pin.
+        /// The "Pins" node of a debug port: one read-only 1-bit child per pin, as the probe reports it.
         /// </summary>
         public static SimStateNode Pins(SimDebugPort port)
         {
             SimStateNode pins = new SimStateNode("Pins");
-            foreach (string pin in port.Pins.Keys.ToList())
+            foreach (string pin in SimDebugPort.PinNames)
             {
                 string p = pin;
-                pins.Add(new SimStateNode(p, 1, () => new BitData(1, port.Pins[p] ? 1 : 0)));
+                pins.Add(new SimStateNode(p, 1, () => new BitData(1, port.ReportedLevel(p) ? 1 : 0)));
             }
             return pins;
         }

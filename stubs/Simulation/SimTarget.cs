@@ -387,11 +387,13 @@ namespace Simulation
     }
 
     /// <summary>
-    /// Sparse byte-addressed memory; bytes never written read as 0.
+    /// Sparse byte-addressed memory; bytes never written read as 0. Bytes a core writes stay in
+    /// that core's write-back cache (every core reads them there) until written back or dropped.
     /// </summary>
     public class SimMemory
     {
         private readonly Dictionary<ulong, byte> _bytes = new Dictionary<ulong, byte>();
+        private readonly Dictionary<SimCore, Dictionary<ulong, byte>> _cached = new Dictionary<SimCore, Dictionary<ulong, byte>>();
 
         /// <summary>
         /// Reads count bytes from an address.
@@ -403,8 +405,12 @@ namespace Simulation
             {
                 for (int i = 0; i < count; i++)
                 {
-                    byte value;
-                    _bytes.TryGetValue(address + (ulong)i, out value);
+                    ulong at = address + (ulong)i;
+                    byte value = 0;
+                    if (!_cached.Values.Any(c => c.TryGetValue(at, out value)))
+                    {
+                        _bytes.TryGetValue(at, out value);
+                    }
                     data[i] = value;
                 }
             }
@@ -416,12 +422,46 @@ namespace Simulation
         /// </summary>
         public void Write(ulong address, byte[] data)
         {
+            Write(address, data, null);
+        }
+
+        /// <summary>
+        /// Writes bytes at an address: into the cache of a core, or into memory when core is null.
+        /// </summary>
+        public void Write(ulong address, byte[] data, SimCore core)
+        {
             lock (_bytes)
             {
+                Dictionary<ulong, byte> target = _bytes;
+                if (core != null && !_cached.TryGetValue(core, out target))
+                {
+                    _cached[core] = target = new Dictionary<ulong, byte>();
+                }
                 for (int i = 0; i < data.Length; i++)
                 {
-                    _bytes[address + (ulong)i] = data[i];
+                    ulong at = address + (ulong)i;
+                    foreach (Dictionary<ulong, byte> cache in _cached.Values)
+                    {
+                        cache.Remove(at);
+                    }
+                    target[at] = data[i];
                 }
+            }
+        }
+
+        /// <summary>
+        /// Empties the cache of a core: with writeBack its bytes go to memory first, else they are lost.
+        /// </summary>
+        public void Invalidate(SimCore core, bool writeBack)
+        {
+            lock (_bytes)
+            {
+                Dictionary<ulong, byte> cached;
+                if (_cached.TryGetValue(core, out cached) && writeBack)
+                {
+                    cached.ToList().ForEach(b => _bytes[b.Key] = b.Value);
+                }
+                _cached.Remove(core);
             }
         }
     }
