@@ -144,24 +144,19 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (String.Compare(def.Name, "isrunning") == 0)
             {
-                // Only RunInProgress counts as running. Every other state, including
-                // InternalDelay, gives "0".
-                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.RunInProgress) ? "1" : "0";
+                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.Running) ? "1" : "0";
             }
             else if (String.Compare(def.Name, "ishalted") == 0)
             {
-                // ishalted is "1" only for InternalDelay. A thread that is Down reports "0" here
-                // and "1" from isstopped.
-                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.InternalDelay) ? "1" : "0";
+                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.Halted) ? "1" : "0";
             }
             else if (String.Compare(def.Name, "isstopped") == 0)
             {
-                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.Down) ? "1" : "0";
+                ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.Stopped) ? "1" : "0";
             }
             else if (String.Compare(def.Name, "isenabled") == 0)
             {
-                // This test is the reverse of the others. Every state except Disabled, including
-                // Down and RunInProgress, reports "1".
+                // This test is the reverse of the others. Every state except Disabled reports "1".
                 ret = (thread.GetService<IServiceExecutionControl>().ExecutionState == EExecutionState.Disabled) ? "0" : "1";
             }
             else if (String.Compare(def.Name, "minstates") == 0)
@@ -360,6 +355,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // This uses the same break-action conversion as initbreak, keyed by the definition
                 // name.
                 ret = this._GetBreakActionAsValue(def.Name, thread);
+            }
+            else if (String.Compare(def.Name, "fastmemoryreadenable") == 0)
+            {
+                ret = thread.GetService<IServiceMemAddr>().FastReadMemoryEn.ToString();
             }
             return ret;
         }

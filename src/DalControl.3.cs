@@ -223,7 +223,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (string.Compare(cv.Name, "isstopped") == 0)
             {
-                rs = _AllThreadsInState(threads, EExecutionState.PowerDownState) ? "1" : "0";
+                rs = _AllThreadsInState(threads, EExecutionState.Stopped) ? "1" : "0";
             }
             else if (string.Compare(cv.Name, "isenabled") == 0)
             {
@@ -537,14 +537,18 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
                 rs = resultSet.ToString();
             }
+            else if (string.Compare(cv.Name, "fastmemoryreadenable") == 0)
+            {
+                rs = thread.GetService<Intel.DAL.Services.MemAddr.IServiceMemAddr>().FastReadMemoryEn.ToString();
+            }
 
             return rs;
         }
 
         /// <summary>
-        /// Gets a control variable for a core group: isrunning, ishalted and targpower cover the
-        /// group's threads and their debug ports as the global values cover the global context;
-        /// any other variable reads as it does globally.
+        /// Gets a control variable for a core group: isrunning and ishalted cover the group's
+        /// threads as the global values cover the global context, targpower the JTAG chains of
+        /// the group's cores; any other variable reads as it does globally.
         /// </summary>
         protected virtual string _GetControlVariableCoreGroup(string varName, GNodeCoreGroup coreGroup)
         {
@@ -560,9 +564,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             if (string.Compare(cv.Name, "targpower") == 0)
             {
-                var ss = ServiceBroker.GetService<IServiceTargetTopology>();
-                return threads.Select(t => GetDebugPortForDevice(t)).Where(p => p != null).Distinct()
-                              .All(p => ss.QueryPinAsserted(p, "PwrGood")).ToString();
+                return _IsPwrGoodAssertedOnCoreGroup(coreGroup).ToString();
             }
             return _GetControlVariableGlobal(varName);
         }

@@ -50,9 +50,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // breakall is read from the break manager of the logical device tree root, not
                 // from the thread, so it is the same for every thread.
                 IServiceBreakManager breakManager = ((Node)SupportControl.GetLogicalDeviceTree()).GetService<IServiceBreakManager>();
-                // Stays Unknown when the break is not active, so the text is "Unknown" rather than
-                // an empty string.
-                EBreakAll breakAllVal = EBreakAll.Unknown;
+                // Stays None when the break is not active, as in the global form.
+                EBreakAll breakAllVal = EBreakAll.None;
                 if (breakManager.IsBreakActive(_ControlVariableToBreakName[ctrlVarDef.Name]))
                 {
                     // The active break under this name is expected to be a BreakAllBreak; any

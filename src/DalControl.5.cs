@@ -618,9 +618,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
-        /// The alias is turned into a break action. Break and SnoopBreak request the init break,
-        /// and every other action releases it. An unrecognized alias makes the nullable empty, so
-        /// reading .Value throws InvalidOperationException.
+        /// The alias is turned into a break action. Any action but Continue requests the init
+        /// break, and Continue releases it. An unrecognized alias throws CommandsErrorException.
         /// </summary>
         private void _SetupInitBreak(LNodeThread thread, string value)
         {
@@ -631,11 +630,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 IBuilderBreakManager bbBreakMgr = jobService.GetBuilder<IBuilderBreakManager>(bbJob.Main);
                 RedirectionBreak rBreak = new RedirectionBreak(_ControlVariableToBreakName["initbreak"]);
                 EBreakAction? action = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString());
-                rBreak.Action = action.Value;
+                rBreak.Action = action ?? throw new CommandsErrorException(string.Format("'{0}' is not a valid option for initbreak.", value));
                 // The log call builds its string by concatenation, so the text is formed even when
                 // debug logging is off.
                 _log.DebugFormat("SetupInitBreak1 - BreakValue:" + rBreak.BreakValue);
-                if (rBreak.Action == EBreakAction.Break || rBreak.Action == EBreakAction.SnoopBreak)
+                if (rBreak.Action != EBreakAction.Continue)
                 {
                     bbBreakMgr.RequestBreak(rBreak);
                 }

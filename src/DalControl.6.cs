@@ -182,9 +182,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 	    IBuilderBreakManager builder = service.GetBuilder<IBuilderBreakManager>(job.Main);
 
             RedirectionBreak resetBreakbreak = new RedirectionBreak(_ControlVariableToBreakName["resetbreak"]);
-            // The alias lookup returns a nullable. Reading .Value on an unrecognised alias throws
-            // InvalidOperationException instead of a CommandsErrorException.
-            resetBreakbreak.Action = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString()).Value;
+            resetBreakbreak.Action = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString()) ?? throw new CommandsErrorException(string.Format("'{0}' is not a valid option for resetbreak.", value));
             builder.RequestBreak((Intel.DAL.Builders.Break)resetBreakbreak);
 
             List<Node> nodes = new List<Node>();
@@ -211,8 +209,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
          
         /// <summary>
-        /// Requests the internal reset break for BreakImmediately or PerformResetAndStop and
-        /// releases it by name for every other action. Disabled threads are skipped without error.
+        /// Requests the internal reset break for any action but Continue and releases it by name
+        /// for Continue. Disabled threads are skipped without error.
         /// </summary>
         private void _SetupInternalResetBreak(LNodeThread thread, EBreakAction breakAction)
         {
@@ -224,10 +222,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 RedirectionBreak breakItem = new RedirectionBreak(_ControlVariableToBreakName["internalresetbreak"], breakAction);
 				breakItem.Action = breakAction;
                 _log.DebugFormat("_SetupInternalResetBreak(): requesting breakType = {0}", breakItem.Action.ToString());
-                // Only these two actions arm the break. Every other action value clears a break
-                // that may already be set.
-                if (breakAction == EBreakAction.BreakImmediately ||
-                    breakAction == EBreakAction.PerformResetAndStop)
+                if (breakAction != EBreakAction.Continue)
                 {
                     builder.RequestBreak(breakItem);
                 }
@@ -585,8 +580,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 	          }
 	          else if (string.Compare(controlVariableDefinition.Name, "internalresetbreak") == 0)
 	          {
-              // The same alias table as resetbreak is used, but an unknown alias here gives a
-              // CommandsErrorException instead of failing on .Value.
+              // The same alias table as resetbreak is used.
               EBreakAction? resetStatus = ControlVariableHelpers._GetResetBreakTypeByAlias(value);
              
               if (!resetStatus.HasValue)

@@ -494,7 +494,8 @@ namespace Intel.DAL.Services.SoftwareDebug
     }
 
     /// <summary>
-    /// The stand-in source paths of a thread, kept on the simulated thread.
+    /// The stand-in source paths of a thread: its own source path, kept on the simulated thread,
+    /// and the global path the threads share, kept on the simulated target.
     /// </summary>
     public class ThreadSourceCode : ISourceCode
     {
@@ -511,8 +512,8 @@ namespace Intel.DAL.Services.SoftwareDebug
         /// <inheritdoc/>
         public string GlobalPath
         {
-            get { return _thread.GlobalPath; }
-            set { _thread.GlobalPath = value; }
+            get { return _thread.Target.GlobalPath; }
+            set { _thread.Target.GlobalPath = value; }
         }
 
         /// <inheritdoc/>

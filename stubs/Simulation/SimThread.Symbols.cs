@@ -18,6 +18,11 @@ namespace Simulation
         /// The images loaded into memory, latest last.
         /// </summary>
         public List<SimImage> Images { get; } = new List<SimImage>();
+
+        /// <summary>
+        /// The global source search path, one for every thread.
+        /// </summary>
+        public string GlobalPath { get; set; }
     }
 
     public partial class SimThread
@@ -26,11 +31,6 @@ namespace Simulation
         /// The symbols loaded for the thread; null when none are.
         /// </summary>
         public SimSymbolTable Symbols { get; set; }
-
-        /// <summary>
-        /// The global source search path.
-        /// </summary>
-        public string GlobalPath { get; set; }
 
         /// <summary>
         /// The source path.
