@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 
+using Intel.DAL.Builders;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary;
 using Intel.DAL.Services.CommandsLibrary.Common;
@@ -57,6 +58,7 @@ namespace Example
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
                 .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
                 .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
+                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -124,13 +126,18 @@ namespace Example
             {
                 return new Address(text);
             }
+            if (typeof(TargAddr).IsAssignableFrom(type))
+            {
+                return TargAddr.FromString(text);
+            }
             if (type == typeof(MsgHandle))
             {
                 return new TypedMsgHandle((int)Convert(text, typeof(int)));
             }
             if (type.IsArray)
             {
-                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                // ';' separates the items when one holds commas ("mov eax, 1;ret").
+                string[] items = text.Length == 0 ? new string[0] : text.Split(text.Contains(';') ? ';' : ',');
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
                 {
