@@ -178,7 +178,9 @@ namespace Example
             }
             if (value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object))
             {
-                return String.Join(", ", value.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(value)));
+                return String.Join(", ", value.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(value))
+                    .Concat(value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && (p.PropertyType.IsValueType || p.PropertyType == typeof(string)))
+                    .Select(p => p.Name + "=" + p.GetValue(value))));
             }
             return value.ToString();
         }

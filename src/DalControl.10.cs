@@ -631,7 +631,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             // require that input value fit in the register's size 
             RegisterDefinition regDef = GetRegisterDefinition(registerName);
-            if (value.BitSize > (long)regDef.BitSize)
+            if (!string.IsNullOrEmpty(regDef.Name) && value.BitSize > (long)regDef.BitSize)
             {
                 // An oversize value is truncated, keeping bits from offset 0 upward, instead of
                 // being rejected. Values narrower than the register pass through unchanged.

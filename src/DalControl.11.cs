@@ -315,7 +315,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // direct match in a later sibling.
             foreach (RegisterDefinition rd in definitions)
             {
-                if (rd.Name == name)
+                if (string.Equals(rd.Name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     retVal = rd;
                     break;

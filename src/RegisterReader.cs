@@ -38,7 +38,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             try
             {
                 BitData data = _control.GetRegister(thread, registerName);
-                result = data.ToUInt64();
+                result = (decimal)data.ToUInt64();
             }
             catch (Exception)
             {

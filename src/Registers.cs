@@ -55,7 +55,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         /// <returns>A RegisterDefinition object.</returns>
         private RegisterDefinition _CreateArchRegRegisterDefinition(BaseArchRegDef regNode, RegisterDefinition[] childRegisterNodes)
         {
-            // Names are lower-cased, so lookups against these definitions have to use lower case.
+            // Names are lower-cased; lookups against these definitions ignore case.
             string name = regNode.Name.ToLower();
             int size = regNode.Length;
             int start = regNode.StartLocation;

@@ -103,20 +103,38 @@ namespace Simulation
         }
 
         /// <summary>
-        /// A node over a named register of a register file, with its fields as children.
+        /// A node over a named register of a register file, with its fields as children; a
+        /// register over a lower one (rax over eax) reads and writes that one as its low bits.
         /// </summary>
         public static SimStateNode Register(Dictionary<string, BitData> file, SimRegisterDefinition definition, Action check)
         {
             string key = definition.Name;
-            SimStateNode register = new SimStateNode(key, definition.Width,
-                () => { check(); return new BitData(definition.Width, file[key]); },
-                v => { check(); file[key] = new BitData(definition.Width, v); });
+            string low = definition.Low;
+            Func<BitData> read = () =>
+            {
+                check();
+                BitData value = new BitData(definition.Width, file[key]);
+                if (low != null)
+                {
+                    value.Write(file[low], 0, file[low].BitSize);
+                }
+                return value;
+            };
+            Action<BitData> write = v =>
+            {
+                check();
+                file[key] = new BitData(definition.Width, v);
+                if (low != null)
+                {
+                    file[low] = v.Copy(0, file[low].BitSize);
+                }
+            };
+            SimStateNode register = new SimStateNode(key, definition.Width, read, write);
             foreach (SimRegisterDefinition field in definition.Fields)
             {
                 SimRegisterDefinition f = field;
-                SimStateNode node = new SimStateNode(f.Name, f.Width,
-                    () => { check(); return file[key].Copy(f.Start, f.Width); },
-                    v => { check(); BitData whole = new BitData(definition.Width, file[key]); whole.Write(v, f.Start, f.Width); file[key] = whole; });
+                SimStateNode node = new SimStateNode(f.Name, f.Width, () => read().Copy(f.Start, f.Width),
+                    v => { BitData whole = read(); whole.Write(v, f.Start, f.Width); write(whole); });
                 node.Start = f.Start;
                 register.Add(node);
             }

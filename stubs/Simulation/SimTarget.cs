@@ -272,6 +272,21 @@ namespace Simulation
         public SimRegisterDefinition[] Fields { get; private set; }
 
         /// <summary>
+        /// For a register whose low bits are another register (rax over eax), that register's name.
+        /// </summary>
+        public string Low { get; private set; }
+
+        /// <summary>
+        /// A register whose low bits are another register.
+        /// </summary>
+        public static SimRegisterDefinition Over(string name, int width, string low, params SimRegisterDefinition[] fields)
+        {
+            SimRegisterDefinition register = new SimRegisterDefinition(name, width, 0, fields);
+            register.Low = low;
+            return register;
+        }
+
+        /// <summary>
         /// A bit field.
         /// </summary>
         public static SimRegisterDefinition Field(string name, int start, int width)
@@ -282,7 +297,8 @@ namespace Simulation
         }
 
         /// <summary>
-        /// The registers every simulated thread has.
+        /// The registers every simulated thread has; the 64-bit ones hold the 32-bit ones as their
+        /// low bits, and each segment register has a "<seg>as" node with the selector as field.
         /// </summary>
         public static readonly SimRegisterDefinition[] All = new SimRegisterDefinition[]
         {
@@ -308,7 +324,17 @@ namespace Simulation
                 Field("pe", 0, 1), Field("pg", 31, 1)),
             new SimRegisterDefinition("cr3", 32, 0),
             new SimRegisterDefinition("cr4", 32, 0),
-        };
+            new SimRegisterDefinition("r8", 64, 0),
+            new SimRegisterDefinition("r9", 64, 0),
+            new SimRegisterDefinition("r10", 64, 0),
+            new SimRegisterDefinition("r11", 64, 0),
+            new SimRegisterDefinition("r12", 64, 0),
+            new SimRegisterDefinition("r13", 64, 0),
+            new SimRegisterDefinition("r14", 64, 0),
+            new SimRegisterDefinition("r15", 64, 0),
+        }.Concat(new[] { "ax", "bx", "cx", "dx", "si", "di", "bp", "sp", "ip", "flags" }.Select(n => Over("r" + n, 64, "e" + n)))
+         .Concat(new[] { "cs", "ss", "ds", "es", "fs", "gs" }.Select(n => Over(n + "as", 16, n, Field(n, 0, 16))))
+         .ToArray();
     }
 
     /// <summary>

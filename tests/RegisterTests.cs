@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+using Intel.DAL.Builders;
+using Intel.DAL.Common.BinaryUtilities;
+using Intel.DAL.Services.CommandsLibrary.Common;
+using Intel.DAL.Services.Job;
+using Intel.DAL.Services.TargetTopology;
+using Simulation;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Registers, bit fields, state queries and jobs (J2.4, J2.5, J2.6, J2.8, J3.1, J3.2, J3.5, J3.6).
+    /// </summary>
+    public class RegisterTests
+    {
+        [Fact]
+        public void RegistersWrittenOnOneThreadReadBackThereOnly()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("ok", library.Run("control SetRegister T0 eax 0x11223344"));
+                Assert.Equal("0x11223344", library.Run("control GetRegister T0 eax"));
+                Assert.Equal("0x00000000", library.Run("control GetRegister T1 eax"));
+                Assert.Equal("0xF000:0xFFF0", library.Run("control GetExecutionAddress T0"));
+            }
+        }
+
+        [Fact]
+        public void UnknownRegisterIsRejected()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("error: Register 'nosuch' does not exist.", library.Run("general Bits T0 nosuch 0 1"));
+            }
+        }
+
+        [Fact]
+        public void RegistersAreFoundInAnyCaseAndWrittenByPath()
+        {
+            using (Library library = new Library())
+            {
+                library.Run("general Bits T0 EAX 0 8 0x77");
+                library.Run("control SetRegister T0 archreg.ebx 0x1234");
+                Assert.Equal("0x00000077", library.Run("control GetRegister T0 eax"));
+                Assert.Equal("0x00001234", library.Run("control GetRegister T0 ebx"));
+            }
+        }
+
+        [Fact]
+        public void StateIsWrittenReadAndFormattedByQuery()
+        {
+            using (Library library = new Library())
+            {
+                LNodeThread thread = library.Control.GetThread("T1");
+                library.Control.SetStateValue(thread, "T1.archreg.ebx", new BitData(32, 0x5a));
+                Assert.Equal(0x5aUL, ((BitData)library.Control.GetStateValue(thread, "archreg.ebx")).ToUInt64());
+                string eflags = library.Control.GetFormattedStateWithValues(library.Control.GetStateForQuery(thread, "archreg.eflags"));
+                Assert.Contains("zf", eflags);
+            }
+        }
+
+        [Fact]
+        public void JobRunsOnNodesAndTheRunningOneIsCanceled()
+        {
+            using (Library library = new Library())
+            {
+                library.Run("control SetRegister T1 eax 0x2");
+                IJobService jobs = library.Control.ServiceBroker.GetService<IJobService>();
+                IJob read = jobs.CreateJob("ReadBoth");
+                jobs.GetBuilder<IBuilderArchReg>(read.Main).Read("eax");
+                List<Node> threads = new List<Node> { library.Control.GetThread("T0"), library.Control.GetThread("T1") };
+                Assert.Equal(2, library.Control.ExecuteJob(read, threads).GetNextGenNodes("eax").Count);
+
+                IJob wait = jobs.CreateJob("GoAndWait");
+                jobs.GetBuilder<IBuilderExecutionControl>(wait.Main).Go();
+                jobs.GetBuilder<IBuilderExecutionControl>(wait.Main).Wait(60000);
+                Task running = Task.Run(() => library.Control.ExecuteJobNoData(wait, threads[0]));
+                while (!running.IsCompleted)
+                {
+                    library.Control.CancelOperation();
+                }
+                Assert.IsType<CommandsOperationCanceledException>(running.Exception.InnerException);
+            }
+        }
+
+        [Fact]
+        public void RegisterBusFunctionsOfADeviceAreListed()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("Name=crb, Access=ReadWrite\nName=fuse, Access=ReadOnly", library.Run("control GetFunctionDefinitions T0").Replace("\r", ""));
+            }
+        }
+
+        [Fact]
+        public void BitsReadsAndWritesARegisterField()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("ok", library.Run("general Bits T0 eflags 12 2 3"));
+                Assert.Equal("0x3", library.Run("general Bits T0 eflags 12 2"));
+                Assert.Equal("0x00003002", library.Run("control GetRegister T0 eflags"));
+            }
+        }
+
+        [Fact]
+        public void BitFieldsOfValuesAreReadAndReplaced()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("0xa", library.Run("general Bits 0xA5 4 4"));
+                Assert.Equal("0x00000000000000c5", library.Run("general Bits 0xA5 4 4 0xC"));
+            }
+        }
+
+        [Fact]
+        public void DisplayShowsARegisterWithItsFieldsOrAStateNode()
+        {
+            using (Library library = new Library())
+            {
+                library.Run("control SetRegister T0 cs 0x10");
+                Assert.Equal("csas = 0x0010\ncsas.cs = 0x0010\n", library.Run("general Display T0 csas").Replace("\r", ""));
+                Assert.Contains("PwrGood = 0x1", library.Run("general Display UC0 Pins"));
+            }
+        }
+
+        [Fact]
+        public void RegsAndXmregsShowTheValuesSet()
+        {
+            using (Library library = new Library())
+            {
+                library.Run("control SetRegister T0 rax 0xaabbccdd00000001");
+                library.Run("control SetRegister T0 eflags 0x3041");
+                string regs = library.Run("general Regs T0");
+                string xmregs = library.Run("general Xmregs T0");
+                Assert.Contains("eax=00000001    ebx=00000000", regs);
+                Assert.Contains("eflags: cf zf\niopl=3\n", regs);
+                Assert.Contains("rip=000000000000fff0    rax=aabbccdd00000001", xmregs);
+                Assert.Contains(" cs=f000     ss=0000", xmregs);
+            }
+        }
+
+        [Fact]
+        public void SymbolAddressesTakeTheCodeSegmentRegister()
+        {
+            using (Library library = new Library())
+            {
+                SimSymbol module = new SimSymbol("app", "Module", null);
+                new SimSymbol("main", "Function", module) { Start = 0x1000, Size = 0x10 };
+                library.Target.Cores[0].Threads[0].Symbols = new SimSymbolTable();
+                library.Target.Cores[0].Threads[0].Symbols.Add(module, true);
+                Assert.Equal("0x1000L", library.Run("session Eval T0 main"));
+            }
+        }
+    }
+}
