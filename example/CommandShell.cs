@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 
+using Intel.DAL.Builders;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary;
 using Intel.DAL.Services.CommandsLibrary.Common;
@@ -56,6 +57,8 @@ namespace Example
             List<MethodInfo> methods = _PublicMethods(target.GetType())
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
                 .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
+                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
+                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -123,9 +126,18 @@ namespace Example
             {
                 return new Address(text);
             }
+            if (typeof(TargAddr).IsAssignableFrom(type))
+            {
+                return TargAddr.FromString(text);
+            }
+            if (type == typeof(MsgHandle))
+            {
+                return new TypedMsgHandle((int)Convert(text, typeof(int)));
+            }
             if (type.IsArray)
             {
-                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                // ';' separates the items when one holds commas ("mov eax, 1;ret").
+                string[] items = text.Length == 0 ? new string[0] : text.Split(text.Contains(';') ? ';' : ',');
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
                 {
@@ -171,6 +183,10 @@ namespace Example
             if (value is string)
             {
                 return (string)value;
+            }
+            if (value is MsgHandle)
+            {
+                return ((MsgHandle)value).Handle.ToString(CultureInfo.InvariantCulture);
             }
             if (value is IEnumerable)
             {
@@ -250,6 +266,27 @@ namespace Example
                 throw new ArgumentException(String.Format("no {0} named '{1}'", type.Name, name));
             }
             return node;
+        }
+
+        // A scan message handle typed by its number; the scan commands refuse numbers they did not hand out.
+        private sealed class TypedMsgHandle : MsgHandle
+        {
+            private readonly int _handle;
+
+            public TypedMsgHandle(int handle)
+            {
+                _handle = handle;
+            }
+
+            public override int Handle
+            {
+                get { return _handle; }
+            }
+
+            public override bool IsValid
+            {
+                get { return true; }
+            }
         }
 
         private static List<string> _Split(string line)
