@@ -301,11 +301,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                             }
                             else
                             {
-                                // Any value that includes LoadMemory loads only the image, even
-                                // when LoadSymbolics is set too.
+                                // Any value that includes LoadMemory loads the image, and its
+                                // symbols too when LoadSymbolics is set.
                                 if ((loadOperations.Value & LoadOperations.LoadMemory) == LoadOperations.LoadMemory || raw)
                                 {
                                     loader.LoadImageToTarget(moduleName, filename, targAddress, _GetLoadOptions(loadOperations));
+                                    if ((loadOperations.Value & LoadOperations.LoadSymbolics) == LoadOperations.LoadSymbolics)
+                                        loader.LoadImageForSymbolics(moduleName, filename, targAddress, _GetLoadOptions(loadOperations));
                                 }
                                 else
                                 {
@@ -386,6 +388,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                                 if ((loadOperations.Value & LoadOperations.LoadMemory) == LoadOperations.LoadMemory || raw)
                                 {
                                     loader.LoadImageToTarget(moduleName, filename, targAddress, _GetLoadOptions(loadOperations));
+                                    if ((loadOperations.Value & LoadOperations.LoadSymbolics) == LoadOperations.LoadSymbolics)
+                                        loader.LoadImageForSymbolics(moduleName, filename, targAddress, _GetLoadOptions(loadOperations));
                                 }
                                 else
                                 {
@@ -455,11 +459,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         }
                         else
                         {
-                            // Unlike the raw overloads, only the LoadMemory flag selects an
-                            // image-only load here.
+                            // Unlike the raw overloads, only the LoadMemory flag selects the
+                            // image load here.
                             if ((loadOperations.Value & LoadOperations.LoadMemory) == LoadOperations.LoadMemory)
                             {
                                 loader.LoadImageToTarget(loadKey, filename, targAddress, _GetLoadOptions(loadOperations));
+                                if ((loadOperations.Value & LoadOperations.LoadSymbolics) == LoadOperations.LoadSymbolics)
+                                    loader.LoadImageForSymbolics(loadKey, filename, targAddress, _GetLoadOptions(loadOperations));
                             }
                             else
                             {
@@ -529,6 +535,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                             if ((loadOperations.Value & LoadOperations.LoadMemory) == LoadOperations.LoadMemory)
                             {
                                 loader.LoadImageToTarget(loadKey, filename, targAddress, _GetLoadOptions(loadOperations));
+                                if ((loadOperations.Value & LoadOperations.LoadSymbolics) == LoadOperations.LoadSymbolics)
+                                    loader.LoadImageForSymbolics(loadKey, filename, targAddress, _GetLoadOptions(loadOperations));
                             }
                             else
                             {

@@ -228,13 +228,19 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 					{
 						ulong structOffset = 0;
 						endName = symf.Name;
+						// A struct already registered, or being read (one that points to its own
+						// type), is not read again.
+						if (LookupType(symf.Name) != null)
+						{
+							break;
+						}
 						SymbolType fieldSymType;
 						fieldSymType = new SymbolType(symf.Name, SymbolTypes.STRUCT);
+						_AddSymbolType(fieldSymType);
 						// A struct reached through a pointer is processed only to register its
 						// type; the field values read here are discarded.
 						_processStruct(thread, symf, ref variableAddress, ref structOffset, ref fieldSymType);
 						fieldSymType.ComputeOffsets();
-						_AddSymbolType(fieldSymType);
 	
 					}
 

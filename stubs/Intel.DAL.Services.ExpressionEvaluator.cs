@@ -1,7 +1,7 @@
 // Stand-in for the host framework's expression evaluator: the evaluator service, the reader
 // interfaces the commands library implements for it, the symbol value types and the exceptions.
 // It is not the real host: a small evaluator of numbers, address literals, registers, memory,
-// symbols and + - * / with parentheses.
+// symbols, struct fields and + - * / with parentheses.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -344,9 +344,10 @@ namespace Intel.DAL.Services.ExpressionEvaluator
         /// <summary>
         /// Evaluates an expression on a thread: numbers ("0x1f", "1fh", decimal "31"), address
         /// literals ("1000L", "1000P", "1000GP", "seg:offset"), registers, "$" (the execution
-        /// address), symbols, "&amp;symbol", "#line", memory "[expr]" (4 bytes; "byte", "word",
-        /// "dword", "qword" [ptr] before it set the size), + - * / and parentheses. A trailing
-        /// "L" or "P" after a whole expression makes its value a linear or physical address.
+        /// address), symbols, struct fields "symbol.field", "&amp;symbol", "#line", memory "[expr]"
+        /// (4 bytes; "byte", "word", "dword", "qword" [ptr] before it set the size), + - * / and
+        /// parentheses. A trailing "L" or "P" after a whole expression makes its value a linear or
+        /// physical address.
         /// </summary>
         ExpressionEvaluatorResult Evaluate(LNodeThread thread, string address);
 
@@ -628,6 +629,10 @@ namespace Intel.DAL.Services.ExpressionEvaluator
                 {
                     return new Value { Number = Convert.ToUInt64(register, CultureInfo.InvariantCulture) };
                 }
+                if (name.Contains("."))
+                {
+                    return _Member(name.Split('.'));
+                }
                 Symbol symbol = _Symbol(name);
                 object value = symbol.value == null ? null : symbol.value.Value;
                 if (value is ulong)
@@ -652,6 +657,31 @@ namespace Intel.DAL.Services.ExpressionEvaluator
                     return new Value { Address = symbol.address.ToTargAddr() };
                 }
                 throw new EvaluatorBadSymbolException(String.Format("'{0}' has no value", name));
+            }
+
+            // symbol.field[.field...]: the fields of the struct type the symbol reader registered
+            // under the symbol's type name; a struct field stands for its address.
+            private Value _Member(string[] names)
+            {
+                Symbol symbol = _Symbol(names[0]);
+                SymbolAddress at = symbol.address ?? (symbol.value == null ? null : symbol.value.Value as SymbolAddress);
+                SymbolType type = at == null ? null : _evaluator._symbolReader.LookupType(symbol.TypeName.TrimStart('*'));
+                ulong offset = at == null ? 0 : at.Offset;
+                foreach (string name in names.Skip(1))
+                {
+                    type = type == null ? null : type.fields.FirstOrDefault(f => f.name == name);
+                    if (type == null)
+                    {
+                        throw new EvaluatorBadSymbolException(String.Format("'{0}' has no field '{1}'", names[0], name));
+                    }
+                    offset += (ulong)type.Offset;
+                }
+                TargAddr address = _Moved(at.ToTargAddr(), offset);
+                if (type.Kind == SymbolTypes.STRUCT)
+                {
+                    return new Value { Address = address };
+                }
+                return new Value { Number = _Reader(_evaluator._memoryReader, "memory").ReadMemory(_thread, address, 0, type.Size()) };
             }
 
             private Symbol _Symbol(string name)

@@ -1,7 +1,7 @@
 // Stand-in for the host framework's software-debug services: image loader, thread symbolics,
 // call stack and source paths. It is not the real host: images are ELF files read with the
-// LibObjectFile package (symbol table, loadable segments, DWARF line table), and the call stack
-// walks the ebp chain in simulated memory.
+// LibObjectFile package (symbol table, loadable segments, DWARF lines and types), and the call
+// stack walks the ebp chain in simulated memory.
 using System;
 using System.Buffers.Binary;
 using System.Collections;
@@ -324,7 +324,7 @@ namespace Intel.DAL.Services.SoftwareDebug
                 image.Segments.Add(new KeyValuePair<ulong, byte[]>(segment.VirtualAddress + bias, bytes));
             }
             _ReadSymbols(elf, module, bias);
-            _ReadLines(elf, module, bias);
+            _ReadDwarf(elf, module, bias);
             return image;
         }
 
@@ -382,9 +382,8 @@ namespace Intel.DAL.Services.SoftwareDebug
             return type;
         }
 
-        // Each row of a line sequence covers the addresses up to the next row's; the last row
-        // only ends the sequence. Images without a readable DWARF line table have no lines.
-        private static void _ReadLines(ElfFile elf, SimSymbol module, ulong bias)
+        // Source lines, types, parameters and locals; an image without readable DWARF has none.
+        private static void _ReadDwarf(ElfFile elf, SimSymbol module, ulong bias)
         {
             DwarfFile dwarf;
             try
@@ -395,10 +394,20 @@ namespace Intel.DAL.Services.SoftwareDebug
             {
                 return;
             }
-            if (dwarf.LineSection == null)
+            if (dwarf.LineSection != null)
             {
-                return;
+                _ReadLines(dwarf, module, bias);
             }
+            if (dwarf.InfoSection != null)
+            {
+                _ReadDebugInfo(dwarf, module);
+            }
+        }
+
+        // Each row of a line sequence covers the addresses up to the next row's; the last row
+        // only ends the sequence.
+        private static void _ReadLines(DwarfFile dwarf, SimSymbol module, ulong bias)
+        {
             foreach (DwarfLineProgramTable table in dwarf.LineSection.LineTables)
             {
                 foreach (DwarfLineSequence sequence in table.LineSequences)
@@ -425,6 +434,87 @@ namespace Intel.DAL.Services.SoftwareDebug
                 SimSymbol first = all.FirstOrDefault(s => s.SymbolType == "SrcLine" && s.Contains(function.Start.Value));
                 function.Line = first == null ? 0 : first.Line;
             }
+        }
+
+        // The variables and functions of the ELF symbol table get the DWARF type of their DIE, and
+        // functions their parameters and locals (DW_OP_fbreg offsets from a frame base taken as
+        // ebp). Only base types, pointers and structs are read: variables of other types keep the
+        // type of their size, parameters and locals of other types are left out.
+        private static void _ReadDebugInfo(DwarfFile dwarf, SimSymbol module)
+        {
+            Dictionary<DwarfDIE, SimSymbol> types = new Dictionary<DwarfDIE, SimSymbol>();
+            List<SimSymbol> symbols = module.SelfAndDescendants().ToList();
+            foreach (DwarfDIE die in dwarf.InfoSection.Units.SelectMany(u => u.Root.Children))
+            {
+                DwarfDIEVariable variable = die as DwarfDIEVariable;
+                DwarfDIESubprogram function = die as DwarfDIESubprogram;
+                SimSymbol symbol = symbols.FirstOrDefault(s => variable != null ? s.SymbolType == "Variable" && s.Name == variable.Name
+                    : function != null && s.SymbolType == "Function" && s.Name == function.Name);
+                if (symbol != null && variable != null)
+                {
+                    symbol.Type = _Type(variable.Type, types) ?? symbol.Type;
+                }
+                if (symbol == null || function == null)
+                {
+                    continue;
+                }
+                foreach (DwarfDIE child in function.Children)
+                {
+                    DwarfDIEFormalParameter formal = child as DwarfDIEFormalParameter;
+                    DwarfDIEVariable local = child as DwarfDIEVariable;
+                    DwarfLocation? location = formal != null ? formal.Location : local != null ? local.Location : null;
+                    DwarfOperation operation = location.HasValue && location.Value.AsExpression != null ? location.Value.AsExpression.Operations.FirstOrDefault() : null;
+                    SimSymbol type = _Type(formal != null ? formal.Type : local != null ? local.Type : null, types);
+                    if (operation != null && operation.Kind == DwarfOperationKind.Fbreg && type != null)
+                    {
+                        SimSymbol inFrame = new SimSymbol(formal != null ? formal.Name : local.Name, formal != null ? "Formal" : "Local", symbol);
+                        inFrame.Type = type;
+                        inFrame.Offset = (int)operation.Operand1.I64;
+                    }
+                }
+            }
+        }
+
+        // A DWARF type as a symbol: "BaseType", "Pointer" (named "*") or "Struct" with its
+        // "Member" children; null for other kinds. A struct is known before its members are read,
+        // so a member may point to the struct itself.
+        private static SimSymbol _Type(DwarfDIE die, Dictionary<DwarfDIE, SimSymbol> types)
+        {
+            SimSymbol type = null;
+            if (die == null || types.TryGetValue(die, out type))
+            {
+                return type;
+            }
+            DwarfDIEBaseType baseType = die as DwarfDIEBaseType;
+            DwarfDIEPointerType pointer = die as DwarfDIEPointerType;
+            DwarfDIEStructureType structure = die as DwarfDIEStructureType;
+            if (baseType != null)
+            {
+                type = new SimSymbol(baseType.Name, "BaseType", null);
+                type.Size = baseType.ByteSize.HasValue ? baseType.ByteSize.Value.AsValue.U64 : 0;
+            }
+            else if (pointer != null)
+            {
+                type = new SimSymbol("*", "Pointer", null);
+                type.Size = pointer.ByteSize.HasValue ? pointer.ByteSize.Value.AsValue.U64 : 4;
+            }
+            else if (structure != null)
+            {
+                type = new SimSymbol(structure.Name, "Struct", null);
+                type.Size = structure.ByteSize.HasValue ? structure.ByteSize.Value.AsValue.U64 : 0;
+            }
+            types[die] = type;
+            if (pointer != null)
+            {
+                type.Type = _Type(pointer.Type, types);
+            }
+            foreach (DwarfDIEMember member in structure != null ? structure.Children.OfType<DwarfDIEMember>() : new DwarfDIEMember[0])
+            {
+                SimSymbol field = new SimSymbol(member.Name, "Member", type);
+                field.Type = _Type(member.Type, types);
+                field.Offset = member.DataMemberLocation.HasValue ? (int)member.DataMemberLocation.Value.AsValue.U64 : 0;
+            }
+            return type;
         }
 
         private static SimSymbol _File(SimSymbol module, string name, string path)
@@ -648,13 +738,18 @@ namespace Intel.DAL.Services.SoftwareDebug
         /// <inheritdoc/>
         public IEnumerable<ISymbol> Formals
         {
-            get { return new ISymbol[0]; }
+            get { return _InFrame("Formal"); }
         }
 
         /// <inheritdoc/>
         public IEnumerable<ISymbol> Locals
         {
-            get { return new ISymbol[0]; }
+            get { return _InFrame("Local"); }
+        }
+
+        private IEnumerable<ISymbol> _InFrame(string kind)
+        {
+            return _function == null ? new ISymbol[0] : _function.Children.Where(s => s.SymbolType == kind);
         }
     }
 }

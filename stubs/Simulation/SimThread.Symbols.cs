@@ -145,7 +145,8 @@ namespace Simulation
 
         /// <summary>
         /// Creates a symbol of a kind ("Module", "File", "Function", "Variable", "SrcLine",
-        /// "BaseType", "Array") under a parent (null for a module or a type).
+        /// "Formal", "Local"; types "BaseType", "Array", "Pointer", "Struct" and its "Member"s)
+        /// under a parent (null for a module or a type).
         /// </summary>
         public SimSymbol(string name, string kind, SimSymbol parent)
         {
@@ -269,11 +270,10 @@ namespace Simulation
             get { return Elements; }
         }
 
-        /// <inheritdoc/>
-        public int Offset
-        {
-            get { return 0; }
-        }
+        /// <summary>
+        /// Offset from the frame register of a formal or local; a member's offset in its struct.
+        /// </summary>
+        public int Offset { get; set; }
 
         /// <inheritdoc/>
         ISymbol ISymbol.Parent
