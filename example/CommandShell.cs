@@ -8,6 +8,7 @@ using System.Text;
 
 using Intel.DAL.Builders;
 using Intel.DAL.Common.BinaryUtilities;
+using Intel.DAL.Common.IState;
 using Intel.DAL.Services.CommandsLibrary;
 using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.CommandsLibrary.Private.DalCommands;
@@ -187,6 +188,10 @@ namespace Example
             if (value is MsgHandle)
             {
                 return ((MsgHandle)value).Handle.ToString(CultureInfo.InvariantCulture);
+            }
+            if (value is IStateNav)
+            {
+                return ((IStateNav)value).__repr__().TrimEnd();
             }
             if (value is IEnumerable)
             {

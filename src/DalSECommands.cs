@@ -33,7 +33,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             _log.DebugFormat("_eDbgRead(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             // Job names carry the address and thread name, so calls for different addresses or
             // threads get distinct job names.
@@ -47,7 +47,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // The cast to BitData uses "as", so a reply of another type comes back as null rather
             // than throwing.
             BitData result =  ((Intel.DAL.Common.IState.IStateAccess)stateNav).Read() as BitData;
-            _log.DebugFormat("_GetSECS(): returned data = {0}", result);
+            _log.DebugFormat("_eDbgRead(): returned data = {0}", result);
             return result;
         }
         /// <summary>
@@ -59,7 +59,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             _log.DebugFormat("_eDbgWrite(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
             IJob jobRead = jobService.CreateJob(string.Format("EDbgWrite{0}Job_{1}", address, thread.Name));
@@ -78,7 +78,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             _log.DebugFormat("_GetSECS(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
             IJob jobRead = jobService.CreateJob(string.Format("GetSECS{0}Job_{1}", address, thread.Name));
@@ -91,18 +91,17 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
         
         /// <summary>
-        /// Fetches the page map entry for the address; the job is named with the same prefix as the
-        /// control structure fetch.
+        /// Fetches the page map entry for the address.
         /// </summary>
         private IStateNav _GetEPCM(LNodeThread thread, Address address)
         {
-            _log.DebugFormat("_GetSECS(address = 0x{0:x})", address);
+            _log.DebugFormat("_GetEPCM(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
-            IJob jobRead = jobService.CreateJob(string.Format("GetSECS{0}Job_{1}", address, thread.Name));
+            IJob jobRead = jobService.CreateJob(string.Format("GetEPCM{0}Job_{1}", address, thread.Name));
             IBuilderMemAddr builder = jobService.GetBuilder<IBuilderMemAddr>(jobRead.Main);
             builder.GetEPCM(addr);
 
@@ -116,10 +115,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         /// </summary>
         private IStateNav _GetTCS(LNodeThread thread, Address address)
         {
-            _log.DebugFormat("_GetSECS(address = 0x{0:x})", address);
+            _log.DebugFormat("_GetTCS(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
             IJob jobRead = jobService.CreateJob(string.Format("GetTCS{0}Job_{1}", address, thread.Name));
@@ -138,7 +137,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             _log.DebugFormat("_GetSSA(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
             IJob jobRead = jobService.CreateJob(string.Format("GetSSA{0}Job_{1}", address, thread.Name));
@@ -160,7 +159,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             _log.DebugFormat("_SetDebugOptin(address = 0x{0:x})", address);
 
             //convert whatever type of address we got into physical address
-            TargAddr addr = AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control);
+            TargAddr addr = GetPhysicalAdress(thread, AddressConverter.EvaluateToAddress(thread, address.RawAddress, "physical", "data", _control));
 
             IJobService jobService = _control.ServiceBroker.GetService<IJobService>();
             IJob jobRead = jobService.CreateJob(string.Format("SetDebugOptin{0}Job_{1}", address, thread.Name));

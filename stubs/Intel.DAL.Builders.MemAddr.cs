@@ -516,8 +516,8 @@ namespace Intel.DAL.Builders.MemAddr
     }
 
     /// <summary>
-    /// An enclave access at the physical address of an address: debug read into "data", debug
-    /// write, debug opt-in, or a structure read ("SECS", "EPCM", "TCS", "SSA").
+    /// An enclave access at a physical address (other kinds are refused): debug read into "data",
+    /// debug write, debug opt-in, or a structure read ("SECS", "EPCM", "TCS", "SSA").
     /// </summary>
     [Serializable]
     public class EnclaveOperation : Operation
@@ -541,7 +541,11 @@ namespace Intel.DAL.Builders.MemAddr
             lock (context.Target.Lock)
             {
                 thread.AssertProbeModeAccess();
-                ulong physical = SimAddressing.Physical(thread, _address);
+                if (!SimAddressing.IsPhysical(_address))
+                {
+                    throw new BuilderException(String.Format("Enclave accesses take a physical address, not {0}", _address.AddressType));
+                }
+                ulong physical = _address.Offset;
                 SimTarget target = thread.Target;
                 switch (_access)
                 {

@@ -1,10 +1,11 @@
 // Stand-in for the host framework's register-bus builder. It is not the real host: the recorded
 // operations read and write the register buses of the simulated TAP (stubs/Simulation) that
-// reaches the device the job runs on.
+// reaches the device the job runs on, while the debug port's transport is enabled.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using Intel.DAL.Builders.Jtag;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Common.IState;
 using Intel.DAL.Services.RegBus;
@@ -74,6 +75,7 @@ namespace Intel.DAL.Builders.RegBus
             ulong data;
             lock (context.Target.Lock)
             {
+                JtagShiftOperation.Sim(() => JtagShiftOperation.Port(context).RequireTransport());
                 SimRegBus bus = BuilderRegBus.Tap(context.Node).RegBus(_address.RegBusType);
                 data = bus.Access(_address.Parameters.Select(p => new KeyValuePair<string, BitData>(p.Name, p.Value)), _value);
             }

@@ -2,6 +2,7 @@
 // collects the operations that builders record, and executing the job runs them in order on the
 // simulated target, on a worker thread, filling the state tree that the receipt hands back.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -138,9 +139,15 @@ namespace Intel.DAL.Services.Job
             get { return _lockCount > 0; }
         }
 
+        /// <summary>
+        /// Names of the jobs created, oldest first (the host's job log).
+        /// </summary>
+        public ConcurrentQueue<string> JobNames { get; } = new ConcurrentQueue<string>();
+
         /// <inheritdoc/>
         public IJob CreateJob(string jobName)
         {
+            JobNames.Enqueue(jobName);
             return new Job(jobName);
         }
 
