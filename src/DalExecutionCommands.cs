@@ -1300,12 +1300,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
 
       foreach (var pair in gotilParameters)
       {
-        // _GetHwBreakType throws for any type other than BRANCH, CALL, RET or IRET. This happens
-        // outside the try, so the restore below does not run for it.
-        EHwBreakType hwBreakType = _GetHwBreakType( pair.goTilType );
         Breakpoint breakpoint;
         try
         {
+          EHwBreakType hwBreakType = _GetHwBreakType( pair.goTilType );
           breakpoint = new Breakpoint( pair.address );
           breakpoint = _CreateHWBreakpoint(thread, breakpoint, hwBreakType, EHwBreakScope.Thread);
         }
@@ -1341,14 +1339,17 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
     }
 
     /// <summary>
-    /// Maps a GoTilType to a change-of-flow hardware break type. Every other value, including ANY,
-    /// throws.
+    /// Maps a GoTilType to a change-of-flow hardware break type, ANY to an execution break. Every
+    /// other value throws.
     /// </summary>
     private EHwBreakType _GetHwBreakType(GoTilType gotilType)
     {
       EHwBreakType eGotilType;
       switch (gotilType)
       {
+        case GoTilType.ANY:
+          eGotilType = EHwBreakType.ExecuteTriggerOnly;
+          break;
         case GoTilType.BRANCH:
           eGotilType = EHwBreakType.CofBranch;
           break;
@@ -1696,6 +1697,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
 
             // Execute the Job.  For the given pod
             var lNodeThread = allThreads[index];
+            if (lNodeThread == null)
+              continue; // phase one never reached this pod
             exitProbeModeJob.Tag = "CONCURRENT_PER_POD";
             _control.ExecuteJobPriority(jobService, exitProbeModeJob, lNodeThread, true);
           }

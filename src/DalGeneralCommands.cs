@@ -2633,7 +2633,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 elapsed = DateTime.Now.Subtract(startTime);
                 elapsedSeconds = (UInt32)elapsed.TotalSeconds;
                 remaining = ((int)seconds == wait) ? ((UInt32)wait) : ((seconds > elapsedSeconds) ? (seconds - elapsedSeconds) : 0);
-                if (remaining > 0)
+                if ((remaining > 0) && ((eEvents & ~(EventType.TARGET | EventType.TAP)) != 0))
                 {
                     // The infinite marker is passed on as -1 ms. Any other value is converted from
                     // seconds to milliseconds.
@@ -2733,10 +2733,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     else
                     {
                         success = _CheckExecutionState(thread);
-                        if (!success)
-                        {
-                            break;
-                        }
                     }
                 }
                 return success;

@@ -1,0 +1,152 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Halt, go, go-til, step, target events and waits (J4.1-J4.4, J2.7, J3.19).
+    /// </summary>
+    public class RunControlTests
+    {
+        // At 0xF000:0x100 (linear 0xF0100): nop; xor ax,ax; call 0x109; jmp $; nop; 0x109: inc ax; ret
+        private static readonly byte[] _program = { 0x90, 0x31, 0xC0, 0xE8, 0x03, 0x00, 0xEB, 0xFE, 0x90, 0x40, 0xC3 };
+
+        private static Library _Start()
+        {
+            Library library = new Library();
+            library.Target.Memory.Write(0xF0100, _program);
+            library.Run("control SetRegister T0 eip 0x100");
+            return library;
+        }
+
+        // Events come on the host's worker thread: wait for them a little.
+        private static bool _Until(Func<bool> condition)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.ElapsedMilliseconds > 5000)
+                {
+                    return false;
+                }
+                Thread.Sleep(5);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void HaltAllStopsTheThreadsGoAllStarted()
+        {
+            using (Library library = _Start())
+            {
+                Assert.Equal("ok", library.Run("execution GoAll"));
+                Assert.Contains("Processor      : Running", library.Run("general Status T3"));
+                Assert.Equal("ok", library.Run("execution HaltAll"));
+                Assert.Contains("Processor      : Halted", library.Run("general Status T3"));
+                Assert.All(library.Target.Threads, t => Assert.True(t.Halted));
+            }
+        }
+
+        [Fact]
+        public void GoRunsTheThreadToABreakpoint()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Brnew T0 null 0xF0109L exe null null");
+                Assert.Equal("ok", library.Run("execution Go T0"));
+                Assert.Equal("True", library.Run("general Wait T0 5"));
+                Assert.Equal("0x00000109", library.Run("control GetRegister T0 eip"));
+            }
+        }
+
+        [Fact]
+        public void GoTilStopsAtTheCallAskedAndDropsItsBreak()
+        {
+            using (Library library = _Start())
+            {
+                Assert.Equal("ok", library.Run("execution Go T0 0xF0103L CALL"));
+                Assert.Equal("True", library.Run("general Wait T0 5"));
+                Assert.Equal("0x00000103", library.Run("control GetRegister T0 eip"));
+                Assert.True(_Until(() => library.Run("execution GetBreakpointCount T0") == "0"));
+            }
+        }
+
+        [Fact]
+        public void GoTilWithAnyTypeStopsAtTheAddressAndGivesTheUserBreakpointsBack()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Brnew T0 null 0xF0200L exe null null");
+                Assert.Equal("ok", library.Run("execution Go T0 0xF0109L ANY"));
+                Assert.Equal("True", library.Run("general Wait T0 5"));
+                Assert.Equal("0x00000109", library.Run("control GetRegister T0 eip"));
+                Assert.True(_Until(() => library.Run("execution Brget").Contains("0xF0200L exe global")));
+            }
+        }
+
+        [Fact]
+        public void StepsMoveTheInstructionPointerByTheInstructionsInMemory()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Istep T0 2");
+                Assert.Equal("0x00000103", library.Run("control GetRegister T0 eip"));
+                library.Run("execution Bstep T0");
+                Assert.Equal("0x00000106", library.Run("control GetRegister T0 eip"));
+            }
+        }
+
+        [Fact]
+        public void RunControlAndBreakEventsReachTheSubscribers()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Go T0");
+                library.Run("execution Halt T0");
+                Assert.True(_Until(() => library.Printed.ToArray().Contains("run control event: iEvent=1, iDebugPort=0, iScanChain=0, iDeviceID=1")));
+                Assert.True(_Until(() => library.Printed.ToArray().Any(p => p.StartsWith("break event: Message=[T0] Halt Command break at 0xF000:"))));
+            }
+        }
+
+        [Fact]
+        public async Task WaitForAThreadOutlastsOneSecond()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Go T0");
+                Task halt = Task.Run(() =>
+                {
+                    Thread.Sleep(1500);
+                    library.Control.CommandSets.GetExecutionCommands().Halt(library.Control.GetThread("T0"));
+                });
+                Assert.Equal("True", library.Run("general Wait T0 5"));
+                await halt;
+            }
+        }
+
+        [Fact]
+        public void WaitForTheTargetIsTrueAfterAHalt()
+        {
+            using (Library library = _Start())
+            {
+                library.Run("execution Go T0");
+                library.Run("execution Halt T0");
+                Assert.Equal("True", library.Run("general Wait TARGET"));
+            }
+        }
+
+        [Fact]
+        public void WaitForEventRejectsAnUnknownEvent()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("error: EventType is not valid (Parameter 'events')", library.Run("general WaitForEvent 256"));
+            }
+        }
+    }
+}
