@@ -304,6 +304,9 @@ namespace Simulation
             new SimRegisterDefinition("ss", 16, 0),
             new SimRegisterDefinition("fs", 16, 0),
             new SimRegisterDefinition("gs", 16, 0),
+            // The code segment's attributes; d (bit 0) set marks 16-bit code in protected mode, as
+            // the asm/dasm commands read it.
+            new SimRegisterDefinition("csar", 32, 0, Field("d", 0, 1)),
             new SimRegisterDefinition("cr0", 32, 0x60000010,
                 Field("pe", 0, 1), Field("pg", 31, 1)),
             new SimRegisterDefinition("cr3", 32, 0),
@@ -387,11 +390,15 @@ namespace Simulation
     }
 
     /// <summary>
-    /// Sparse byte-addressed memory; bytes never written read as 0.
+    /// Sparse byte-addressed memory kept in 4 KiB pages made on first write; bytes never
+    /// written read as 0. Bytes a core writes stay in that core's write-back cache (every core
+    /// reads them there) until written back or dropped.
     /// </summary>
     public class SimMemory
     {
-        private readonly Dictionary<ulong, byte> _bytes = new Dictionary<ulong, byte>();
+        private const int _pageSize = 0x1000;
+        private readonly Dictionary<ulong, byte[]> _pages = new Dictionary<ulong, byte[]>();
+        private readonly Dictionary<SimCore, Dictionary<ulong, byte>> _cached = new Dictionary<SimCore, Dictionary<ulong, byte>>();
 
         /// <summary>
         /// Reads count bytes from an address.
@@ -399,13 +406,23 @@ namespace Simulation
         public byte[] Read(ulong address, int count)
         {
             byte[] data = new byte[count];
-            lock (_bytes)
+            lock (_pages)
             {
-                for (int i = 0; i < count; i++)
+                for (int done = 0; done < count;)
                 {
-                    byte value;
-                    _bytes.TryGetValue(address + (ulong)i, out value);
-                    data[i] = value;
+                    byte[] page;
+                    ulong at = address + (ulong)done;
+                    int offset = (int)(at % _pageSize);
+                    int n = Math.Min(count - done, _pageSize - offset);
+                    if (_pages.TryGetValue(at - (ulong)offset, out page))
+                    {
+                        Array.Copy(page, offset, data, done, n);
+                    }
+                    done += n;
+                }
+                foreach (KeyValuePair<ulong, byte> cached in _cached.Values.SelectMany(c => c).Where(b => b.Key - address < (ulong)count))
+                {
+                    data[cached.Key - address] = cached.Value;
                 }
             }
             return data;
@@ -416,12 +433,67 @@ namespace Simulation
         /// </summary>
         public void Write(ulong address, byte[] data)
         {
-            lock (_bytes)
+            Write(address, data, null);
+        }
+
+        /// <summary>
+        /// Writes bytes at an address: into the cache of a core, or into memory when core is null.
+        /// </summary>
+        public void Write(ulong address, byte[] data, SimCore core)
+        {
+            lock (_pages)
             {
+                foreach (Dictionary<ulong, byte> cache in _cached.Values)
+                {
+                    cache.Keys.Where(at => at - address < (ulong)data.Length).ToList().ForEach(at => cache.Remove(at));
+                }
+                if (core == null)
+                {
+                    _WritePages(address, data);
+                    return;
+                }
+                Dictionary<ulong, byte> target;
+                if (!_cached.TryGetValue(core, out target))
+                {
+                    _cached[core] = target = new Dictionary<ulong, byte>();
+                }
                 for (int i = 0; i < data.Length; i++)
                 {
-                    _bytes[address + (ulong)i] = data[i];
+                    target[address + (ulong)i] = data[i];
                 }
+            }
+        }
+
+        /// <summary>
+        /// Empties the cache of a core: with writeBack its bytes go to memory first, else they are lost.
+        /// </summary>
+        public void Invalidate(SimCore core, bool writeBack)
+        {
+            lock (_pages)
+            {
+                Dictionary<ulong, byte> cached;
+                if (_cached.TryGetValue(core, out cached) && writeBack)
+                {
+                    cached.ToList().ForEach(b => _WritePages(b.Key, new[] { b.Value }));
+                }
+                _cached.Remove(core);
+            }
+        }
+
+        private void _WritePages(ulong address, byte[] data)
+        {
+            for (int done = 0; done < data.Length;)
+            {
+                byte[] page;
+                ulong at = address + (ulong)done;
+                int offset = (int)(at % _pageSize);
+                int n = Math.Min(data.Length - done, _pageSize - offset);
+                if (!_pages.TryGetValue(at - (ulong)offset, out page))
+                {
+                    _pages[at - (ulong)offset] = page = new byte[_pageSize];
+                }
+                Array.Copy(data, done, page, offset, n);
+                done += n;
             }
         }
     }
