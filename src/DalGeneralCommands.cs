@@ -2631,7 +2631,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 elapsed = DateTime.Now.Subtract(startTime);
                 elapsedSeconds = (UInt32)elapsed.TotalSeconds;
                 remaining = ((int)seconds == wait) ? ((UInt32)wait) : ((seconds > elapsedSeconds) ? (seconds - elapsedSeconds) : 0);
-                if (remaining > 0)
+                if ((remaining > 0) && ((eEvents & ~(EventType.TARGET | EventType.TAP)) != 0))
                 {
                     // The infinite marker is passed on as -1 ms. Any other value is converted from
                     // seconds to milliseconds.
@@ -2731,10 +2731,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     else
                     {
                         success = _CheckExecutionState(thread);
-                        if (!success)
-                        {
-                            break;
-                        }
                     }
                 }
                 return success;
