@@ -80,7 +80,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     break;
 
                 default:
-                    throw new Exception("Unknown port type passed: " + portType + " expected: obs, jatg, i2c");
+                    throw new Exception("Unknown port type passed: " + portType + " expected: obs, jtag, i2c");
             }
 
             // The status object is fetched before the in-progress check and is then read while the

@@ -148,12 +148,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 {
                     switch (infoKind)
                     {
-                        case "vmcsrevision":
-                            // Read(32, 13) is taken here from bit 32 with 13 bits, and Read(0, 32)
-                            // from bit 0 with 32 bits, for the size and revision kinds.
+                        case "vmcssize":
+                            // IA32_VMX_BASIC: the VMCS region size is in bits 44:32, the revision
+                            // identifier in bits 31:0.
                             outData = outData.Read(32, 13) as BitData;
                             break;
-                        case "vmcssize":
+                        case "vmcsrevision":
                             outData = outData.Read(0, 32) as BitData;
                             break;
                     }
@@ -235,12 +235,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             return outData;
         }
         /// <summary>
-        /// Wraps the value in a 64-bit BitData and casts it back to ulong, so the same overload is
-        /// called again with the same arguments.
+        /// Updating a VMCS pointer has no builder operation: throws CommandsErrorException.
         /// </summary>
         public void Vmcsptr(LNodeThread thread, string ptrKind, ulong newValue)
         {
-            this.Vmcsptr(thread, ptrKind, (ulong)new BitData(64, newValue));
+            throw new Common.CommandsErrorException(string.Format("Updating the VMCS pointer '{0}' is not supported.", ptrKind));
         }
         #endregion
 

@@ -21,8 +21,8 @@ namespace Intel.DAL.Services.ExecutionControl.Common
             EOperatingMode mode = thread.RealMode ? EOperatingMode.Real : EOperatingMode.ProtectedModeProtected | EOperatingMode.Legacy;
             mode |= thread.V8086 ? EOperatingMode.V8086 : 0;
             mode |= thread.InSmm ? EOperatingMode.Smm : 0;
-            mode |= thread.InVmxRoot ? EOperatingMode.VMXModeRoot : 0;
-            mode |= thread.InVmxNonRoot ? EOperatingMode.VMXModeNonRoot : 0;
+            mode |= thread.VmxMode == SimVmxMode.Root ? EOperatingMode.VMXModeRoot : 0;
+            mode |= thread.VmxMode == SimVmxMode.NonRoot ? EOperatingMode.VMXModeNonRoot : 0;
             return mode;
         }
     }

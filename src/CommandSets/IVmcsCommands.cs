@@ -9,16 +9,16 @@ namespace Intel.DAL.Services.CommandsLibrary
     /// </summary>
     public interface IVmcsCommands
     {
-        /// <summary>Returns VMX information (vmxmode, vmcsrevision or vmcssize) of every enabled thread.</summary>
+        /// <summary>Returns VMX information (vmxmode, vmcsrevision or vmcssize) of every thread.</summary>
         string VmcsinfoAll(string infoKind);
 
         /// <summary>Returns VMX information (vmxmode, vmcsrevision or vmcssize) of a thread.</summary>
         BitData Vmcsinfo(LNodeThread thread, string infoKind);
 
-        /// <summary>Reads or writes a VMCS pointer of a thread.</summary>
+        /// <summary>Reads a VMCS pointer of a thread.</summary>
         BitData Vmcsptr(LNodeThread thread, string ptrKind);
 
-        /// <summary>Reads or writes a VMCS pointer of a thread.</summary>
+        /// <summary>Updates a VMCS pointer of a thread (not supported: throws).</summary>
         void Vmcsptr(LNodeThread thread, string ptrKind, ulong newValue);
 
         /// <summary>Reads VMCS fields by encoding, with an error value per field.</summary>

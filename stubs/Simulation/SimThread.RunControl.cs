@@ -281,12 +281,6 @@ namespace Simulation
         /// <summary>Whether the thread is in system management mode.</summary>
         public bool InSmm { get; set; }
 
-        /// <summary>Whether the thread is a VMX root (host).</summary>
-        public bool InVmxRoot { get; set; }
-
-        /// <summary>Whether the thread is a VMX non-root (guest).</summary>
-        public bool InVmxNonRoot { get; set; }
-
         /// <summary>
         /// Run state: disabled, powered off (PwrGood deasserted), halted or running.
         /// </summary>
