@@ -56,9 +56,10 @@ namespace Example
             string[] args = words.Skip(2).ToArray();
             List<MethodInfo> methods = _PublicMethods(target.GetType())
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
-                .Where(m => m.GetParameters().Count(p => !p.IsOut) == args.Length)
+                .Where(m => m.GetParameters().Count(p => !p.IsOut) - (_HasParams(m) ? 1 : 0) <= args.Length && m.GetParameters().Count(p => !p.IsOut) >= args.Length)
                 .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
                 .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
+                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(string)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -74,7 +75,8 @@ namespace Example
                 {
                     for (int i = 0; i < parameters.Length; i++)
                     {
-                        values[i] = parameters[i].IsOut ? null : Convert(args[next++], parameters[i].ParameterType);
+                        // An omitted params array is empty.
+                        values[i] = parameters[i].IsOut ? null : next == args.Length ? Array.CreateInstance(parameters[i].ParameterType.GetElementType(), 0) : Convert(args[next++], parameters[i].ParameterType);
                     }
                 }
                 catch (Exception e)
@@ -101,9 +103,13 @@ namespace Example
             {
                 return text == "null" ? null : Convert(text, underlying);
             }
+            if (text == "null" && !type.IsValueType)
+            {
+                return null;
+            }
             if (type == typeof(string) || type == typeof(object))
             {
-                return text == "null" ? null : text;
+                return text;
             }
             if (typeof(Node).IsAssignableFrom(type))
             {
@@ -192,10 +198,11 @@ namespace Example
             {
                 return String.Join(Environment.NewLine, ((IEnumerable)value).Cast<object>().Select(Format));
             }
-            if (value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType == typeof(object))
+            Type declaring = value.GetType().GetMethod("ToString", Type.EmptyTypes).DeclaringType;
+            if (declaring == typeof(object) || declaring == typeof(ValueType))
             {
                 return String.Join(", ", value.GetType().GetFields().Select(f => f.Name + "=" + f.GetValue(value))
-                    .Concat(value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && (p.PropertyType.IsValueType || p.PropertyType == typeof(string)))
+                    .Concat(value.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && (p.PropertyType.IsValueType || p.PropertyType == typeof(string) || p.PropertyType == typeof(Address)))
                     .Select(p => p.Name + "=" + p.GetValue(value))));
             }
             return value.ToString();
@@ -249,6 +256,12 @@ namespace Example
                 _sets[name] = set = getter.Invoke(_control.CommandSets, null);
             }
             return set;
+        }
+
+        private static bool _HasParams(MethodInfo method)
+        {
+            ParameterInfo[] parameters = method.GetParameters();
+            return parameters.Length > 0 && parameters[parameters.Length - 1].IsDefined(typeof(ParamArrayAttribute), false);
         }
 
         private static IEnumerable<MethodInfo> _PublicMethods(Type type)

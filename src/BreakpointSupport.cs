@@ -82,9 +82,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // A null name throws here, before any validation.
             dbregName = dbregName.ToUpper();
 
-            // Because of the &&, a name is rejected here only when it has the wrong length and
-            // also lacks the "DR" prefix; other bad names fall through to the numeric parse below.
-            if (dbregName.Length != 3 && dbregName.StartsWith("DR") == false)
+            if (dbregName.Length != 3 || dbregName.StartsWith("DR") == false)
             {
                 throw new CommandsErrorException("Invalid debug Register name: " + dbregName);
             }
@@ -294,6 +292,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             switch (hwBreakType)
             {
                 case EHwBreakType.ExecuteTriggerOnly:
+                case EHwBreakType.CofBranch:
+                case EHwBreakType.CofCall:
+                case EHwBreakType.CofRET:
+                case EHwBreakType.CofIRET:
                     bt = breakGlobalScope ? EXECUTION_GLOBAL : EXECUTION_LOCAL;
                     break;
                 case EHwBreakType.DataTriggerOnly:
@@ -323,6 +325,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             switch (hwBreakType)
             {
                 case EHwBreakType.ExecuteTriggerOnly:
+                case EHwBreakType.CofBranch:
+                case EHwBreakType.CofCall:
+                case EHwBreakType.CofRET:
+                case EHwBreakType.CofIRET:
                     breakpointType = breakGlobalScope ? EBreakpointType.Execution : EBreakpointType.ExecutionLocal;
                     break;
                 case EHwBreakType.DataTriggerOnly:

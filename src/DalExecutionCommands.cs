@@ -502,7 +502,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
       BreakpointInfo breakInfo = new BreakpointInfo();
 
       IServiceBreakManager breakMgr = thread.GetService<IServiceBreakManager>();
-      breakInfo.breakpoint = breakMgr.GetBreakByName(breakpointName);
+      if (breakMgr.CheckIfBreakExists(breakpointName))
+      {
+        breakInfo.breakpoint = breakMgr.GetBreakByName(breakpointName);
+      }
       
       return breakInfo;
     }
@@ -2448,9 +2451,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
         throw new ArgumentNullException("breakpointName", "The breakpoint name passed in is null.");
       }
 
-      // There is no validity check here, unlike the ID overload. An unknown name returns
-      // ToBreakpoint() of a default BreakpointInfo rather than throwing.
       BreakpointInfo breakpoint = _FindBreakByName(null, breakpointName);
+      if (!breakpoint.IsValid())
+      {
+        throw new BreakpointNameIsInvalidException(breakpointName);
+      }
       return breakpoint.ToBreakpoint();
     }
 
@@ -2731,12 +2736,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
       EBreakpointType eBreakType = BreakpointSupport.StringToBreakpointType(breakType);
 
       // Names are collected before any removal, so the removals do not change the lists being
-      // searched. A repeated name makes a later _RemoveBreakByName throw once the name is already
-      // gone.
+      // searched. A name seen by several threads is removed once, from all of them.
       List<string> breaksToRemove = _FindBreakNamesThatMatch( coreGroup, address, eBreakType );
 
       // Remove breaks on all threads of all cores
-      foreach( var breakName in breaksToRemove )
+      foreach( var breakName in breaksToRemove.Distinct() )
       {
         _RemoveBreakByName( coreGroup, breakName );
       }
