@@ -107,7 +107,13 @@ namespace Example
             }
             if (typeof(Node).IsAssignableFrom(type))
             {
-                return _FindNode(text, type);
+                return text == "null" ? null : _FindNode(text, type);
+            }
+            if (type == typeof(ManualTap))
+            {
+                // name:irLength:idcode, the IDCODE "none" for a bypass-only TAP
+                string[] parts = text.Split(':');
+                return new ManualTap(parts[0], (uint)Convert(parts[1], typeof(uint)), parts[2] == "none" ? null : (uint?)Convert(parts[2], typeof(uint)));
             }
             if (type.IsEnum)
             {

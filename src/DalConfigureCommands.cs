@@ -224,7 +224,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
         public virtual void Autoconfig(PNodeDebugPort debugPort, string configType)
         {
-            _log.DebugFormat("AutoConfig(debugPort='{0}', configType='{1}') in", debugPort.HardwareID, configType);
+            _log.DebugFormat("AutoConfig(debugPort='{0}', configType='{1}') in", debugPort?.HardwareID, configType);
 
             // Both ',' and '|' act as separators, so "power|resettarget" and "power,resettarget"
             // are equivalent. A null configType throws here before any setting changes.

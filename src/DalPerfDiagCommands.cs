@@ -41,8 +41,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         // minimal timing thresholds
         private const double c_minCpuClockSpeed = 2.5; // in GHz
         private const int c_minLogicalProcessors = 4;
-        private const double c_minMinScanWriteLatency = 1.35;
-        private const double c_minMinScanReadLatency = 1.65;
+        private const double c_minMinScanWriteLatency = 1.35e-3; // in seconds
+        private const double c_minMinScanReadLatency = 1.65e-3; // in seconds
         private const double c_minJtagTckRate = 4; // in MHz
 
         // delegate function to run
@@ -718,7 +718,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             IBuilderJtag scanBuilder = js.GetBuilder<IBuilderJtag>(job.Main);
             // The tap is shifted across its full IR length with all-ones data; the trailing false
             // means this scan does not read data back.
-            scanBuilder.Shift(EJtagState.RUN_TEST_IDLE, tap.IrLength, new BitData((long)(tap.IrLength), 0xFFFFFFFFu), false);
+            scanBuilder.Shift(EJtagState.IR_SHIFT, tap.IrLength, new BitData((long)(tap.IrLength), 0xFFFFFFFFu), false);
             sw = Stopwatch.StartNew();
             for (int i = 0; i < 1000; i++)
             {

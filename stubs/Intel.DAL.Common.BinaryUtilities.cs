@@ -28,7 +28,8 @@ namespace Intel.DAL.Common.BinaryUtilities
     {
         private const string _hexDigits = "0123456789abcdef";
 
-        // Bit i lives in _words[i / 64] at bit i % 64; bits at and above _bitSize are always zero.
+        // Bit i lives in _words[i / 64] at bit i % 64; bits at and above _bitSize are always zero
+        // (_words may hold more words than _WordCount, so that appends grow it by doubling).
         private ulong[] _words = new ulong[0];
         private int _bitSize;
 
@@ -305,7 +306,7 @@ namespace Intel.DAL.Common.BinaryUtilities
             {
                 return false;
             }
-            for (int i = 0; i < _words.Length; i++)
+            for (int i = 0; i < _WordCount; i++)
             {
                 if (_words[i] != other._words[i])
                 {
@@ -322,9 +323,9 @@ namespace Intel.DAL.Common.BinaryUtilities
         {
             HashCode hash = new HashCode();
             hash.Add(_bitSize);
-            foreach (ulong word in _words)
+            for (int i = 0; i < _WordCount; i++)
             {
-                hash.Add(word);
+                hash.Add(_words[i]);
             }
             return hash.ToHashCode();
         }
@@ -336,7 +337,7 @@ namespace Intel.DAL.Common.BinaryUtilities
         {
             BitData result = new BitData(a._bitSize);
             result.Initialize(0, a._bitSize, 1);
-            for (int i = 0; i < a._words.Length; i++)
+            for (int i = 0; i < a._WordCount; i++)
             {
                 result._words[i] ^= a._words[i];
             }
@@ -491,13 +492,26 @@ namespace Intel.DAL.Common.BinaryUtilities
             }
         }
 
+        private int _WordCount
+        {
+            get { return (int)(((long)_bitSize + 63) / 64); }
+        }
+
         private void _Resize(int bitCount)
         {
-            Array.Resize(ref _words, (int)(((long)bitCount + 63) / 64));
+            int words = (int)(((long)bitCount + 63) / 64);
+            if (words > _words.Length)
+            {
+                Array.Resize(ref _words, Math.Max(words, 2 * _words.Length));
+            }
+            else
+            {
+                Array.Clear(_words, words, _words.Length - words);
+            }
             _bitSize = bitCount;
             if ((bitCount % 64) != 0)
             {
-                _words[_words.Length - 1] &= (1UL << (bitCount % 64)) - 1;
+                _words[words - 1] &= (1UL << (bitCount % 64)) - 1;
             }
         }
 

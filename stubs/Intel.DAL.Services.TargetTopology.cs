@@ -576,14 +576,22 @@ namespace Intel.DAL.Services.TargetTopology
         public SimDebugPort SimDebugPort { get; private set; }
 
         /// <summary>
-        /// TCK frequency in Hz.
+        /// TCK frequency in Hz (the simulated port's).
         /// </summary>
-        public double TclkRate { get; set; } = 10000000.0;
+        public double TclkRate
+        {
+            get { return SimDebugPort.TclkRate; }
+            set { SimDebugPort.TclkRate = value; }
+        }
 
         /// <summary>
-        /// The pins that are not wired (set by the run-control manager).
+        /// The pins that are not wired (the simulated port's wiring, set by the run-control manager).
         /// </summary>
-        public EPinsNotWired PinsNotWired { get; set; } = EPinsNotWired.NORMAL_OPERATION;
+        public EPinsNotWired PinsNotWired
+        {
+            get { return (EPinsNotWired)Enum.Parse(typeof(EPinsNotWired), SimDebugPort.PinsNotWired); }
+            set { SimDebugPort.PinsNotWired = value.ToString(); }
+        }
 
         /// <summary>Whether the DBR (debug reset) pin is not wired.</summary>
         public bool DbrPinNotWired

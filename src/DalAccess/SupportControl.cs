@@ -20,7 +20,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalAccess
     /// </summary>
     public class DalDevice : Device
     {
-        /// <summary>The device name.</summary>
+        /// <summary>The device name (its TAP's name for a device reached by JTAG).</summary>
         public string name;
 
         /// <summary>The IDCODE of the device's TAP; null when it has none.</summary>
@@ -104,11 +104,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalAccess
                 device.did = node.LegacyDID.Value;
                 device.procid = (node is LNodeThread) ? threadNumber++ : NO_PROCESSOR;
                 device.alias = node.Name;
-                device.name = node.Name;
                 // The bus is the first interface set, in the order the control looks for a
                 // device's debug port.
                 device.bustype = (node.Jtag != null) ? "JTAG" : (node.I2c != null) ? "I2C" : (node.Obs != null) ? "OBS" : String.Empty;
                 PNodeTap tap = node.Jtag as PNodeTap;
+                // A device reached by JTAG has the name of its TAP (as the chain defines it).
+                device.name = (tap != null) ? tap.Name : node.Name;
                 device.idcode = (tap != null) ? tap.IdCode : null;
                 devices.Add(device);
             }

@@ -114,7 +114,7 @@ namespace Simulation
         public string BreakDetectionMethod { get; set; } = "Pin";
 
         /// <summary>
-        /// Which pins are not wired: "NORMAL_OPERATION" or "JTAG_ONLY".
+        /// Which pins are not wired: "NORMAL_OPERATION", "JTAG_ONLY" or the pins' names ("DBR, PRDY").
         /// </summary>
         public string PinsNotWired { get; set; } = "NORMAL_OPERATION";
 

@@ -1,10 +1,13 @@
 // The simulated target's JTAG logic (not a real target): each TAP has an instruction register
 // that captures ...01, an IDCODE register (unless it is bypass-only), BYPASS and a data register
 // per defined instruction; a shift gives back the bits captured and keeps the bits shifted in.
-// The chain methods shift one TAP (the others in BYPASS) or every TAP in chain order.
+// The chain methods shift one TAP (the others in BYPASS) or every TAP in chain order; each shift
+// takes the time its TCK clocks take at the debug port's TCK rate.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 
 using Intel.DAL.Common.BinaryUtilities;
 
@@ -188,7 +191,7 @@ namespace Simulation
         {
             lock (Lock)
             {
-                if (!_ScanReady(data))
+                if (!_ScanReady(data, Taps.Where(t => t != tap).Sum(t => t.IrLength)))
                 {
                     return _Ones(data.BitSize);
                 }
@@ -207,7 +210,7 @@ namespace Simulation
         {
             lock (Lock)
             {
-                if (!_ScanReady(data))
+                if (!_ScanReady(data, Taps.Count - 1))
                 {
                     return _Ones(data.BitSize);
                 }
@@ -225,7 +228,7 @@ namespace Simulation
         {
             lock (Lock)
             {
-                if (!_ScanReady(data))
+                if (!_ScanReady(data, 0))
                 {
                     return _Ones(data.BitSize);
                 }
@@ -254,14 +257,16 @@ namespace Simulation
             }
         }
 
-        // A refused transport throws; a target without power shifts nothing (TDO reads high).
-        private bool _ScanReady(BitData data)
+        // A refused transport throws; a target without power shifts nothing (TDO reads high). The
+        // shift clocks the data, the bypass bits of the other TAPs and 5 state moves.
+        private bool _ScanReady(BitData data, int bypassBits)
         {
             if (data == null)
             {
                 throw new ArgumentNullException("data");
             }
             DebugPort.RequireTransport();
+            DebugPort.Clock(data.BitSize + bypassBits + 5);
             JtagState = "RunTestIdle";
             return DebugPort.PowerGood;
         }
@@ -271,6 +276,33 @@ namespace Simulation
             BitData ones = new BitData(bits);
             ones.Initialize(0, bits, 1);
             return ones;
+        }
+    }
+
+    public partial class SimDebugPort
+    {
+        /// <summary>
+        /// TCK frequency in Hz.
+        /// </summary>
+        public double TclkRate { get; set; } = 10000000.0;
+
+        /// <summary>
+        /// Spends the time a number of TCK clocks take (sleeping while more than 2 ms are left).
+        /// </summary>
+        public void Clock(long clocks)
+        {
+            long end = Stopwatch.GetTimestamp() + (long)(clocks * Stopwatch.Frequency / TclkRate);
+            for (long left = end - Stopwatch.GetTimestamp(); left > 0; left = end - Stopwatch.GetTimestamp())
+            {
+                if (left > Stopwatch.Frequency / 500)
+                {
+                    Thread.Sleep(1);
+                }
+                else
+                {
+                    Thread.SpinWait(10);
+                }
+            }
         }
     }
 }
