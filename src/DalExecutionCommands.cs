@@ -502,7 +502,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
       BreakpointInfo breakInfo = new BreakpointInfo();
 
       IServiceBreakManager breakMgr = thread.GetService<IServiceBreakManager>();
-      breakInfo.breakpoint = breakMgr.GetBreakByName(breakpointName);
+      if (breakMgr.CheckIfBreakExists(breakpointName))
+      {
+        breakInfo.breakpoint = breakMgr.GetBreakByName(breakpointName);
+      }
       
       return breakInfo;
     }
@@ -1300,12 +1303,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
 
       foreach (var pair in gotilParameters)
       {
-        // _GetHwBreakType throws for any type other than BRANCH, CALL, RET or IRET. This happens
-        // outside the try, so the restore below does not run for it.
-        EHwBreakType hwBreakType = _GetHwBreakType( pair.goTilType );
         Breakpoint breakpoint;
         try
         {
+          EHwBreakType hwBreakType = _GetHwBreakType( pair.goTilType );
           breakpoint = new Breakpoint( pair.address );
           breakpoint = _CreateHWBreakpoint(thread, breakpoint, hwBreakType, EHwBreakScope.Thread);
         }
@@ -1341,14 +1342,17 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
     }
 
     /// <summary>
-    /// Maps a GoTilType to a change-of-flow hardware break type. Every other value, including ANY,
-    /// throws.
+    /// Maps a GoTilType to a change-of-flow hardware break type, ANY to an execution break. Every
+    /// other value throws.
     /// </summary>
     private EHwBreakType _GetHwBreakType(GoTilType gotilType)
     {
       EHwBreakType eGotilType;
       switch (gotilType)
       {
+        case GoTilType.ANY:
+          eGotilType = EHwBreakType.ExecuteTriggerOnly;
+          break;
         case GoTilType.BRANCH:
           eGotilType = EHwBreakType.CofBranch;
           break;
@@ -1696,6 +1700,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
 
             // Execute the Job.  For the given pod
             var lNodeThread = allThreads[index];
+            if (lNodeThread == null)
+              continue; // phase one never reached this pod
             exitProbeModeJob.Tag = "CONCURRENT_PER_POD";
             _control.ExecuteJobPriority(jobService, exitProbeModeJob, lNodeThread, true);
           }
@@ -2448,9 +2454,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
         throw new ArgumentNullException("breakpointName", "The breakpoint name passed in is null.");
       }
 
-      // There is no validity check here, unlike the ID overload. An unknown name returns
-      // ToBreakpoint() of a default BreakpointInfo rather than throwing.
       BreakpointInfo breakpoint = _FindBreakByName(null, breakpointName);
+      if (!breakpoint.IsValid())
+      {
+        throw new BreakpointNameIsInvalidException(breakpointName);
+      }
       return breakpoint.ToBreakpoint();
     }
 
@@ -2731,12 +2739,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
       EBreakpointType eBreakType = BreakpointSupport.StringToBreakpointType(breakType);
 
       // Names are collected before any removal, so the removals do not change the lists being
-      // searched. A repeated name makes a later _RemoveBreakByName throw once the name is already
-      // gone.
+      // searched. A name seen by several threads is removed once, from all of them.
       List<string> breaksToRemove = _FindBreakNamesThatMatch( coreGroup, address, eBreakType );
 
       // Remove breaks on all threads of all cores
-      foreach( var breakName in breaksToRemove )
+      foreach( var breakName in breaksToRemove.Distinct() )
       {
         _RemoveBreakByName( coreGroup, breakName );
       }
