@@ -116,6 +116,12 @@ namespace Example
             {
                 return _FindNode(text, type);
             }
+            if (type == typeof(ManualTap))
+            {
+                // name:irLength:idcode, the IDCODE "none" for a bypass-only TAP
+                string[] parts = text.Split(':');
+                return new ManualTap(parts[0], (uint)Convert(parts[1], typeof(uint)), parts[2] == "none" ? null : (uint?)Convert(parts[2], typeof(uint)));
+            }
             if (type.IsEnum)
             {
                 return Enum.Parse(type, text.Replace('|', ','), true);
