@@ -13,7 +13,6 @@ namespace Intel.Composite.Interface
     public enum EMultiplicity
     {
         SingleInstance,
-        MultipleInstance,
     }
 
     /// <summary>
@@ -68,12 +67,13 @@ namespace Intel.Composite.Interface
 
     /// <summary>
     /// The stand-in registry: registrations by interface (and optional discriminator), constructor
-    /// injection of the registry, one shared object per implementation type for SingleInstance.
+    /// injection of the registry, one shared object per implementation type (every registration
+    /// is SingleInstance).
     /// </summary>
     public class ServiceRegistry : IServiceRegistry
     {
         private readonly object _lock = new object();
-        private readonly Dictionary<Tuple<Type, Type>, Tuple<Type, EMultiplicity>> _types = new Dictionary<Tuple<Type, Type>, Tuple<Type, EMultiplicity>>();
+        private readonly Dictionary<Tuple<Type, Type>, Type> _types = new Dictionary<Tuple<Type, Type>, Type>();
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
 
         /// <summary>
@@ -84,20 +84,20 @@ namespace Intel.Composite.Interface
             lock (_lock)
             {
                 _instances[instance.GetType()] = instance;
-                _types[Tuple.Create(typeof(T), (Type)null)] = Tuple.Create(instance.GetType(), EMultiplicity.SingleInstance);
+                _types[Tuple.Create(typeof(T), (Type)null)] = instance.GetType();
             }
         }
 
         /// <inheritdoc/>
         public void RegisterServiceType<TService, TImpl>(EMultiplicity multiplicity) where TImpl : TService
         {
-            _Register(typeof(TService), typeof(TImpl), null, multiplicity);
+            _Register(typeof(TService), typeof(TImpl), null);
         }
 
         /// <inheritdoc/>
         public void RegisterServiceType<TService, TImpl, TDiscriminator>(EMultiplicity multiplicity) where TImpl : TService
         {
-            _Register(typeof(TService), typeof(TImpl), typeof(TDiscriminator), multiplicity);
+            _Register(typeof(TService), typeof(TImpl), typeof(TDiscriminator));
         }
 
         /// <inheritdoc/>
@@ -109,48 +109,43 @@ namespace Intel.Composite.Interface
         /// <inheritdoc/>
         public T GetService<T>(object[] args)
         {
-            return (T)GetService(typeof(T), null, args);
+            return (T)GetService(typeof(T), args);
         }
 
         /// <summary>
-        /// The service registered for a type under a discriminator (null: none).
+        /// The service registered for a type without discriminator; null when there is none.
         /// </summary>
-        public object GetService(Type service, Type discriminator, object[] args)
+        public object GetService(Type service, object[] args)
         {
-            Tuple<Type, EMultiplicity> registration;
+            Type impl;
+            object instance;
             lock (_lock)
             {
-                if (!_types.TryGetValue(Tuple.Create(service, discriminator), out registration))
+                if (!_types.TryGetValue(Tuple.Create(service, (Type)null), out impl))
                 {
                     return null;
                 }
-                object instance;
-                if (registration.Item2 == EMultiplicity.SingleInstance && _instances.TryGetValue(registration.Item1, out instance))
+                if (_instances.TryGetValue(impl, out instance))
                 {
                     return instance;
                 }
             }
-            object created = _Create(registration.Item1, args);
-            if (registration.Item2 != EMultiplicity.SingleInstance)
-            {
-                return created;
-            }
+            object created = _Create(impl, args);
             lock (_lock)
             {
-                object instance;
-                if (!_instances.TryGetValue(registration.Item1, out instance))
+                if (!_instances.TryGetValue(impl, out instance))
                 {
-                    _instances[registration.Item1] = instance = created;
+                    _instances[impl] = instance = created;
                 }
                 return instance;
             }
         }
 
-        private void _Register(Type service, Type impl, Type discriminator, EMultiplicity multiplicity)
+        private void _Register(Type service, Type impl, Type discriminator)
         {
             lock (_lock)
             {
-                _types[Tuple.Create(service, discriminator)] = Tuple.Create(impl, multiplicity);
+                _types[Tuple.Create(service, discriminator)] = impl;
             }
         }
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
-using Intel.Composite.Interface;
 using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Common.IState;
 using Intel.DAL.Services.DfxHooks;
@@ -30,19 +29,6 @@ namespace Intel.DAL.Builders
     [Serializable]
     public class Procedure : IProcedure
     {
-        /// <summary>
-        /// An empty procedure.
-        /// </summary>
-        public Procedure(string name)
-        {
-            Name = name;
-        }
-
-        /// <summary>
-        /// Name of the job the procedure was made for.
-        /// </summary>
-        public string Name { get; private set; }
-
         /// <summary>
         /// The recorded operations.
         /// </summary>
@@ -72,18 +58,12 @@ namespace Intel.DAL.Builders
         /// <summary>
         /// A context for running a job on a node.
         /// </summary>
-        public OperationContext(string jobName, Node node, StateTreeNode result, CancellationToken cancel)
+        public OperationContext(Node node, StateTreeNode result, CancellationToken cancel)
         {
-            JobName = jobName;
             Node = node;
             Result = result;
             _cancel = cancel;
         }
-
-        /// <summary>
-        /// Name of the running job.
-        /// </summary>
-        public string JobName { get; private set; }
 
         /// <summary>
         /// The node the job runs on.
@@ -104,14 +84,6 @@ namespace Intel.DAL.Builders
         }
 
         /// <summary>
-        /// The host registry.
-        /// </summary>
-        public IServiceRegistry Registry
-        {
-            get { return Node.Topology.Registry; }
-        }
-
-        /// <summary>
         /// The simulated thread of a thread node; null for other nodes.
         /// </summary>
         public SimThread Thread
@@ -129,14 +101,6 @@ namespace Intel.DAL.Builders
                 throw new ArgumentException(String.Format("'{0}' is not a thread", Node.Name));
             }
             return Thread;
-        }
-
-        /// <summary>
-        /// Whether the job was asked to stop.
-        /// </summary>
-        public bool Canceled
-        {
-            get { return _cancel.IsCancellationRequested; }
         }
 
         /// <summary>
@@ -249,10 +213,7 @@ namespace Intel.DAL.Builders
     {
         Continue,
         Break,
-        BreakImmediately,
-        SnoopBreak,
         Restart,
-        PerformResetAndStop,
     }
 
     /// <summary>
@@ -301,7 +262,6 @@ namespace Intel.DAL.Builders
     {
         RESET,
         RunTestIdle,
-        RUN_TEST_IDLE = RunTestIdle,
         CaptureDR,
         ShiftDR,
         PauseDR,
@@ -827,21 +787,19 @@ namespace Intel.DAL.Builders
         {
             string text = (address ?? "").Trim();
             string[] fields = text.Split(':');
-            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "cs", StringComparison.OrdinalIgnoreCase))
-            {
-                return new TargAddr1FldCodeVirtual(_Hex(fields[1], address));
-            }
-            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "ds", StringComparison.OrdinalIgnoreCase))
-            {
-                return new TargAddr1FldDataVirtual(_Hex(fields[1], address));
-            }
-            if (fields.Length == 2 && String.Equals(fields[0].Trim(), "ss", StringComparison.OrdinalIgnoreCase))
-            {
-                return new TargAddr1FldStackVirtual(_Hex(fields[1], address));
-            }
             if (fields.Length == 2)
             {
-                return new TargAddr2FldVirtual((uint)_Hex(fields[0], address), _Hex(fields[1], address));
+                switch (fields[0].Trim().ToLowerInvariant())
+                {
+                    case "cs":
+                        return new TargAddr1FldCodeVirtual(_Hex(fields[1], address));
+                    case "ds":
+                        return new TargAddr1FldDataVirtual(_Hex(fields[1], address));
+                    case "ss":
+                        return new TargAddr1FldStackVirtual(_Hex(fields[1], address));
+                    default:
+                        return new TargAddr2FldVirtual((uint)_Hex(fields[0], address), _Hex(fields[1], address));
+                }
             }
             if (fields.Length == 3)
             {

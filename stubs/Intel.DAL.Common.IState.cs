@@ -233,7 +233,15 @@ namespace Intel.DAL.Common.IState
         /// </summary>
         public StateTreeNode Child(string name)
         {
-            return Children.FirstOrDefault(c => String.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+            return ChildrenNamed(name).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The children with this name (case-insensitive), in order.
+        /// </summary>
+        public IEnumerable<StateTreeNode> ChildrenNamed(string name)
+        {
+            return Children.Where(c => String.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -247,14 +255,6 @@ namespace Intel.DAL.Common.IState
                 node = node == null ? null : node.Child(part);
             }
             return node;
-        }
-
-        /// <summary>
-        /// A navigator on this node.
-        /// </summary>
-        public StateNav Navigate()
-        {
-            return new StateNav(this);
         }
     }
 
@@ -272,14 +272,6 @@ namespace Intel.DAL.Common.IState
         public StateNav(StateTreeNode node)
         {
             _node = node;
-        }
-
-        /// <summary>
-        /// The node the navigator stands on.
-        /// </summary>
-        public StateTreeNode Node
-        {
-            get { return _node; }
         }
 
         /// <inheritdoc/>
@@ -343,13 +335,13 @@ namespace Intel.DAL.Common.IState
         /// <inheritdoc/>
         public IStateNavIterator GetNextGenNodes()
         {
-            return new StateNavIterator(_node.Children.Select(c => (IStateNav)new StateNav(c)).ToList());
+            return _Navigators(_node.Children);
         }
 
         /// <inheritdoc/>
         public IStateNavIterator GetNextGenNodes(string name)
         {
-            return new StateNavIterator(_node.Children.Where(c => String.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)).Select(c => (IStateNav)new StateNav(c)).ToList());
+            return _Navigators(_node.ChildrenNamed(name));
         }
 
         /// <inheritdoc/>
@@ -361,7 +353,7 @@ namespace Intel.DAL.Common.IState
         /// <inheritdoc/>
         public bool MoveToChild(string name, int index)
         {
-            StateTreeNode child = _node.Children.Where(c => String.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(index);
+            StateTreeNode child = _node.ChildrenNamed(name).ElementAtOrDefault(index);
             if (child == null)
             {
                 return false;
@@ -424,6 +416,11 @@ namespace Intel.DAL.Common.IState
             {
                 _Repr(child, text, indent + 2);
             }
+        }
+
+        private static IStateNavIterator _Navigators(IEnumerable<StateTreeNode> nodes)
+        {
+            return new StateNavIterator(nodes.Select(c => (IStateNav)new StateNav(c)).ToList());
         }
 
         private StateTreeNode _Find(string path)

@@ -116,27 +116,11 @@ namespace Intel.DAL.Services.Job
     /// </summary>
     public class JobService : IJobService, IJobServicePriviledged
     {
-        private int _lockCount;
-
         /// <summary>
         /// Built by the registry.
         /// </summary>
         public JobService(IServiceRegistry registry)
         {
-            Registry = registry;
-        }
-
-        /// <summary>
-        /// The host registry.
-        /// </summary>
-        public IServiceRegistry Registry { get; private set; }
-
-        /// <summary>
-        /// Whether a priority section is open.
-        /// </summary>
-        public bool IsLocked
-        {
-            get { return _lockCount > 0; }
         }
 
         /// <summary>
@@ -165,16 +149,18 @@ namespace Intel.DAL.Services.Job
             throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Nothing to do: jobs here run one after another, priority jobs included.
+        /// </summary>
         public void Lock()
         {
-            Interlocked.Increment(ref _lockCount);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Nothing to do (see Lock).
+        /// </summary>
         public void UnLock()
         {
-            Interlocked.Decrement(ref _lockCount);
         }
 
         /// <inheritdoc/>
@@ -195,7 +181,7 @@ namespace Intel.DAL.Services.Job
         public Job(string name)
         {
             Name = name;
-            Main = new Procedure(name);
+            Main = new Procedure();
         }
 
         /// <inheritdoc/>
@@ -303,7 +289,7 @@ namespace Intel.DAL.Services.Job
             {
                 foreach (Node device in devices)
                 {
-                    OperationContext context = new OperationContext(job.Name, device, _root, _cancel.Token);
+                    OperationContext context = new OperationContext(device, _root, _cancel.Token);
                     foreach (Operation operation in operations)
                     {
                         context.ThrowIfCanceled();

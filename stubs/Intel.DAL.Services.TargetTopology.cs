@@ -1345,8 +1345,7 @@ namespace Intel.DAL.Services.TargetTopology
             // After a test-logic reset each TAP holds its IDCODE (32 bits, bit 0 set) or BYPASS (one 0
             // bit); the ones shifted in behind them mark the end of the chain.
             int bits = 32 * (maxDevices + 1);
-            BitData ones = new BitData(bits);
-            ones.Initialize(0, bits, 1);
+            BitData ones = ~new BitData(bits);
             BitData stream = _Sim(() =>
             {
                 port.Target.GoToJtagState("RESET");
@@ -1430,7 +1429,7 @@ namespace Intel.DAL.Services.TargetTopology
         /// </summary>
         public object CreateNodeService(Node node, Type service)
         {
-            object registered = service == typeof(IServiceTargetTopology) ? this : ((ServiceRegistry)Registry).GetService(service, null, null);
+            object registered = service == typeof(IServiceTargetTopology) ? this : ((ServiceRegistry)Registry).GetService(service, null);
             if (registered != null)
             {
                 return registered;
@@ -1464,10 +1463,8 @@ namespace Intel.DAL.Services.TargetTopology
         /// </summary>
         internal static BitData MeasureDr(SimTarget target, SimTap tap, int maxBits, out ETdiTdoContinuity continuity)
         {
-            BitData probe = new BitData(2 * maxBits + 1);
-            probe.Initialize(maxBits, maxBits + 1, 1);
-            BitData output = target.ShiftDr(tap, probe);
-            int length = _FirstOne(output, maxBits) - maxBits;
+            BitData output;
+            int length = _MeasureLength(probe => target.ShiftDr(tap, probe), maxBits, out output);
             continuity = length > 0 ? ETdiTdoContinuity.Continuous : ETdiTdoContinuity.Broken;
             if (length <= 0)
             {
@@ -1485,19 +1482,6 @@ namespace Intel.DAL.Services.TargetTopology
         {
             PNode physical = node is LNode ? ((LNode)node).Jtag : node as PNode;
             return physical == null ? null : physical.FindAncestor<PNodeTap>();
-        }
-
-        /// <summary>
-        /// The JTAG chain a node reaches (for a debug port: its first chain).
-        /// </summary>
-        internal static PNodeJtag FindChain(Node node)
-        {
-            PNode physical = node is LNode ? ((LNode)node).Jtag : node as PNode;
-            if (physical == null)
-            {
-                return null;
-            }
-            return physical.FindAncestor<PNodeJtag>() ?? physical.FindDescendants<PNodeJtag>(EEnabledType.All).FirstOrDefault();
         }
 
         /// <summary>
@@ -1549,13 +1533,19 @@ namespace Intel.DAL.Services.TargetTopology
             return idcode.HasValue ? String.Format("0x{0:x8}", idcode.Value) : "none";
         }
 
-        private static int _FirstOne(BitData bits, int from)
+        // Shifts maxBits zeros and then maxBits + 1 ones through a register of unknown length: the
+        // first one comes out after length zeros. Returns the length (-1 when no one comes out
+        // within maxBits) and the bits that came out.
+        private static int _MeasureLength(Func<BitData, BitData> shift, int maxBits, out BitData output)
         {
-            for (int i = from; i < bits.BitSize; i++)
+            BitData probe = new BitData(2 * maxBits + 1);
+            probe.Initialize(maxBits, maxBits + 1, 1);
+            output = shift(probe);
+            for (int i = maxBits; i < output.BitSize; i++)
             {
-                if (bits.IsBitOn(i))
+                if (output.IsBitOn(i))
                 {
-                    return i;
+                    return i - maxBits;
                 }
             }
             return -1;
@@ -1564,10 +1554,8 @@ namespace Intel.DAL.Services.TargetTopology
         // The sum of the IR lengths, found like a data register length; -1 when nothing comes out.
         private static int _MeasureChainIr(SimTarget target)
         {
-            BitData probe = new BitData(2 * _irMeasureBits + 1);
-            probe.Initialize(_irMeasureBits, _irMeasureBits + 1, 1);
-            BitData output = _Sim(() => target.RawShift(true, probe));
-            int length = _FirstOne(output, _irMeasureBits) - _irMeasureBits;
+            BitData output;
+            int length = _MeasureLength(probe => _Sim(() => target.RawShift(true, probe)), _irMeasureBits, out output);
             return length > 0 ? length : -1;
         }
 

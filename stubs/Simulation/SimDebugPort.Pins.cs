@@ -288,7 +288,7 @@ namespace Simulation
                 if (changed)
                 {
                     Target.Taps.ForEach(t => t.Reset());
-                    _ResetThreads();
+                    Target.ResetThreads();
                 }
             }
             if (changed)
@@ -364,22 +364,17 @@ namespace Simulation
             bool reset;
             lock (Target.Lock)
             {
-                reset = Pins.ContainsKey("Reset") && Pins["Reset"] && !asserted;
+                reset = PinLevel("Reset") && !asserted;
                 Pins["Reset"] = asserted;
                 if (reset)
                 {
-                    _ResetThreads();
+                    Target.ResetThreads();
                 }
             }
             if (reset)
             {
                 _Raise(4, "Reset");
             }
-        }
-
-        private void _ResetThreads()
-        {
-            Target.ResetThreads();
         }
 
         private void _Raise(int hardwareEvent, string pin)

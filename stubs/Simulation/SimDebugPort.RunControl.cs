@@ -84,9 +84,8 @@ namespace Simulation
 
         private bool _Check()
         {
-            bool powerGood;
             Error = null;
-            if (_port.Pins.TryGetValue("PwrGood", out powerGood) && !powerGood)
+            if (!_port.PowerGood)
             {
                 Error = "Target power is off.";
                 State = SimCalibrationState.Error;

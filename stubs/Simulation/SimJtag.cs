@@ -48,21 +48,6 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Adds (or resizes) the data register an instruction selects; its contents start at 0.
-        /// </summary>
-        public void DefineRegister(ulong instruction, int length)
-        {
-            if (_IsBypass(instruction) || instruction == IdcodeInstruction)
-            {
-                throw new ArgumentException(String.Format("Instruction 0x{0:x} of {1} is IDCODE or BYPASS", instruction, Name));
-            }
-            lock (Target.Lock)
-            {
-                _dataRegisters[instruction] = new BitData(length);
-            }
-        }
-
-        /// <summary>
         /// Test-logic reset: the instruction register goes back to IDCODE (BYPASS without one).
         /// </summary>
         public void Reset()
@@ -80,8 +65,7 @@ namespace Simulation
         {
             lock (Target.Lock)
             {
-                _instruction = new BitData(IrLength);
-                _instruction.Initialize(0, IrLength, 1);
+                _instruction = ~new BitData(IrLength);
             }
         }
 
@@ -164,11 +148,6 @@ namespace Simulation
     public partial class SimTarget
     {
         /// <summary>
-        /// The TAP controller state the chain was last moved to (a name of the host's JTAG states).
-        /// </summary>
-        public string JtagState { get; private set; } = "RunTestIdle";
-
-        /// <summary>
         /// Moves the TAP controllers of the chain to a state; "RESET" is a test-logic reset.
         /// </summary>
         public void GoToJtagState(string state)
@@ -180,7 +159,6 @@ namespace Simulation
                 {
                     Taps.ForEach(t => t.Reset());
                 }
-                JtagState = state;
             }
         }
 
@@ -189,18 +167,14 @@ namespace Simulation
         /// </summary>
         public BitData ShiftIr(SimTap tap, BitData data)
         {
-            lock (Lock)
+            return _Scan(data, Taps.Where(t => t != tap).Sum(t => t.IrLength), () =>
             {
-                if (!_ScanReady(data, Taps.Where(t => t != tap).Sum(t => t.IrLength)))
-                {
-                    return _Ones(data.BitSize);
-                }
                 BitData kept;
                 BitData captured = SimTap.SerialShift(tap.CaptureIr(), data, out kept);
                 tap.UpdateIr(kept);
                 Taps.Where(t => t != tap).ToList().ForEach(t => t.SelectBypass());
                 return captured;
-            }
+            });
         }
 
         /// <summary>
@@ -208,17 +182,13 @@ namespace Simulation
         /// </summary>
         public BitData ShiftDr(SimTap tap, BitData data)
         {
-            lock (Lock)
+            return _Scan(data, Taps.Count - 1, () =>
             {
-                if (!_ScanReady(data, Taps.Count - 1))
-                {
-                    return _Ones(data.BitSize);
-                }
                 BitData kept;
                 BitData captured = SimTap.SerialShift(tap.CaptureDr(), data, out kept);
                 tap.UpdateDr(kept);
                 return captured;
-            }
+            });
         }
 
         /// <summary>
@@ -226,56 +196,48 @@ namespace Simulation
         /// </summary>
         public BitData RawShift(bool ir, BitData data)
         {
-            lock (Lock)
+            return _Scan(data, 0, () =>
             {
-                if (!_ScanReady(data, 0))
-                {
-                    return _Ones(data.BitSize);
-                }
                 // The TAP nearest TDO (the last one) gives its bits first.
                 List<SimTap> tdoFirst = Enumerable.Reverse(Taps).ToList();
+                List<BitData> parts = tdoFirst.Select(t => ir ? t.CaptureIr() : t.CaptureDr()).ToList();
                 BitData captured = new BitData();
-                tdoFirst.ForEach(t => captured.Append(ir ? t.CaptureIr() : t.CaptureDr()));
+                parts.ForEach(p => captured.Append(p));
                 BitData kept;
                 BitData result = SimTap.SerialShift(captured, data, out kept);
                 int offset = 0;
-                foreach (SimTap tap in tdoFirst)
+                for (int i = 0; i < tdoFirst.Count; i++)
                 {
-                    int length = ir ? tap.IrLength : tap.CaptureDr().BitSize;
-                    BitData part = kept.Copy(offset, length);
+                    BitData part = kept.Copy(offset, parts[i].BitSize);
                     if (ir)
                     {
-                        tap.UpdateIr(part);
+                        tdoFirst[i].UpdateIr(part);
                     }
                     else
                     {
-                        tap.UpdateDr(part);
+                        tdoFirst[i].UpdateDr(part);
                     }
-                    offset += length;
+                    offset += parts[i].BitSize;
                 }
                 return result;
-            }
+            });
         }
 
-        // A refused transport throws; a target without power shifts nothing (TDO reads high). The
-        // shift clocks the data, the bypass bits of the other TAPs and 5 state moves.
-        private bool _ScanReady(BitData data, int bypassBits)
+        // Runs a shift under the target lock: a refused transport throws; the shift clocks the
+        // data, the bypass bits of the other TAPs and 5 state moves; a target without power
+        // shifts nothing (TDO reads high).
+        private BitData _Scan(BitData data, int bypassBits, Func<BitData> shift)
         {
             if (data == null)
             {
                 throw new ArgumentNullException("data");
             }
-            DebugPort.RequireTransport();
-            DebugPort.Clock(data.BitSize + bypassBits + 5);
-            JtagState = "RunTestIdle";
-            return DebugPort.PowerGood;
-        }
-
-        private static BitData _Ones(int bits)
-        {
-            BitData ones = new BitData(bits);
-            ones.Initialize(0, bits, 1);
-            return ones;
+            lock (Lock)
+            {
+                DebugPort.RequireTransport();
+                DebugPort.Clock(data.BitSize + bypassBits + 5);
+                return DebugPort.PowerGood ? shift() : ~new BitData(data.BitSize);
+            }
         }
     }
 

@@ -65,9 +65,6 @@ namespace Simulation
         /// <summary>The address parameters in order.</summary>
         public SimRegBusParameter[] Parameters { get; private set; }
 
-        /// <summary>Whether the part is locked: every access then fails with the host's status error.</summary>
-        public bool Locked { get; set; }
-
         /// <summary>
         /// Reads (value null) or writes the 64-bit register at an address given as name/value
         /// pairs; returns the register's value after the access.
@@ -75,11 +72,6 @@ namespace Simulation
         public ulong Access(IEnumerable<KeyValuePair<string, BitData>> address, BitData value)
         {
             string key = _Key(address);
-            if (Locked)
-            {
-                throw new BuilderProcessWritebackException(String.Format(
-                    "RegBusOperationStatusIsWrong: bus '{0}' answered status.msg_new_message for {1}", Name, key));
-            }
             if (value != null)
             {
                 if (!Writable)
@@ -125,31 +117,19 @@ namespace Simulation
 
     public partial class SimTap
     {
-        private Dictionary<string, SimRegBus> _regBuses;
-
         /// <summary>
         /// The TAP's register buses by name: "crb" (control registers, read/write) and "fuse"
         /// (read-only).
         /// </summary>
-        public Dictionary<string, SimRegBus> RegBuses
+        public Dictionary<string, SimRegBus> RegBuses { get; } = new Dictionary<string, SimRegBus>(StringComparer.OrdinalIgnoreCase)
         {
-            get
-            {
-                if (_regBuses == null)
-                {
-                    _regBuses = new Dictionary<string, SimRegBus>(StringComparer.OrdinalIgnoreCase)
-                    {
-                        { "crb", new SimRegBus("crb", true, "Reads or writes a 64-bit control register.",
-                            new SimRegBusParameter("portid", 8, null, "Target port of the register."),
-                            new SimRegBusParameter("offset", 16, null, "Register offset in the port."),
-                            new SimRegBusParameter("bar", 3, 0, "Base address register; 0 when not given.")) },
-                        { "fuse", new SimRegBus("fuse", false, "Reads a 64-bit fuse word.",
-                            new SimRegBusParameter("index", 12, null, "Fuse word index.")) },
-                    };
-                }
-                return _regBuses;
-            }
-        }
+            { "crb", new SimRegBus("crb", true, "Reads or writes a 64-bit control register.",
+                new SimRegBusParameter("portid", 8, null, "Target port of the register."),
+                new SimRegBusParameter("offset", 16, null, "Register offset in the port."),
+                new SimRegBusParameter("bar", 3, 0, "Base address register; 0 when not given.")) },
+            { "fuse", new SimRegBus("fuse", false, "Reads a 64-bit fuse word.",
+                new SimRegBusParameter("index", 12, null, "Fuse word index.")) },
+        };
 
         /// <summary>
         /// A register bus by name; an unknown bus throws the host's wrong-structure error.

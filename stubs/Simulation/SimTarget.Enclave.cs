@@ -19,8 +19,6 @@ namespace Simulation
         Secs = 0,
         Tcs = 1,
         Reg = 2,
-        Va = 3,
-        Trim = 4,
     }
 
     /// <summary>
@@ -43,7 +41,6 @@ namespace Simulation
 
     public partial class SimTarget
     {
-        private const int _pageSize = 0x1000;
         private const int _gprSgxSize = 184;
 
         private static readonly Tuple<string, int, int>[] _secsLayout =
@@ -76,8 +73,8 @@ namespace Simulation
         /// </summary>
         public SimEpcmEntry AddEpcPage(ulong page, SimEpcPageType type, ulong secs, ulong enclaveAddress)
         {
-            SimEpcmEntry entry = new SimEpcmEntry { PageType = type, EnclaveSecs = secs & ~(ulong)(_pageSize - 1), EnclaveAddress = enclaveAddress };
-            _epcm[page & ~(ulong)(_pageSize - 1)] = entry;
+            SimEpcmEntry entry = new SimEpcmEntry { PageType = type, EnclaveSecs = _PageOf(secs), EnclaveAddress = enclaveAddress };
+            _epcm[_PageOf(page)] = entry;
             return entry;
         }
 
@@ -87,7 +84,7 @@ namespace Simulation
         public SimEpcmEntry Epcm(ulong physical)
         {
             SimEpcmEntry entry;
-            if (!_epcm.TryGetValue(physical & ~(ulong)(_pageSize - 1), out entry))
+            if (!_epcm.TryGetValue(_PageOf(physical), out entry))
             {
                 throw new BuilderException(String.Format("0x{0:x} is not in an enclave page", physical));
             }
@@ -134,9 +131,9 @@ namespace Simulation
         /// </summary>
         public StateTreeNode ReadSsa(ulong physical)
         {
-            ulong pages = _epcm.ContainsKey(physical & ~(ulong)(_pageSize - 1))
+            ulong pages = _epcm.ContainsKey(_PageOf(physical))
                 ? Math.Max(1u, BitConverter.ToUInt32(Memory.Read(_SecsOf(physical) + 16, 4), 0)) : 1;
-            return _ReadStructure("SSA", physical + (pages * _pageSize) - _gprSgxSize, _gprSgxLayout);
+            return _ReadStructure("SSA", physical + (pages * SimMemory.PageSize) - _gprSgxSize, _gprSgxLayout);
         }
 
         /// <summary>
@@ -174,7 +171,12 @@ namespace Simulation
         private ulong _SecsOf(ulong physical)
         {
             SimEpcmEntry entry;
-            return _epcm.TryGetValue(physical & ~(ulong)(_pageSize - 1), out entry) ? entry.EnclaveSecs : physical;
+            return _epcm.TryGetValue(_PageOf(physical), out entry) ? entry.EnclaveSecs : physical;
+        }
+
+        private static ulong _PageOf(ulong physical)
+        {
+            return physical & ~(ulong)(SimMemory.PageSize - 1);
         }
 
         private StateTreeNode _ReadStructure(string name, ulong physical, Tuple<string, int, int>[] layout)

@@ -171,7 +171,7 @@ namespace Simulation
             Core = core;
             Index = index;
             Name = "T" + index;
-            _InitRegisters();
+            ResetRegisters();
         }
 
         /// <summary>
@@ -216,12 +216,6 @@ namespace Simulation
         /// Sets every register to its reset value.
         /// </summary>
         public void ResetRegisters()
-        {
-            Registers.Clear();
-            _InitRegisters();
-        }
-
-        private void _InitRegisters()
         {
             foreach (SimRegisterDefinition definition in SimRegisterDefinition.All)
             {
@@ -422,7 +416,11 @@ namespace Simulation
     /// </summary>
     public class SimMemory
     {
-        private const int _pageSize = 0x1000;
+        /// <summary>
+        /// Size of a memory page in bytes.
+        /// </summary>
+        public const int PageSize = 0x1000;
+
         private readonly Dictionary<ulong, byte[]> _pages = new Dictionary<ulong, byte[]>();
         private readonly Dictionary<SimCore, Dictionary<ulong, byte>> _cached = new Dictionary<SimCore, Dictionary<ulong, byte>>();
 
@@ -434,18 +432,13 @@ namespace Simulation
             byte[] data = new byte[count];
             lock (_pages)
             {
-                for (int done = 0; done < count;)
+                _ForEachPage(address, count, false, (page, offset, done, n) =>
                 {
-                    byte[] page;
-                    ulong at = address + (ulong)done;
-                    int offset = (int)(at % _pageSize);
-                    int n = Math.Min(count - done, _pageSize - offset);
-                    if (_pages.TryGetValue(at - (ulong)offset, out page))
+                    if (page != null)
                     {
                         Array.Copy(page, offset, data, done, n);
                     }
-                    done += n;
-                }
+                });
                 foreach (KeyValuePair<ulong, byte> cached in _cached.Values.SelectMany(c => c).Where(b => b.Key - address < (ulong)count))
                 {
                     data[cached.Key - address] = cached.Value;
@@ -455,17 +448,9 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Writes bytes at an address.
-        /// </summary>
-        public void Write(ulong address, byte[] data)
-        {
-            Write(address, data, null);
-        }
-
-        /// <summary>
         /// Writes bytes at an address: into the cache of a core, or into memory when core is null.
         /// </summary>
-        public void Write(ulong address, byte[] data, SimCore core)
+        public void Write(ulong address, byte[] data, SimCore core = null)
         {
             lock (_pages)
             {
@@ -508,17 +493,24 @@ namespace Simulation
 
         private void _WritePages(ulong address, byte[] data)
         {
-            for (int done = 0; done < data.Length;)
+            _ForEachPage(address, data.Length, true, (page, offset, done, n) => Array.Copy(data, done, page, offset, n));
+        }
+
+        // Calls visit(page, offset in the page, offset in the range, byte count) for each page the
+        // count bytes from address touch; a page never written is null unless create makes it.
+        private void _ForEachPage(ulong address, int count, bool create, Action<byte[], int, int, int> visit)
+        {
+            for (int done = 0; done < count;)
             {
                 byte[] page;
                 ulong at = address + (ulong)done;
-                int offset = (int)(at % _pageSize);
-                int n = Math.Min(data.Length - done, _pageSize - offset);
-                if (!_pages.TryGetValue(at - (ulong)offset, out page))
+                int offset = (int)(at % PageSize);
+                int n = Math.Min(count - done, PageSize - offset);
+                if (!_pages.TryGetValue(at - (ulong)offset, out page) && create)
                 {
-                    _pages[at - (ulong)offset] = page = new byte[_pageSize];
+                    _pages[at - (ulong)offset] = page = new byte[PageSize];
                 }
-                Array.Copy(data, done, page, offset, n);
+                visit(page, offset, done, n);
                 done += n;
             }
         }

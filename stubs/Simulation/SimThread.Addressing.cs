@@ -14,7 +14,13 @@ namespace Simulation
         /// </summary>
         public ulong SegmentBase(uint selector)
         {
-            return _Cr(0, 0) ? 0 : (ulong)(selector & 0xFFFF) << 4;
+            return RealMode ? (ulong)(selector & 0xFFFF) << 4 : 0;
+        }
+
+        /// <summary>Whether CR0.PE is clear.</summary>
+        public bool RealMode
+        {
+            get { return !_Cr(0, 0); }
         }
 
         /// <summary>

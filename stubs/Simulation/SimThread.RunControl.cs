@@ -20,7 +20,6 @@ namespace Simulation
     {
         Halted = 0,
         Started = 1,
-        Stopped = 2,
     }
 
     /// <summary>
@@ -207,7 +206,7 @@ namespace Simulation
             lock (Lock)
             {
                 RedirectionBreak resetBreak = PlatformBreaks.FindActive("RESETBREAK") as RedirectionBreak;
-                bool stop = StopAtNextReset || (resetBreak != null && resetBreak.Action != EBreakAction.Continue && resetBreak.Action != EBreakAction.Restart);
+                bool stop = StopAtNextReset || (resetBreak != null && resetBreak.Action == EBreakAction.Break);
                 StopAtNextReset = false;
                 foreach (SimThread thread in Threads)
                 {
@@ -288,23 +287,16 @@ namespace Simulation
         {
             get
             {
-                bool powerGood;
                 if (!Enabled)
                 {
                     return SimRunState.Disabled;
                 }
-                if (Target.DebugPort.Pins.TryGetValue("PwrGood", out powerGood) && !powerGood)
+                if (!Target.DebugPort.PowerGood)
                 {
                     return SimRunState.PoweredOff;
                 }
                 return Halted ? SimRunState.Halted : SimRunState.Running;
             }
-        }
-
-        /// <summary>Whether CR0.PE is clear.</summary>
-        public bool RealMode
-        {
-            get { return !Registers["cr0"].IsBitOn(0); }
         }
 
         /// <summary>Whether EFLAGS.VM is set (virtual-8086 mode).</summary>
@@ -383,6 +375,7 @@ namespace Simulation
         internal void StartLocked(bool resume, List<SimRunEventArgs> changes)
         {
             Halted = false;
+            JoinedStart = false;
             _resumeAtBreak = resume;
             int generation = ++_runGeneration;
             SimRunEventArgs started = new SimRunEventArgs(this, SimRunChange.Started, null);
@@ -390,14 +383,10 @@ namespace Simulation
             changes.Add(started);
         }
 
+        // owner: the thread broke on its own, and with break-all global the others halt with it.
         internal void HaltLocked(uint code, string cause, bool owner, List<SimRunEventArgs> changes)
         {
-            Halted = true;
-            JoinedStart = false;
-            _runGeneration++;
-            LastBreak = new SimBreakReason(code, cause, Location);
-            BreakMessageOwner = owner;
-            changes.Add(new SimRunEventArgs(this, SimRunChange.Halted, String.Format("[{0}] {1}", Name, LastBreak)));
+            _Stop(code, cause, owner, changes);
             if (owner)
             {
                 Target.BreakAllLocked(this, changes);
@@ -406,20 +395,25 @@ namespace Simulation
 
         internal void ResetLocked(bool stop, List<SimRunEventArgs> changes)
         {
-            _runGeneration++;
-            JoinedStart = false;
             ResetRegisters();
             if (stop || !Enabled)
             {
-                Halted = true;
-                LastBreak = new SimBreakReason(SimBreakReason.Reset, "Reset break", Location);
-                BreakMessageOwner = true;
-                changes.Add(new SimRunEventArgs(this, SimRunChange.Halted, String.Format("[{0}] {1}", Name, LastBreak)));
+                _Stop(SimBreakReason.Reset, "Reset break", true, changes);
             }
             else
             {
                 StartLocked(false, changes);
             }
+        }
+
+        private void _Stop(uint code, string cause, bool owner, List<SimRunEventArgs> changes)
+        {
+            Halted = true;
+            JoinedStart = false;
+            _runGeneration++;
+            LastBreak = new SimBreakReason(code, cause, Location);
+            BreakMessageOwner = owner;
+            changes.Add(new SimRunEventArgs(this, SimRunChange.Halted, String.Format("[{0}] {1}", Name, LastBreak)));
         }
 
         private void _Run(int generation)
