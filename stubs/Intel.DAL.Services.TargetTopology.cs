@@ -986,7 +986,8 @@ namespace Intel.DAL.Services.TargetTopology
     /// The stand-in topology service: builds the trees over a simulated target, hands out the
     /// node-scoped services, reports and forces pins, discovers the JTAG chain, and rebuilds the
     /// trees on a reconfiguration (the old nodes turn invalid; TargetReconfigNotification 0, then 1).
-    /// Hardware events of the simulated port become TargetHardwareNotification.
+    /// Hardware events of the simulated port become TargetHardwareNotification, run-state changes
+    /// of its threads TargetRunControlNotification and TargetBreakNotification.
     /// </summary>
     public partial class TargetTopologyService : IServiceTargetTopology
     {
@@ -1009,6 +1010,7 @@ namespace Intel.DAL.Services.TargetTopology
             Target = target;
             Target.DebugPort.HardwareEvent += _OnHardwareEvent;
             _Build();
+            Target.RunStateChanged += _OnRunStateChanged;
         }
 
         /// <summary>

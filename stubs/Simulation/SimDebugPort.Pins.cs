@@ -67,7 +67,6 @@ namespace Simulation
 
         private readonly Dictionary<string, bool> _forcedPins = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, BitData> _hookOutputs = new Dictionary<string, BitData>(StringComparer.OrdinalIgnoreCase);
-        private int _drivenHooks;
         private BitData _pmode = new BitData(8, 0);
 
         /// <summary>
@@ -105,7 +104,8 @@ namespace Simulation
             {
                 lock (Target.Lock)
                 {
-                    return new BitData(HookCount, ~_drivenHooks & ((1 << HookCount) - 1));
+                    int driven = Enumerable.Range(0, HookCount).Where(_IsDriven).Sum(hook => 1 << hook);
+                    return new BitData(HookCount, ~driven & ((1 << HookCount) - 1));
                 }
             }
         }
@@ -228,15 +228,14 @@ namespace Simulation
             lock (Target.Lock)
             {
                 RequireTransport();
-                _hookOutputs[name] = value == null ? new BitData(1) : value.Copy(0, value.BitSize);
                 if (name.StartsWith("DRIVE_HOOK", StringComparison.OrdinalIgnoreCase))
                 {
                     hook = name[name.Length - 1] - '0';
-                    bool wasDriven = (_drivenHooks & (1 << hook)) != 0;
-                    _drivenHooks = drive ? _drivenHooks | (1 << hook) : _drivenHooks & ~(1 << hook);
+                    bool wasDriven = _IsDriven(hook);
                     pressed = drive && !wasDriven;
                     released = !drive && wasDriven;
                 }
+                _hookOutputs[name] = value == null ? new BitData(1) : value.Copy(0, value.BitSize);
             }
             if (hook == PowerButtonHook && pressed)
             {
@@ -346,6 +345,13 @@ namespace Simulation
                 }
                 return data;
             }
+        }
+
+        // Whether hook line n is pulled low: bit 0 of the value last written to DRIVE_HOOKn.
+        private bool _IsDriven(int hook)
+        {
+            BitData value;
+            return _hookOutputs.TryGetValue("DRIVE_HOOK" + hook, out value) && value.BitSize > 0 && value.IsBitOn(0);
         }
 
         private SimI2cDevice _I2cDevice(int address)

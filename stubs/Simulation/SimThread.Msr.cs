@@ -79,15 +79,12 @@ namespace Simulation
         }
 
         /// <summary>
-        /// Writes an MSR; an unknown address throws, a read-only one throws ShadowRegisterException.
+        /// Writes an MSR; an unknown address throws. Read-only MSRs are refused before: their
+        /// state-tree nodes have no writer.
         /// </summary>
         public void WriteMsr(uint address, ulong value)
         {
             ReadMsr(address);
-            if (SimMsrDefinition.All.First(d => d.Address == address).ReadOnly)
-            {
-                throw new ShadowRegisterException(String.Format("MSR 0x{0:x} is read-only", address));
-            }
             _msrs[address] = value;
         }
 

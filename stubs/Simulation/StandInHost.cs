@@ -26,9 +26,7 @@ namespace Simulation
             JobService jobService = new JobService(registry);
             registry.RegisterInstance<IJobService>(jobService);
             registry.RegisterInstance<IJobServicePriviledged>(jobService);
-            TargetTopologyService topology = new TargetTopologyService(registry, target);
-            topology.ForwardTargetEvents();
-            registry.RegisterInstance<IServiceTargetTopology>(topology);
+            registry.RegisterInstance<IServiceTargetTopology>(new TargetTopologyService(registry, target));
             registry.RegisterServiceType<IServiceExpressionEvaluator, ExpressionEvaluatorService>(EMultiplicity.SingleInstance);
             registry.RegisterServiceType<ICalibrationService, CalibrationService>(EMultiplicity.SingleInstance);
             return registry;

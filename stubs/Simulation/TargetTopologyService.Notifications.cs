@@ -14,26 +14,6 @@ namespace Intel.DAL.Services.TargetTopology
     {
         private readonly object _notifyLock = new object();
         private Task _notifyTail = Task.CompletedTask;
-        private bool _forwarding;
-
-        /// <summary>
-        /// Publishes the simulated target's run-state changes through the registry's event broker:
-        /// TargetRunControlNotification for each halt (0) or start (1), and TargetBreakNotification
-        /// with "[thread] cause at cs:ip" for each halt. They are published in order on a worker
-        /// thread, never on the thread that runs a job.
-        /// </summary>
-        public void ForwardTargetEvents()
-        {
-            lock (_notifyLock)
-            {
-                if (_forwarding)
-                {
-                    return;
-                }
-                _forwarding = true;
-            }
-            Target.RunStateChanged += _OnRunStateChanged;
-        }
 
         /// <summary>
         /// The logical thread of the current trees that stands for a simulated thread; null when
@@ -44,6 +24,10 @@ namespace Intel.DAL.Services.TargetTopology
             return LogicalRoot.FindDescendants<LNodeThread>(EEnabledType.All).FirstOrDefault(t => t.SimThread == thread);
         }
 
+        // Publishes a run-state change of the simulated target through the registry's event broker:
+        // TargetRunControlNotification for each halt (0) or start (1), and TargetBreakNotification
+        // with "[thread] cause at cs:ip" for each halt. They are published in order on a worker
+        // thread, never on the thread that runs a job.
         private void _OnRunStateChanged(object sender, SimRunEventArgs change)
         {
             lock (_notifyLock)
