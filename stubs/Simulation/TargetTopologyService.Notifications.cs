@@ -49,7 +49,7 @@ namespace Intel.DAL.Services.TargetTopology
                 TargetRunControlNotification.Args args = new TargetRunControlNotification.Args();
                 args.Event = (int)change.Change;
                 args.Thread = thread;
-                args.DebugPort = thread.Jtag == null ? null : thread.Jtag.FindAncestor<PNodeDebugPort>();
+                args.DebugPort = FindDebugPort(thread);
                 broker.GetEvent<TargetRunControlNotification>().Publish(args);
                 if (change.BreakMessage != null)
                 {
