@@ -55,12 +55,14 @@ namespace Example
                 return "error: " + e.Message;
             }
             string[] args = words.Skip(2).ToArray();
+            // Overloads with parameters that take any text (object, then Address, then string)
+            // are tried last, so typed ones (nodes, numbers, message handles) get the first try.
             List<MethodInfo> methods = _PublicMethods(target.GetType())
                 .Where(m => String.Equals(m.Name, words[1], StringComparison.OrdinalIgnoreCase) || String.Equals(m.Name, "get_" + words[1], StringComparison.OrdinalIgnoreCase))
-                .Where(m => m.GetParameters().Count(p => !p.IsOut) - (_HasParams(m) ? 1 : 0) <= args.Length && m.GetParameters().Count(p => !p.IsOut) >= args.Length)
-                .OrderBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(object) || p.ParameterType == typeof(object[])))
-                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(Address)))
-                .ThenBy(m => m.GetParameters().Count(p => p.ParameterType == typeof(string)))
+                .Where(m => _Takes(m, args.Length))
+                .OrderBy(m => _CountOf(m, typeof(object), typeof(object[])))
+                .ThenBy(m => _CountOf(m, typeof(Address)))
+                .ThenBy(m => _CountOf(m, typeof(string)))
                 .ToList();
             if (methods.Count == 0)
             {
@@ -77,7 +79,7 @@ namespace Example
                     for (int i = 0; i < parameters.Length; i++)
                     {
                         // An omitted params array is empty.
-                        values[i] = parameters[i].IsOut ? null : next == args.Length ? Array.CreateInstance(parameters[i].ParameterType.GetElementType(), 0) : Convert(args[next++], parameters[i].ParameterType);
+                        values[i] = parameters[i].IsOut ? null : next == args.Length ? Array.CreateInstance(parameters[i].ParameterType.GetElementType(), 0) : _Convert(args[next++], parameters[i].ParameterType);
                     }
                 }
                 catch (Exception e)
@@ -90,23 +92,21 @@ namespace Example
             return "error: " + conversionError;
         }
 
-        /// <summary>
-        /// Converts an argument's text to a parameter type.
-        /// </summary>
-        public object Convert(string text, Type type)
+        // Converts an argument's text to a parameter type; "null" is null for any type that takes it.
+        private object _Convert(string text, Type type)
         {
             if (type.IsByRef)
             {
                 type = type.GetElementType();
             }
             Type underlying = Nullable.GetUnderlyingType(type);
-            if (underlying != null)
-            {
-                return text == "null" ? null : Convert(text, underlying);
-            }
-            if (text == "null" && !type.IsValueType)
+            if (text == "null" && (underlying != null || !type.IsValueType))
             {
                 return null;
+            }
+            if (underlying != null)
+            {
+                return _Convert(text, underlying);
             }
             if (type == typeof(string) || type == typeof(object))
             {
@@ -120,7 +120,7 @@ namespace Example
             {
                 // name:irLength:idcode, the IDCODE "none" for a bypass-only TAP
                 string[] parts = text.Split(':');
-                return new ManualTap(parts[0], (uint)Convert(parts[1], typeof(uint)), parts[2] == "none" ? null : (uint?)Convert(parts[2], typeof(uint)));
+                return new ManualTap(parts[0], (uint)_Convert(parts[1], typeof(uint)), parts[2] == "none" ? null : (uint?)_Convert(parts[2], typeof(uint)));
             }
             if (type.IsEnum)
             {
@@ -145,7 +145,7 @@ namespace Example
             }
             if (type == typeof(MsgHandle))
             {
-                return new TypedMsgHandle((int)Convert(text, typeof(int)));
+                return new TypedMsgHandle((int)_Convert(text, typeof(int)));
             }
             if (type.IsArray)
             {
@@ -154,14 +154,14 @@ namespace Example
                 Array array = Array.CreateInstance(type.GetElementType(), items.Length);
                 for (int i = 0; i < items.Length; i++)
                 {
-                    array.SetValue(Convert(items[i], type.GetElementType()), i);
+                    array.SetValue(_Convert(items[i], type.GetElementType()), i);
                 }
                 return array;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 IList list = (IList)Activator.CreateInstance(type);
-                foreach (object item in (Array)Convert(text, type.GetGenericArguments()[0].MakeArrayType()))
+                foreach (object item in (Array)_Convert(text, type.GetGenericArguments()[0].MakeArrayType()))
                 {
                     list.Add(item);
                 }
@@ -172,14 +172,14 @@ namespace Example
                 bool hex = text.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
                 if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
                 {
-                    return System.Convert.ChangeType(Double.Parse(text, CultureInfo.InvariantCulture), type);
+                    return Convert.ChangeType(Double.Parse(text, CultureInfo.InvariantCulture), type);
                 }
                 if (text.StartsWith("-"))
                 {
-                    return System.Convert.ChangeType(Int64.Parse(text, CultureInfo.InvariantCulture), type);
+                    return Convert.ChangeType(Int64.Parse(text, CultureInfo.InvariantCulture), type);
                 }
                 ulong number = hex ? UInt64.Parse(text.Substring(2), NumberStyles.HexNumber) : UInt64.Parse(text, CultureInfo.InvariantCulture);
-                return System.Convert.ChangeType(number, type);
+                return Convert.ChangeType(number, type);
             }
             throw new ArgumentException(String.Format("cannot convert '{0}' to {1}", text, type.Name));
         }
@@ -269,10 +269,19 @@ namespace Example
             return set;
         }
 
-        private static bool _HasParams(MethodInfo method)
+        // Whether a method takes this many arguments: one for each parameter but the out ones, of
+        // which a params array may be left out.
+        private static bool _Takes(MethodInfo method, int count)
         {
             ParameterInfo[] parameters = method.GetParameters();
-            return parameters.Length > 0 && parameters[parameters.Length - 1].IsDefined(typeof(ParamArrayAttribute), false);
+            int inputs = parameters.Count(p => !p.IsOut);
+            bool hasParams = parameters.Length > 0 && parameters[parameters.Length - 1].IsDefined(typeof(ParamArrayAttribute), false);
+            return inputs - (hasParams ? 1 : 0) <= count && count <= inputs;
+        }
+
+        private static int _CountOf(MethodInfo method, params Type[] types)
+        {
+            return method.GetParameters().Count(p => types.Contains(p.ParameterType));
         }
 
         private static IEnumerable<MethodInfo> _PublicMethods(Type type)

@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Reflection;
 
 using Intel.Composite.Interface;
 using Intel.DAL.Services.CommandsLibrary;
@@ -25,11 +23,11 @@ namespace Example
             new CommandsLibraryModule(registry).Initialize();
             DalControl control = (DalControl)registry.GetService<IServiceCommandsLibrary>();
             IEventBroker broker = registry.GetService<IEventBroker>();
-            broker.GetEventByDiscriminatorInstance<BreakEventTopic, ICmdLibControl>(control).Subscribe(e => print("break event: " + _Describe(e)));
-            broker.GetEventByDiscriminatorInstance<RunControlEventTopic, ICmdLibControl>(control).Subscribe(e => print("run control event: " + _Describe(e)));
-            broker.GetEventByDiscriminatorInstance<MessageEventTopic, ICmdLibControl>(control).Subscribe(e => print("message: " + _Describe(e)));
-            broker.GetEventByDiscriminatorInstance<ErrorEventTopic, ICmdLibControl>(control).Subscribe(e => print("error event: " + _Describe(e)));
-            broker.GetEventByDiscriminatorInstance<ReconfigEventTopic, ICmdLibControl>(control).Subscribe(e => print("reconfig event: " + _Describe(e)));
+            broker.GetEventByDiscriminatorInstance<BreakEventTopic, ICmdLibControl>(control).Subscribe(e => print("break event: " + CommandShell.Format(e)));
+            broker.GetEventByDiscriminatorInstance<RunControlEventTopic, ICmdLibControl>(control).Subscribe(e => print("run control event: " + CommandShell.Format(e)));
+            broker.GetEventByDiscriminatorInstance<MessageEventTopic, ICmdLibControl>(control).Subscribe(e => print("message: " + CommandShell.Format(e)));
+            broker.GetEventByDiscriminatorInstance<ErrorEventTopic, ICmdLibControl>(control).Subscribe(e => print("error event: " + CommandShell.Format(e)));
+            broker.GetEventByDiscriminatorInstance<ReconfigEventTopic, ICmdLibControl>(control).Subscribe(e => print("reconfig event: " + CommandShell.Format(e)));
             broker.GetEvent<MessageEvent>().Subscribe(message => print("message: " + message));
             control.Initialize();
             return control;
@@ -45,12 +43,6 @@ namespace Example
                 Console.WriteLine(shell.Execute(line));
             }
             control.Terminate();
-        }
-
-        private static string _Describe(object args)
-        {
-            return String.Join(", ", args.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance).Select(f => f.Name + "=" + f.GetValue(args))
-                .Concat(args.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Select(p => p.Name + "=" + p.GetValue(args))));
         }
     }
 }
