@@ -143,19 +143,13 @@ namespace Intel.DAL.Builders.BreakManager
         {
             lock (context.Target.Lock)
             {
-                List<SimBreakScope> scopes = BreakScopes.Visible(context.Node);
                 if (_enable == null)
                 {
-                    // An unknown name is no error: releasing a break that is not set does nothing.
-                    scopes.FirstOrDefault(s => s.Find(_name) != null)?.Remove(_name);
+                    // From the first list that has it; releasing a break that is not set does nothing.
+                    BreakScopes.Visible(context.Node).Any(s => s.Remove(_name));
                     return;
                 }
-                Break found = scopes.Select(s => s.Find(_name)).FirstOrDefault(b => b != null);
-                if (found == null)
-                {
-                    throw new BreakManInvalidBreakNameException(String.Format("'{0}' has no break named '{1}'.", context.Node.Name, _name));
-                }
-                found.Enabled = _enable.Value;
+                BreakScopes.Find(context.Node, _name, true).Enabled = _enable.Value;
             }
         }
     }

@@ -26,13 +26,13 @@ namespace Intel.DAL.Builders.I2C
         /// <inheritdoc/>
         public void Read(BitData addressData, uint readBytes, bool hiSpeed)
         {
-            Add(new I2cOperation(addressData, null, readBytes, hiSpeed));
+            Add(new I2cOperation(addressData, null, readBytes));
         }
 
         /// <inheritdoc/>
         public void Write(BitData addressData, BitData writeData, bool hiSpeed)
         {
-            Add(new I2cOperation(addressData, writeData, 0, hiSpeed));
+            Add(new I2cOperation(addressData, writeData, 0));
         }
     }
 
@@ -45,17 +45,15 @@ namespace Intel.DAL.Builders.I2C
         private readonly BitData _address;
         private readonly BitData _data;
         private readonly uint _readBytes;
-        private readonly bool _hiSpeed;
 
         /// <summary>
-        /// Records a write (data not null) or a read of readBytes bytes.
+        /// Records a write (data not null) or a read of readBytes bytes; the simulated bus has one speed.
         /// </summary>
-        public I2cOperation(BitData address, BitData data, uint readBytes, bool hiSpeed)
+        public I2cOperation(BitData address, BitData data, uint readBytes)
         {
             _address = address.Copy(0, address.BitSize);
             _data = data == null ? null : data.Copy(0, data.BitSize);
             _readBytes = readBytes;
-            _hiSpeed = hiSpeed;
         }
 
         /// <inheritdoc/>

@@ -44,7 +44,7 @@ namespace Intel.DAL.Builders.Jtag
         /// <inheritdoc/>
         public void GoToState(EJtagState jtagState, int clocks, EWait wait)
         {
-            Add(new JtagGoToStateOperation(jtagState, clocks, wait));
+            Add(new JtagGoToStateOperation(jtagState));
         }
 
         /// <inheritdoc/>
@@ -79,23 +79,20 @@ namespace Intel.DAL.Builders.Jtag
     }
 
     /// <summary>
-    /// Moves the TAP controllers of the node's chain to a state (RESET: test-logic reset).
+    /// Moves the TAP controllers of the node's chain to a state (RESET: test-logic reset); the
+    /// simulated chain needs no extra clocks or waits there.
     /// </summary>
     [Serializable]
     public class JtagGoToStateOperation : Operation
     {
         private readonly EJtagState _state;
-        private readonly int _clocks;
-        private readonly EWait _wait;
 
         /// <summary>
         /// Records a state change.
         /// </summary>
-        public JtagGoToStateOperation(EJtagState state, int clocks, EWait wait)
+        public JtagGoToStateOperation(EJtagState state)
         {
             _state = state;
-            _clocks = clocks;
-            _wait = wait;
         }
 
         /// <inheritdoc/>

@@ -418,14 +418,13 @@ namespace Intel.DAL.Builders.MemAddr
     [Serializable]
     public class InvalidateOperation : Operation
     {
-        /// <summary>Records the invalidation.</summary>
+        private readonly bool _writeBack;
+
+        /// <summary>Records the invalidation; writeBack: modified lines are written back first.</summary>
         public InvalidateOperation(bool writeBack)
         {
-            WriteBack = writeBack;
+            _writeBack = writeBack;
         }
-
-        /// <summary>Whether modified lines are written back first.</summary>
-        public bool WriteBack { get; private set; }
 
         /// <inheritdoc/>
         public override void Run(OperationContext context)
@@ -434,7 +433,7 @@ namespace Intel.DAL.Builders.MemAddr
             {
                 SimThread thread = context.RequireThread();
                 thread.AssertProbeModeAccess();
-                thread.Target.Memory.Invalidate(thread.Core, WriteBack);
+                thread.Target.Memory.Invalidate(thread.Core, _writeBack);
             }
         }
     }

@@ -43,8 +43,7 @@ namespace Intel.DAL.Builders.RegBus
         /// </summary>
         internal static SimTap Tap(Node node)
         {
-            PNode jtag = (node is LNode) ? ((LNode)node).Jtag : node as PNode;
-            PNodeTap tap = (jtag != null) ? jtag.FindAncestor<PNodeTap>() : null;
+            PNodeTap tap = TargetTopologyService.FindTap(node);
             if (tap == null)
             {
                 throw new TDefNavigationErrorException(String.Format("Wrong TDEF structure: '{0}' is not reached through a TAP", node.Name));

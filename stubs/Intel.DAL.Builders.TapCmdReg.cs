@@ -31,8 +31,8 @@ namespace Intel.DAL.Builders.TapCmdReg
     }
 
     /// <summary>
-    /// Reads a command register into a node of its name: "idcode" (32 bits; no value for a TAP
-    /// without IDCODE) or "bypass" (1 bit, 0).
+    /// Reads the command register "idcode" into a node of its name (32 bits; no value for a TAP
+    /// without IDCODE).
     /// </summary>
     [Serializable]
     public class TapCmdRegReadOperation : Operation
@@ -49,24 +49,18 @@ namespace Intel.DAL.Builders.TapCmdReg
         public override void Run(OperationContext context)
         {
             SimTap tap = BuilderRegBus.Tap(context.Node);
-            switch ((_register ?? "").ToLowerInvariant())
+            if (!String.Equals(_register, "idcode", StringComparison.OrdinalIgnoreCase))
             {
-                case "idcode":
-                    // After a test-logic reset the TAP holds IDCODE (bit 0 set) or BYPASS (one 0 bit).
-                    context.Node.Topology.CheckScanPower(TargetTopologyService.FindDebugPort(context.Node));
-                    BitData captured = JtagShiftOperation.Sim(() =>
-                    {
-                        tap.Target.GoToJtagState("RESET");
-                        return tap.Target.ShiftDr(tap, new BitData(32));
-                    });
-                    context.Add(_register, captured.IsBitOn(0) ? captured : null);
-                    break;
-                case "bypass":
-                    context.Add(_register, new BitData(1));
-                    break;
-                default:
-                    throw new BuilderException(String.Format("{0} has no command register '{1}'", tap.Name, _register));
+                throw new BuilderException(String.Format("{0} has no command register '{1}'", tap.Name, _register));
             }
+            // After a test-logic reset the TAP holds IDCODE (bit 0 set) or BYPASS (one 0 bit).
+            context.Node.Topology.CheckScanPower(TargetTopologyService.FindDebugPort(context.Node));
+            BitData captured = JtagShiftOperation.Sim(() =>
+            {
+                tap.Target.GoToJtagState("RESET");
+                return tap.Target.ShiftDr(tap, new BitData(32));
+            });
+            context.Add(_register, captured.IsBitOn(0) ? captured : null);
         }
     }
 }

@@ -144,17 +144,20 @@ namespace Intel.DAL.Services.AsmDasm
             {
                 return;
             }
-            string[] words = text.Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            string mnemonic = words[0].ToLowerInvariant();
-            string rest = words.Length > 1 ? words[1].Trim() : "";
-            while (_prefixes.Contains(mnemonic) && rest.Length > 0)
+            string mnemonic = null;
+            string rest = text;
+            do
             {
-                // A prefix is an Assembler property that applies to the next instruction.
-                typeof(Assembler).GetProperty(mnemonic).GetValue(assembler);
-                words = rest.Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                if (mnemonic != null)
+                {
+                    // A prefix is an Assembler property that applies to the next instruction.
+                    typeof(Assembler).GetProperty(mnemonic).GetValue(assembler);
+                }
+                string[] words = rest.Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
                 mnemonic = words[0].ToLowerInvariant();
                 rest = words.Length > 1 ? words[1].Trim() : "";
             }
+            while (_prefixes.Contains(mnemonic) && rest.Length > 0);
             List<object> operands = rest.Length == 0
                 ? new List<object>()
                 : rest.Split(',').Select(o => _Operand(o.Trim())).ToList();
@@ -181,11 +184,18 @@ namespace Intel.DAL.Services.AsmDasm
                 if (operands[i] is decimal)
                 {
                     decimal value = (decimal)operands[i];
-                    if (!type.IsPrimitive || type == typeof(bool) || type == typeof(char) || !_Fits(value, type))
+                    if (!type.IsPrimitive || type == typeof(bool) || type == typeof(char) || decimal.Truncate(value) != value)
                     {
                         return null;
                     }
-                    arguments[i] = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                    try
+                    {
+                        arguments[i] = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                    }
+                    catch (OverflowException)
+                    {
+                        return null;
+                    }
                 }
                 else if (operands[i].GetType() == type)
                 {
@@ -197,19 +207,6 @@ namespace Intel.DAL.Services.AsmDasm
                 }
             }
             return arguments;
-        }
-
-        private static bool _Fits(decimal value, Type type)
-        {
-            try
-            {
-                Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-                return decimal.Truncate(value) == value;
-            }
-            catch (OverflowException)
-            {
-                return false;
-            }
         }
 
         // A register (Iced's AssemblerRegister*), a memory operand or a number (as decimal).

@@ -126,6 +126,20 @@ namespace Intel.DAL.Services.BreakManager
         }
 
         /// <summary>
+        /// The break of a name the node sees (its own list first); throws
+        /// BreakManInvalidBreakNameException when there is none and required is set, else gives null.
+        /// </summary>
+        public static Break Find(Node node, string name, bool required)
+        {
+            Break found = Visible(node).Select(s => s.Find(name)).FirstOrDefault(b => b != null);
+            if (found == null && required)
+            {
+                throw new BreakManInvalidBreakNameException(String.Format("'{0}' has no break named '{1}'.", node.Name, name));
+            }
+            return found;
+        }
+
+        /// <summary>
         /// Where a requested break goes: software, break-all and reset breaks to the platform's
         /// list, the others to the node's own.
         /// </summary>
@@ -226,12 +240,10 @@ namespace Intel.DAL.Services.BreakManager
         /// <inheritdoc/>
         public Break GetBreakByName(string breakName)
         {
-            Break found = _Find(breakName);
-            if (found == null)
+            lock (_Target.Lock)
             {
-                throw new BreakManInvalidBreakNameException(String.Format("'{0}' has no break named '{1}'.", _node.Name, breakName));
+                return BreakScopes.Find(_node, breakName, true);
             }
-            return found;
         }
 
         /// <inheritdoc/>
@@ -251,7 +263,7 @@ namespace Intel.DAL.Services.BreakManager
         {
             lock (_Target.Lock)
             {
-                return BreakScopes.Visible(_node).Select(s => s.Find(breakName)).FirstOrDefault(b => b != null);
+                return BreakScopes.Find(_node, breakName, false);
             }
         }
     }

@@ -168,8 +168,7 @@ namespace Intel.DAL.Services.Calibration
             {
                 throw new ArgumentNullException("deviceNode");
             }
-            Node physical = deviceNode is LNode ? ((LNode)deviceNode).Jtag : deviceNode;
-            PNodeDebugPort port = physical == null ? null : physical.FindAncestor<PNodeDebugPort>();
+            PNodeDebugPort port = TargetTopologyService.FindDebugPort(deviceNode);
             SimDebugPort simPort = port == null ? deviceNode.Topology.Target.DebugPort : port.SimDebugPort;
             return simPort.Calibration(interfaceType.ToString(), interfaceType == EDebugPortInterfaceType.eDebugPortInterfaceJtagTck);
         }

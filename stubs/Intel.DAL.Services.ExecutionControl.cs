@@ -59,16 +59,6 @@ namespace Intel.DAL.Services.ExecutionControl
     }
 
     /// <summary>
-    /// Instruction mode of a thread.
-    /// </summary>
-    public enum EUseMode
-    {
-        Use16,
-        Use32,
-        Use64,
-    }
-
-    /// <summary>
     /// Min-state levels every target has.
     /// </summary>
     public enum EMinStateLevelCommon

@@ -10,6 +10,7 @@ using System.Text;
 
 using Intel.Composite.Interface;
 using Intel.DAL.Builders;
+using Intel.DAL.Builders.MemAddr;
 using Intel.DAL.Services.TargetTopology;
 
 namespace Intel.DAL.Services.ExpressionEvaluator
@@ -208,22 +209,14 @@ namespace Intel.DAL.Services.ExpressionEvaluator
         }
     }
 
-    /// <summary>The elements of one array dimension, with its bounds.</summary>
+    /// <summary>The elements of one array dimension.</summary>
     public class SymbolArrayDimension
     {
-        /// <summary>Creates a dimension.</summary>
+        /// <summary>Creates a dimension; the evaluator shows only its values.</summary>
         public SymbolArrayDimension(int lowerBound, int upperBound, object[] values)
         {
-            LowerBound = lowerBound;
-            UpperBound = upperBound;
             Values = values;
         }
-
-        /// <summary>Lowest index.</summary>
-        public int LowerBound { get; private set; }
-
-        /// <summary>Highest index.</summary>
-        public int UpperBound { get; private set; }
 
         /// <summary>Element values (numbers or inner dimensions).</summary>
         public object[] Values { get; private set; }
@@ -265,10 +258,9 @@ namespace Intel.DAL.Services.ExpressionEvaluator
             this.address = address;
         }
 
-        /// <summary>Creates an array symbol.</summary>
+        /// <summary>Creates an array symbol; the evaluator reads an array as its address.</summary>
         public Symbol(string name, string baseType, SymbolArrayDimension dimension) : this(name, baseType, (SymbolValue)null)
         {
-            Dimension = dimension;
         }
 
         /// <summary>Symbol name.</summary>
@@ -282,9 +274,6 @@ namespace Intel.DAL.Services.ExpressionEvaluator
 
         /// <summary>Its value.</summary>
         public SymbolValue value { get; set; }
-
-        /// <summary>An array's elements; null for other symbols.</summary>
-        public SymbolArrayDimension Dimension { get; private set; }
     }
 
     #endregion
@@ -676,7 +665,7 @@ namespace Intel.DAL.Services.ExpressionEvaluator
                     }
                     offset += (ulong)type.Offset;
                 }
-                TargAddr address = _Moved(at.ToTargAddr(), offset);
+                TargAddr address = SimAddressing.WithOffset(at.ToTargAddr(), offset);
                 if (type.Kind == SymbolTypes.STRUCT)
                 {
                     return new Value { Address = address };
@@ -754,11 +743,11 @@ namespace Intel.DAL.Services.ExpressionEvaluator
             {
                 if (left.Address != null && right.Address == null)
                 {
-                    return new Value { Address = _Moved(left.Address, left.Address.Offset + right.Offset()) };
+                    return new Value { Address = SimAddressing.WithOffset(left.Address, left.Address.Offset + right.Offset()) };
                 }
                 if (right.Address != null && left.Address == null)
                 {
-                    return new Value { Address = _Moved(right.Address, right.Address.Offset + left.Offset()) };
+                    return new Value { Address = SimAddressing.WithOffset(right.Address, right.Address.Offset + left.Offset()) };
                 }
                 return new Value { Number = left.Offset() + right.Offset() };
             }
@@ -767,31 +756,9 @@ namespace Intel.DAL.Services.ExpressionEvaluator
             {
                 if (left.Address != null && right.Address == null)
                 {
-                    return new Value { Address = _Moved(left.Address, left.Address.Offset - right.Offset()) };
+                    return new Value { Address = SimAddressing.WithOffset(left.Address, left.Address.Offset - right.Offset()) };
                 }
                 return new Value { Number = left.Offset() - right.Offset() };
-            }
-
-            // A copy of an address of the same type at another offset.
-            private static TargAddr _Moved(TargAddr address, ulong offset)
-            {
-                TargAddr2FldVirtual twoField = address as TargAddr2FldVirtual;
-                TargAddr3FldVirtual threeField = address as TargAddr3FldVirtual;
-                TargAddr moved;
-                if (twoField != null)
-                {
-                    moved = new TargAddr2FldVirtual(twoField.SegSelector, offset);
-                }
-                else if (threeField != null)
-                {
-                    moved = new TargAddr3FldVirtual(threeField.LdtSelector, threeField.SegSelector, offset);
-                }
-                else
-                {
-                    moved = (TargAddr)Activator.CreateInstance(address.GetType(), offset);
-                }
-                moved.AccessType = address.AccessType;
-                return moved;
             }
 
             private static List<string> _Tokenize(string text)

@@ -116,27 +116,11 @@ namespace Intel.DAL.Services.Job
     /// </summary>
     public class JobService : IJobService, IJobServicePriviledged
     {
-        private int _lockCount;
-
         /// <summary>
         /// Built by the registry.
         /// </summary>
         public JobService(IServiceRegistry registry)
         {
-            Registry = registry;
-        }
-
-        /// <summary>
-        /// The host registry.
-        /// </summary>
-        public IServiceRegistry Registry { get; private set; }
-
-        /// <summary>
-        /// Whether a priority section is open.
-        /// </summary>
-        public bool IsLocked
-        {
-            get { return _lockCount > 0; }
         }
 
         /// <summary>
@@ -165,16 +149,18 @@ namespace Intel.DAL.Services.Job
             throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Marks nothing: priority jobs run as any other.
+        /// </summary>
         public void Lock()
         {
-            Interlocked.Increment(ref _lockCount);
         }
 
-        /// <inheritdoc/>
+        /// <summary>
+        /// Marks nothing: priority jobs run as any other.
+        /// </summary>
         public void UnLock()
         {
-            Interlocked.Decrement(ref _lockCount);
         }
 
         /// <inheritdoc/>
@@ -257,26 +243,22 @@ namespace Intel.DAL.Services.Job
         /// <inheritdoc/>
         public IExecutionReceipt WaitCompletion()
         {
-            try
-            {
-                _task.Wait();
-            }
-            catch (AggregateException e)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-            }
+            WaitCompletion(Timeout.Infinite);
             return this;
         }
 
         /// <inheritdoc/>
         public bool WaitCompletion(int timeout)
         {
-            if (!_task.Wait(TimeSpan.FromMilliseconds(timeout < 0 ? -1 : timeout)) && !_task.IsCompleted)
+            try
             {
-                return false;
+                return _task.Wait(Math.Max(timeout, Timeout.Infinite));
             }
-            WaitCompletion();
-            return true;
+            catch (AggregateException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         /// <inheritdoc/>

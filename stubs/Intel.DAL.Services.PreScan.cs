@@ -169,17 +169,8 @@ namespace Intel.DAL.Services.PreScan
             {
                 return found;
             }
-            SimTap tap = TapOf(node);
-            return tap != null && tap.PreScans.TryGetValue(name, out found) ? found : null;
-        }
-
-        /// <summary>
-        /// The simulated TAP of a TAP node, or of the JTAG node of a logical node; null otherwise.
-        /// </summary>
-        public static SimTap TapOf(Node node)
-        {
-            PNodeTap tap = node as PNodeTap ?? (node is LNode ? ((LNode)node).Jtag as PNodeTap : null);
-            return tap == null ? null : tap.SimTap;
+            PNodeTap tap = TargetTopologyService.FindTap(node);
+            return tap != null && tap.SimTap.PreScans.TryGetValue(name, out found) ? found : null;
         }
     }
 

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 
 using Intel.DAL.Builders;
 using Intel.DAL.Services.CommandsLibrary.Common;
@@ -18,20 +16,7 @@ namespace Tests
         // At 0xF000:0x100 (linear 0xF0100): nop; nop; nop; jmp $
         private static Library _Start()
         {
-            Library library = new Library();
-            library.Target.Memory.Write(0xF0100, new byte[] { 0x90, 0x90, 0x90, 0xEB, 0xFE });
-            library.Run("control SetRegister T0 eip 0x100");
-            return library;
-        }
-
-        private static bool _Until(Func<bool> condition)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!condition() && clock.ElapsedMilliseconds < 5000)
-            {
-                Thread.Sleep(5);
-            }
-            return condition();
+            return Library.WithCode(0x90, 0x90, 0x90, 0xEB, 0xFE);
         }
 
         [Fact]
@@ -91,7 +76,7 @@ namespace Tests
                 library.Run("execution Go T0");
                 Assert.Equal("True", library.Run("general Wait T0 5"));
                 Assert.Equal("0x00000102", library.Run("control GetRegister T0 eip"));
-                Assert.True(_Until(() => library.Printed.ToArray().Contains("break event: Message=[T0] Software break at 0xF000:0000000000000102")));
+                Assert.True(Library.Until(() => library.Printed.ToArray().Contains("break event: Message=[T0] Software break at 0xF000:0000000000000102")));
                 library.Run("execution Brdisable T0");
                 library.Run("execution BrEnableAll CG0 0xF0101L exe");
                 library.Run("control SetRegister T0 eip 0x100");

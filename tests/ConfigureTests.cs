@@ -83,7 +83,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 library.Run("configure InterestingDevices T0,T2");
-                Assert.Equal("T0\nT2", library.Run("configure InterestingDevices").Replace("\r", ""));
+                Assert.Equal("T0\nT2", library.RunLines("configure InterestingDevices"));
             }
         }
 
@@ -106,7 +106,7 @@ namespace Tests
                 // A 20 kHz TCK: a minscan of the 8-bit IR (2 TAPs in BYPASS) takes 29 clocks, 1.45 ms.
                 library.Target.DebugPort.TclkRate = 20000;
                 library.Target.DebugPort.HardwareID = 0xDEADBEEF;
-                string[] report = library.Run("perfdiag PerfReport 3").Replace("\r", "").Split('\n');
+                string[] report = library.RunLines("perfdiag PerfReport 3").Split('\n');
                 Assert.Equal("Target Connection: Stub (warning)", report[0]);
                 Assert.Equal("JTAG TCLK Rate: 20kHz (warning)", report[2]);
                 Assert.Matches(@"^Minscan Write Latency: [0-9.]+ms \(warning\)$", report[3]);

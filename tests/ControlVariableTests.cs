@@ -12,11 +12,6 @@ namespace Tests
     /// </summary>
     public class ControlVariableTests
     {
-        private static string Get(Library library, string line)
-        {
-            return library.Run(line).Replace("\r", "");
-        }
-
         [Fact]
         public void DefinitionsAreSortedOncePerNameAndScope()
         {
@@ -36,7 +31,7 @@ namespace Tests
             {
                 library.Run("control SetControlVariable asmmode use32");
                 library.Run("control SetControlVariable asmmode 2 T1");
-                Assert.Equal("[T0] 1\n[T1] 2\n[T2] 1\n[T3] 1\n", Get(library, "control GetControlVariable asmmode"));
+                Assert.Equal("[T0] 1\n[T1] 2\n[T2] 1\n[T3] 1\n", library.RunLines("control GetControlVariable asmmode"));
                 Assert.Equal("use64", library.Run("control GetControlVariableFormatted asmmode T1"));
             }
         }
@@ -47,7 +42,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 library.Run("control SetControlVariable debugprotect 1 T2");
-                Assert.Equal("[T0] 0\n[T1] 0\n[T2] 1\n[T3] 0\n", Get(library, "control GetControlVariable debugprotect"));
+                Assert.Equal("[T0] 0\n[T1] 0\n[T2] 1\n[T3] 0\n", library.RunLines("control GetControlVariable debugprotect"));
                 Assert.Equal("True", library.Run("control GetControlVariableFormatted debugprotect T2"));
                 library.Run("control SetControlVariable debugprotect off");
                 Assert.Equal("0", library.Run("control GetControlVariable debugprotect T2"));
@@ -61,7 +56,7 @@ namespace Tests
             {
                 library.Run("control SetControlVariable vmexitbreak softint|extint");
                 Assert.Equal("softint | extint", library.Run("control GetControlVariableFormatted vmexitbreak T0"));
-                Assert.StartsWith("[T0] 0x0000000000000003\n", Get(library, "control GetControlVariable vmexitbreak"));
+                Assert.StartsWith("[T0] 0x0000000000000003\n", library.RunLines("control GetControlVariable vmexitbreak"));
             }
         }
 
@@ -73,7 +68,7 @@ namespace Tests
                 library.Run("control SetControlVariable resetbreak break");
                 library.Run("control SetControlVariable initbreak restart T2");
                 library.Run("control SetControlVariable internalresetbreak break T1");
-                Assert.Equal("[T0] 1 (hardware ID: 0x00000001)", Get(library, "control GetControlVariable resetbreak").Split('\n')[0]);
+                Assert.Equal("[T0] 1 (hardware ID: 0x00000001)", library.RunLines("control GetControlVariable resetbreak").Split('\n')[0]);
                 Assert.Equal("[T2] restart ", library.Run("control GetControlVariableFormatted initbreak T2"));
                 Assert.Equal("1", library.Run("control GetControlVariable internalresetbreak T1"));
             }
@@ -98,7 +93,7 @@ namespace Tests
             {
                 library.Control.SetControlVariable("keepprobemoderedirectionset", "[T0] 1\n[T1] 0\n[T2] on\n[T3] off");
                 library.Run("control SetControlVariable stepintoexception true T1");
-                Assert.Equal("[T0] True \n[T1] False \n[T2] True \n[T3] False \n", Get(library, "control GetControlVariable keepprobemoderedirectionset"));
+                Assert.Equal("[T0] True \n[T1] False \n[T2] True \n[T3] False \n", library.RunLines("control GetControlVariable keepprobemoderedirectionset"));
                 Assert.Equal("True", library.Run("control GetControlVariable stepintoexception T1"));
                 Assert.Equal("False", library.Run("control GetControlVariable stepintoexception T0"));
             }
@@ -113,7 +108,7 @@ namespace Tests
                 library.Run("execution Halt T0");
                 Assert.Equal("10", library.Run("control GetControlVariable brkstatus T0"));
                 Assert.StartsWith("Halt Command break at 0xF000:", library.Run("control GetControlVariable cause T0"));
-                Assert.StartsWith("[T0] (0x000a) Halt Command", Get(library, "control GetControlVariableFormatted brkstatus"));
+                Assert.StartsWith("[T0] (0x000a) Halt Command", library.RunLines("control GetControlVariableFormatted brkstatus"));
             }
         }
 
@@ -127,7 +122,7 @@ namespace Tests
                 library.Run("execution Go T1");
                 Assert.Equal("1", library.Run("control GetControlVariable isrunning T1"));
                 Assert.Equal("0", library.Run("control GetControlVariable ishalted"));
-                Assert.Equal("[T0] False\n[T1] True\n[T2] False\n[T3] False\n", Get(library, "control GetControlVariableFormatted isrunning CG0"));
+                Assert.Equal("[T0] False\n[T1] True\n[T2] False\n[T3] False\n", library.RunLines("control GetControlVariableFormatted isrunning CG0"));
                 Assert.Equal("1", library.Run("control GetControlVariable isenabled T1"));
             }
         }
@@ -163,10 +158,10 @@ namespace Tests
                 library.Run("control SetControlVariable minstatelevelcurrent min T1");
                 library.Run("control SetControlVariable minstatelevel max");
                 library.Run("control SetControlVariable savestateondemand true");
-                Assert.Equal("[T1] Level0\n", Get(library, "control GetControlVariable minstatelevelcurrent T1"));
-                Assert.Equal("[T0] Level2\n", Get(library, "control GetControlVariable minstatelevelcurrent T0"));
-                Assert.Equal("[T2] max\n", Get(library, "control GetControlVariable minstatelevel T2"));
-                Assert.Equal("[T3] True\n", Get(library, "control GetControlVariable savestateondemand T3"));
+                Assert.Equal("[T1] Level0\n", library.RunLines("control GetControlVariable minstatelevelcurrent T1"));
+                Assert.Equal("[T0] Level2\n", library.RunLines("control GetControlVariable minstatelevelcurrent T0"));
+                Assert.Equal("[T2] max\n", library.RunLines("control GetControlVariable minstatelevel T2"));
+                Assert.Equal("[T3] True\n", library.RunLines("control GetControlVariable savestateondemand T3"));
                 Assert.Contains("Level1, 1, MSR", library.Run("control GetControlVariable minstates T0"));
             }
         }

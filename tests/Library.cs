@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
 
 using Example;
 using Intel.DAL.Services.CommandsLibrary.Private.DalCommands;
@@ -32,6 +34,36 @@ namespace Tests
         public string Run(string line)
         {
             return Shell.Execute(line);
+        }
+
+        /// <summary>Runs a typed command; its output with "\n" line ends.</summary>
+        public string RunLines(string line)
+        {
+            return Run(line).Replace("\r", "");
+        }
+
+        /// <summary>
+        /// A library whose T0 stands at 0xF000:0x100 (linear 0xF0100), where the code is written.
+        /// </summary>
+        public static Library WithCode(params byte[] code)
+        {
+            Library library = new Library();
+            library.Target.Memory.Write(0xF0100, code);
+            library.Run("control SetRegister T0 eip 0x100");
+            return library;
+        }
+
+        /// <summary>
+        /// Waits up to 5 s for a condition that events on the host's worker thread make true.
+        /// </summary>
+        public static bool Until(Func<bool> condition)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            while (!condition() && clock.ElapsedMilliseconds < 5000)
+            {
+                Thread.Sleep(5);
+            }
+            return condition();
         }
 
         public void Dispose()

@@ -60,10 +60,10 @@ namespace Tests
                 Assert.Equal("0x0000000000000000", library.Run("general Msr T0 0x174"));
                 Assert.Equal("ok", library.Run("general Msrs T2 0x175,0x176 0x11,0x22"));
                 Assert.Equal("0x0000000000000022\n0x0000000000000011",
-                             library.Run("general Msrs T2 0x176,0x175").Replace("\r", ""));
+                             library.RunLines("general Msrs T2 0x176,0x175"));
                 Assert.Equal("ok", library.Run("general Msrall 0x175 0x99"));
                 Assert.Equal("[T0] 0x00000000fee00900\n[T1] 0x00000000fee00800\n[T2] 0x00000000fee00800\n[T3] 0x00000000fee00800\n",
-                             library.Run("general Msrall 0x1b").Replace("\r", ""));
+                             library.RunLines("general Msrall 0x1b"));
                 Assert.Equal("0x0000000000000099", library.Run("general Msr T3 0x175"));
             }
         }

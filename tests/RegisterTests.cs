@@ -92,7 +92,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                Assert.Equal("Name=crb, Access=ReadWrite\nName=fuse, Access=ReadOnly", library.Run("control GetFunctionDefinitions T0").Replace("\r", ""));
+                Assert.Equal("Name=crb, Access=ReadWrite\nName=fuse, Access=ReadOnly", library.RunLines("control GetFunctionDefinitions T0"));
             }
         }
 
@@ -123,7 +123,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 library.Run("control SetRegister T0 cs 0x10");
-                Assert.Equal("csas = 0x0010\ncsas.cs = 0x0010\n", library.Run("general Display T0 csas").Replace("\r", ""));
+                Assert.Equal("csas = 0x0010\ncsas.cs = 0x0010\n", library.RunLines("general Display T0 csas"));
                 Assert.Contains("PwrGood = 0x1", library.Run("general Display UC0 Pins"));
             }
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,25 +17,7 @@ namespace Tests
 
         private static Library _Start()
         {
-            Library library = new Library();
-            library.Target.Memory.Write(0xF0100, _program);
-            library.Run("control SetRegister T0 eip 0x100");
-            return library;
-        }
-
-        // Events come on the host's worker thread: wait for them a little.
-        private static bool _Until(Func<bool> condition)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.ElapsedMilliseconds > 5000)
-                {
-                    return false;
-                }
-                Thread.Sleep(5);
-            }
-            return true;
+            return Library.WithCode(_program);
         }
 
         [Fact]
@@ -72,7 +53,7 @@ namespace Tests
                 Assert.Equal("ok", library.Run("execution Go T0 0xF0103L CALL"));
                 Assert.Equal("True", library.Run("general Wait T0 5"));
                 Assert.Equal("0x00000103", library.Run("control GetRegister T0 eip"));
-                Assert.True(_Until(() => library.Run("execution GetBreakpointCount T0") == "0"));
+                Assert.True(Library.Until(() => library.Run("execution GetBreakpointCount T0") == "0"));
             }
         }
 
@@ -85,7 +66,7 @@ namespace Tests
                 Assert.Equal("ok", library.Run("execution Go T0 0xF0109L ANY"));
                 Assert.Equal("True", library.Run("general Wait T0 5"));
                 Assert.Equal("0x00000109", library.Run("control GetRegister T0 eip"));
-                Assert.True(_Until(() => library.Run("execution Brget").Contains("0xF0200L exe global")));
+                Assert.True(Library.Until(() => library.Run("execution Brget").Contains("0xF0200L exe global")));
             }
         }
 
@@ -108,8 +89,8 @@ namespace Tests
             {
                 library.Run("execution Go T0");
                 library.Run("execution Halt T0");
-                Assert.True(_Until(() => library.Printed.ToArray().Contains("run control event: iEvent=1, iDebugPort=0, iScanChain=0, iDeviceID=1")));
-                Assert.True(_Until(() => library.Printed.ToArray().Any(p => p.StartsWith("break event: Message=[T0] Halt Command break at 0xF000:"))));
+                Assert.True(Library.Until(() => library.Printed.ToArray().Contains("run control event: iEvent=1, iDebugPort=0, iScanChain=0, iDeviceID=1")));
+                Assert.True(Library.Until(() => library.Printed.ToArray().Any(p => p.StartsWith("break event: Message=[T0] Halt Command break at 0xF000:"))));
             }
         }
 

@@ -54,7 +54,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                Assert.Equal("0x0000000000\ncontinuity = Continuous", library.Run("scan Autoscandr T0 0x11").Replace("\r", ""));
+                Assert.Equal("0x0000000000\ncontinuity = Continuous", library.RunLines("scan Autoscandr T0 0x11"));
                 Assert.Equal("0x0a0b1013", library.Run("scan AutoscandrRaw T2 2"));
             }
         }

@@ -30,7 +30,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                Assert.Equal("T0\nT1\nT2\nT3", library.Run("control GetThreads").Replace("\r", ""));
+                Assert.Equal("T0\nT1\nT2\nT3", library.RunLines("control GetThreads"));
                 Assert.Equal("UC0", library.Run("control GetUncores"));
                 Assert.Equal("DebugPort1", library.Run("control GetDebugPortForDevice T2"));
                 Assert.Equal("T2", library.Run("control GetDeviceNodeForID 3"));
@@ -46,7 +46,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 Assert.Equal(4, library.Control.GetGlobalContextThreads().Length);
-                Assert.Equal("C0\nC1", library.Run("control GetGlobalContextCores").Replace("\r", ""));
+                Assert.Equal("C0\nC1", library.RunLines("control GetGlobalContextCores"));
                 library.Target.Cores[1].Threads[1].Enabled = false;
                 Assert.Equal(3, library.Control.GetGlobalContextEnabledThreads().Length);
             }

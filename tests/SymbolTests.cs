@@ -73,7 +73,7 @@ namespace Tests
         {
             using (Library library = _InLeaf())
             {
-                Assert.Equal("leaf - in sym.c at Line: 8\nmain - in sym.c at Line: 12\n", library.Run("sourcedebug Calls T0").Replace("\r", ""));
+                Assert.Equal("leaf - in sym.c at Line: 8\nmain - in sym.c at Line: 12\n", library.RunLines("sourcedebug Calls T0"));
             }
         }
 

@@ -44,9 +44,9 @@ namespace Tests
             {
                 library.Target.Cores[0].Threads[0].EnterVmx(SimVmxMode.Root, 0x5000);
                 Assert.Equal("error = 0x00000000", library.Run("vmcs Vmcswrite T0 0x4002 0x123456789"));
-                Assert.Equal("error = 0x00000000\n0x00000000", library.Run("vmcs Vmcswrite T0 0x6820,0x0800 0x2,0x10").Replace("\r", ""));
-                Assert.Equal("data = 0x23456789\nerror = 0x00000000", library.Run("vmcs Vmcsread T0 0x4002").Replace("\r", ""));
-                Assert.StartsWith("data = 0x0000000000000002\n0x0010", library.Run("vmcs Vmcsread T0 0x6820,0x0800").Replace("\r", ""));
+                Assert.Equal("error = 0x00000000\n0x00000000", library.RunLines("vmcs Vmcswrite T0 0x6820,0x0800 0x2,0x10"));
+                Assert.Equal("data = 0x23456789\nerror = 0x00000000", library.RunLines("vmcs Vmcsread T0 0x4002"));
+                Assert.StartsWith("data = 0x0000000000000002\n0x0010", library.RunLines("vmcs Vmcsread T0 0x6820,0x0800"));
             }
         }
 
@@ -56,7 +56,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 SimThread thread = library.Target.Cores[0].Threads[0];
-                Assert.Equal("data = 0x0000000000000000\nerror = 0x00001fe3", library.Run("vmcs Vmcsread T0 0x4002").Replace("\r", ""));
+                Assert.Equal("data = 0x0000000000000000\nerror = 0x00001fe3", library.RunLines("vmcs Vmcsread T0 0x4002"));
                 thread.EnterVmx(SimVmxMode.Root, 0x5000);
                 Assert.Equal("error = 0x00001fe1", library.Run("vmcs Vmcswrite T0 0x8002 0x1"));
                 thread.Halted = false;
