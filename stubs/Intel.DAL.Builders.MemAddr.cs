@@ -210,19 +210,19 @@ namespace Intel.DAL.Builders.MemAddr
         public static byte[] Read(SimThread thread, TargAddr address, long count)
         {
             List<byte> bytes = new List<byte>();
-            ulong start = IsPhysical(address) ? address.Offset : Linear(thread, address);
             ulong top = thread.Target.MemoryTop;
-            while (bytes.Count < count)
+            foreach ((ulong physical, int _, int length) in _Pages(thread, address, count))
             {
-                ulong at = start + (ulong)bytes.Count;
-                ulong physical = IsPhysical(address) ? at : thread.LinearToPhysical(at);
                 if (physical > top)
                 {
                     break;
                 }
-                long n = Math.Min(count - bytes.Count, 0x1000 - (long)(at & 0xFFF));
-                n = (long)Math.Min((ulong)n, top - physical + 1);
-                bytes.AddRange(thread.Target.Memory.Read(physical, (int)n));
+                int n = (int)Math.Min((ulong)length, top - physical + 1);
+                bytes.AddRange(thread.Target.Memory.Read(physical, n));
+                if (n < length)
+                {
+                    break;
+                }
             }
             return bytes.ToArray();
         }
@@ -233,20 +233,30 @@ namespace Intel.DAL.Builders.MemAddr
         /// </summary>
         public static void Write(SimThread thread, TargAddr address, byte[] data)
         {
-            ulong start = IsPhysical(address) ? address.Offset : Linear(thread, address);
-            for (int done = 0; done < data.Length;)
+            foreach ((ulong physical, int start, int length) in _Pages(thread, address, data.Length))
             {
-                ulong at = start + (ulong)done;
-                ulong physical = IsPhysical(address) ? at : thread.LinearToPhysical(at);
-                int n = (int)Math.Min(data.Length - done, 0x1000 - (long)(at & 0xFFF));
-                if (physical + (ulong)n - 1 > thread.Target.MemoryTop)
+                if (physical + (ulong)length - 1 > thread.Target.MemoryTop)
                 {
                     throw new BuilderException(String.Format("Physical address 0x{0:x} is above the top of memory", physical));
                 }
-                byte[] part = new byte[n];
-                Array.Copy(data, done, part, 0, n);
+                byte[] part = new byte[length];
+                Array.Copy(data, start, part, 0, length);
                 thread.Target.Memory.Write(physical, part, thread.Core);
-                done += n;
+            }
+        }
+
+        // The pieces of count bytes at an address that each lie in one page: the physical address
+        // of the piece, where it starts in the bytes and its length.
+        private static IEnumerable<(ulong, int, int)> _Pages(SimThread thread, TargAddr address, long count)
+        {
+            bool physical = IsPhysical(address);
+            ulong first = physical ? address.Offset : Linear(thread, address);
+            for (long done = 0; done < count;)
+            {
+                ulong at = first + (ulong)done;
+                int length = (int)Math.Min(count - done, 0x1000 - (long)(at & 0xFFF));
+                yield return (physical ? at : thread.LinearToPhysical(at), (int)done, length);
+                done += length;
             }
         }
     }

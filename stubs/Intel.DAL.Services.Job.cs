@@ -116,6 +116,9 @@ namespace Intel.DAL.Services.Job
     /// </summary>
     public class JobService : IJobService, IJobServicePriviledged
     {
+        // The constructor (taking the procedure) of the builder class of each builder interface.
+        private static readonly ConcurrentDictionary<Type, ConstructorInfo> _builders = new ConcurrentDictionary<Type, ConstructorInfo>();
+
         /// <summary>
         /// Built by the registry.
         /// </summary>
@@ -138,15 +141,14 @@ namespace Intel.DAL.Services.Job
         /// <inheritdoc/>
         public T GetBuilder<T>(IProcedure main)
         {
-            foreach (Type type in typeof(JobService).Assembly.GetTypes().Where(t => !t.IsAbstract && typeof(T).IsAssignableFrom(t)))
+            ConstructorInfo ctor = _builders.GetOrAdd(typeof(T), builder => typeof(JobService).Assembly.GetTypes()
+                .Where(t => !t.IsAbstract && builder.IsAssignableFrom(t))
+                .Select(t => t.GetConstructor(new[] { typeof(Procedure) })).FirstOrDefault(c => c != null));
+            if (ctor == null)
             {
-                ConstructorInfo ctor = type.GetConstructor(new[] { typeof(Procedure) });
-                if (ctor != null)
-                {
-                    return (T)ctor.Invoke(new object[] { (Procedure)main });
-                }
+                throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
             }
-            throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
+            return (T)ctor.Invoke(new object[] { (Procedure)main });
         }
 
         /// <summary>

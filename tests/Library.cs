@@ -66,9 +66,11 @@ namespace Tests
             return condition();
         }
 
+        /// <summary>Stops the library, then the threads a test left running.</summary>
         public void Dispose()
         {
             Control.Terminate();
+            Target.Halt(Target.Threads);
         }
     }
 }

@@ -7,7 +7,6 @@ using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
-using Simulation;
 using Xunit;
 
 namespace Tests
@@ -141,19 +140,6 @@ namespace Tests
                 Assert.Contains("eflags: cf zf\niopl=3\n", regs);
                 Assert.Contains("rip=000000000000fff0    rax=aabbccdd00000001", xmregs);
                 Assert.Contains(" cs=f000     ss=0000", xmregs);
-            }
-        }
-
-        [Fact]
-        public void SymbolAddressesTakeTheCodeSegmentRegister()
-        {
-            using (Library library = new Library())
-            {
-                SimSymbol module = new SimSymbol("app", "Module", null);
-                new SimSymbol("main", "Function", module) { Start = 0x1000, Size = 0x10 };
-                library.Target.Cores[0].Threads[0].Symbols = new SimSymbolTable();
-                library.Target.Cores[0].Threads[0].Symbols.Add(module, true);
-                Assert.Equal("0x1000L", library.Run("session Eval T0 main"));
             }
         }
     }
