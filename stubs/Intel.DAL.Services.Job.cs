@@ -116,6 +116,9 @@ namespace Intel.DAL.Services.Job
     /// </summary>
     public class JobService : IJobService, IJobServicePriviledged
     {
+        // The constructor (taking the procedure) of the builder class of each builder interface.
+        private static readonly ConcurrentDictionary<Type, ConstructorInfo> _builders = new ConcurrentDictionary<Type, ConstructorInfo>();
+
         /// <summary>
         /// Built by the registry.
         /// </summary>
@@ -138,26 +141,25 @@ namespace Intel.DAL.Services.Job
         /// <inheritdoc/>
         public T GetBuilder<T>(IProcedure main)
         {
-            foreach (Type type in typeof(JobService).Assembly.GetTypes().Where(t => !t.IsAbstract && typeof(T).IsAssignableFrom(t)))
+            ConstructorInfo ctor = _builders.GetOrAdd(typeof(T), builder => typeof(JobService).Assembly.GetTypes()
+                .Where(t => !t.IsAbstract && builder.IsAssignableFrom(t))
+                .Select(t => t.GetConstructor(new[] { typeof(Procedure) })).FirstOrDefault(c => c != null));
+            if (ctor == null)
             {
-                ConstructorInfo ctor = type.GetConstructor(new[] { typeof(Procedure) });
-                if (ctor != null)
-                {
-                    return (T)ctor.Invoke(new object[] { (Procedure)main });
-                }
+                throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
             }
-            throw new ServiceRegistryException(String.Format("No builder {0}", typeof(T).Name));
+            return (T)ctor.Invoke(new object[] { (Procedure)main });
         }
 
         /// <summary>
-        /// Nothing to do: jobs here run one after another, priority jobs included.
+        /// Marks nothing: priority jobs run as any other.
         /// </summary>
         public void Lock()
         {
         }
 
         /// <summary>
-        /// Nothing to do (see Lock).
+        /// Marks nothing: priority jobs run as any other.
         /// </summary>
         public void UnLock()
         {
@@ -243,26 +245,22 @@ namespace Intel.DAL.Services.Job
         /// <inheritdoc/>
         public IExecutionReceipt WaitCompletion()
         {
-            try
-            {
-                _task.Wait();
-            }
-            catch (AggregateException e)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-            }
+            WaitCompletion(Timeout.Infinite);
             return this;
         }
 
         /// <inheritdoc/>
         public bool WaitCompletion(int timeout)
         {
-            if (!_task.Wait(TimeSpan.FromMilliseconds(timeout < 0 ? -1 : timeout)) && !_task.IsCompleted)
+            try
             {
-                return false;
+                return _task.Wait(Math.Max(timeout, Timeout.Infinite));
             }
-            WaitCompletion();
-            return true;
+            catch (AggregateException e)
+            {
+                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                throw;
+            }
         }
 
         /// <inheritdoc/>

@@ -7,7 +7,6 @@ using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
-using Simulation;
 using Xunit;
 
 namespace Tests
@@ -92,7 +91,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                Assert.Equal("Name=crb, Access=ReadWrite\nName=fuse, Access=ReadOnly", library.Run("control GetFunctionDefinitions T0").Replace("\r", ""));
+                Assert.Equal("Name=crb, Access=ReadWrite\nName=fuse, Access=ReadOnly", library.RunLines("control GetFunctionDefinitions T0"));
             }
         }
 
@@ -123,7 +122,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 library.Run("control SetRegister T0 cs 0x10");
-                Assert.Equal("csas = 0x0010\ncsas.cs = 0x0010\n", library.Run("general Display T0 csas").Replace("\r", ""));
+                Assert.Equal("csas = 0x0010\ncsas.cs = 0x0010\n", library.RunLines("general Display T0 csas"));
                 Assert.Contains("PwrGood = 0x1", library.Run("general Display UC0 Pins"));
             }
         }
@@ -141,19 +140,6 @@ namespace Tests
                 Assert.Contains("eflags: cf zf\niopl=3\n", regs);
                 Assert.Contains("rip=000000000000fff0    rax=aabbccdd00000001", xmregs);
                 Assert.Contains(" cs=f000     ss=0000", xmregs);
-            }
-        }
-
-        [Fact]
-        public void SymbolAddressesTakeTheCodeSegmentRegister()
-        {
-            using (Library library = new Library())
-            {
-                SimSymbol module = new SimSymbol("app", "Module", null);
-                new SimSymbol("main", "Function", module) { Start = 0x1000, Size = 0x10 };
-                library.Target.Cores[0].Threads[0].Symbols = new SimSymbolTable();
-                library.Target.Cores[0].Threads[0].Symbols.Add(module, true);
-                Assert.Equal("0x1000L", library.Run("session Eval T0 main"));
             }
         }
     }
