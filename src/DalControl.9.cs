@@ -723,11 +723,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         {
             LNodeCore[] cores = new LNodeCore[0];
             HashSet<LNodeCore> coresListing = new HashSet<LNodeCore>();
-            HashSet<string> coreGroupsSelected = new HashSet<string>();
-            foreach (string coreGroup in CoreGroupsControlVariable)
-            {
-                coreGroupsSelected.Add(coreGroup);
-            }
 
             _AcquireDevicesReaderLock("Get list of LNodeCore objects by Global Context");
 
