@@ -21,7 +21,8 @@ namespace Example
         {
             ServiceRegistry registry = StandInHost.CreateRegistry(target);
             new CommandsLibraryModule(registry).Initialize();
-            DalControl control = (DalControl)registry.GetService<IServiceCommandsLibrary>();
+            IServiceCommandsLibrary library = registry.GetService<IServiceCommandsLibrary>();
+            DalControl control = (DalControl)library;
             IEventBroker broker = registry.GetService<IEventBroker>();
             broker.GetEventByDiscriminatorInstance<BreakEventTopic, ICmdLibControl>(control).Subscribe(e => print("break event: " + CommandShell.Format(e)));
             broker.GetEventByDiscriminatorInstance<RunControlEventTopic, ICmdLibControl>(control).Subscribe(e => print("run control event: " + CommandShell.Format(e)));
@@ -29,7 +30,7 @@ namespace Example
             broker.GetEventByDiscriminatorInstance<ErrorEventTopic, ICmdLibControl>(control).Subscribe(e => print("error event: " + CommandShell.Format(e)));
             broker.GetEventByDiscriminatorInstance<ReconfigEventTopic, ICmdLibControl>(control).Subscribe(e => print("reconfig event: " + CommandShell.Format(e)));
             broker.GetEvent<MessageEvent>().Subscribe(message => print("message: " + message));
-            control.Initialize();
+            library.Initialize();
             return control;
         }
 
