@@ -1095,6 +1095,16 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             ),
 
             new ControlVariableDefinition(
+            "num_devices",
+            ControlVariableDefinition.ValueKind.UINT32,
+            ControlVariableDefinition.ValueKind.NONE,
+            RO, NONE, RO,
+            "The total number of devices.  Read-only\n" +
+            "  Options: \n" +
+            "    None.\n"
+            ),
+
+            new ControlVariableDefinition(
             "num_i2c_devices",
             ControlVariableDefinition.ValueKind.UINT32,
             ControlVariableDefinition.ValueKind.NONE,

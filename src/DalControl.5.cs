@@ -630,7 +630,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 IBuilderBreakManager bbBreakMgr = jobService.GetBuilder<IBuilderBreakManager>(bbJob.Main);
                 RedirectionBreak rBreak = new RedirectionBreak(_ControlVariableToBreakName["initbreak"]);
                 EBreakAction? action = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString());
-                rBreak.Action = action ?? throw new CommandsErrorException(string.Format("'{0}' is not a valid option for initbreak.", value));
+                if (!action.HasValue)
+                {
+                    throw new CommandsErrorException(string.Format("'{0}' is not a valid option for initbreak.", value));
+                }
+                rBreak.Action = action.Value;
                 // The log call builds its string by concatenation, so the text is formed even when
                 // debug logging is off.
                 _log.DebugFormat("SetupInitBreak1 - BreakValue:" + rBreak.BreakValue);

@@ -182,7 +182,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 	    IBuilderBreakManager builder = service.GetBuilder<IBuilderBreakManager>(job.Main);
 
             RedirectionBreak resetBreakbreak = new RedirectionBreak(_ControlVariableToBreakName["resetbreak"]);
-            resetBreakbreak.Action = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString()) ?? throw new CommandsErrorException(string.Format("'{0}' is not a valid option for resetbreak.", value));
+            EBreakAction? resetAction = ControlVariableHelpers._GetResetBreakTypeByAlias(value.ToString());
+            if (!resetAction.HasValue)
+            {
+                throw new CommandsErrorException(string.Format("'{0}' is not a valid option for resetbreak.", value));
+            }
+            resetBreakbreak.Action = resetAction.Value;
             builder.RequestBreak((Intel.DAL.Builders.Break)resetBreakbreak);
 
             List<Node> nodes = new List<Node>();

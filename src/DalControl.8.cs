@@ -43,7 +43,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         private List<GNodeCoreGroup> _coreGroupsActive = new List<GNodeCoreGroup>();
 
         private object _currentJobReceiptLock = new object();
-        private EventWaitHandle _reconfigDoneEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
+        private EventWaitHandle _reconfigDoneEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
         private EventWaitHandle _reconfigStartEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
         private EventWaitHandle _powerLossEvent = new EventWaitHandle(false, EventResetMode.AutoReset);
         private EventWaitHandle _powerRestoreEvent = new EventWaitHandle(false, EventResetMode.AutoReset);

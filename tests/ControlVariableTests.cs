@@ -18,9 +18,9 @@ namespace Tests
             using (Library library = new Library())
             {
                 ControlVariableDefinition[] definitions = library.Control.ControlVariableDefinitions;
-                Assert.Equal(66, definitions.Length);
+                Assert.Equal(67, definitions.Length);
                 Assert.Equal(definitions.OrderBy(d => d, Comparer<ControlVariableDefinition>.Default), definitions);
-                Assert.Equal(66, definitions.Select(d => d.Name + "/" + d.Scope).Distinct().Count());
+                Assert.Equal(67, definitions.Select(d => d.Name + "/" + d.Scope).Distinct().Count());
             }
         }
 
@@ -226,6 +226,8 @@ namespace Tests
                 library.Run("configure Forcereconfig");
                 Assert.Equal("1", library.Run("control GetControlVariable devicetreeindicator"));
                 Assert.Equal("False", library.Run("control GetControlVariable reconfiginprogress"));
+                Assert.Equal("True", library.Run("control WaitForReconfigToComplete 1000"));
+                Assert.Equal("True", library.Run("general Wait eReconfigDone 1"));
             }
         }
 
@@ -252,6 +254,8 @@ namespace Tests
                 Assert.Equal("3", library.Run("control GetControlVariable num_activeprocessors"));
                 Assert.Equal("5", library.Run("control GetControlVariable num_jtag_devices"));
                 Assert.Equal("0", library.Run("control GetControlVariable num_i2c_devices"));
+                Assert.Equal("5", library.Run("control GetControlVariable num_devices"));
+                Assert.Equal("error: The control variable 'num_devices' is read-only.", library.Run("control SetControlVariable num_devices 1"));
                 Assert.Equal("True", library.Run("control GetControlVariable targpower"));
             }
         }
