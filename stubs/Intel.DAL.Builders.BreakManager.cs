@@ -93,6 +93,14 @@ namespace Intel.DAL.Builders.BreakManager
                     hardware.DebugRegister = _ChooseDebugRegister(thread, hardware);
                 }
                 scope.Put(_break);
+                if (scope == context.Target.PlatformBreaks && _break is RedirectionBreak)
+                {
+                    // A reset break for the whole platform replaces those single threads were given.
+                    foreach (SimThread thread in context.Target.Threads)
+                    {
+                        thread.Breaks.Remove(_break.Name);
+                    }
+                }
             }
         }
 

@@ -41,7 +41,8 @@ namespace Intel.DAL.Services.AsmDasm
     {
         /// <summary>
         /// Encodes the instructions one after the other; branch targets count from the start of
-        /// the block. Text that does not assemble gives an empty value (BitSize 0).
+        /// the block; text without instructions gives an empty value (BitSize 0). Text that does
+        /// not assemble throws, with the assembler's message.
         /// </summary>
         BitData Assemble(EInstrType instrType, List<string> instructionsList);
 
@@ -99,28 +100,19 @@ namespace Intel.DAL.Services.AsmDasm
         /// <inheritdoc/>
         public BitData Assemble(EInstrType instrType, List<string> instructionsList)
         {
-            try
+            Assembler assembler = new Assembler(_Bitness(instrType));
+            foreach (string line in instructionsList)
             {
-                Assembler assembler = new Assembler(_Bitness(instrType));
-                foreach (string line in instructionsList)
-                {
-                    _Emit(assembler, line);
-                }
-                if (assembler.Instructions.Count == 0)
-                {
-                    return new BitData();
-                }
-                MemoryStream stream = new MemoryStream();
-                assembler.Assemble(new StreamCodeWriter(stream), 0);
-                byte[] bytes = stream.ToArray();
-                return new BitData(bytes.Length * 8, bytes);
+                _Emit(assembler, line);
             }
-            catch (Exception)
+            if (assembler.Instructions.Count == 0)
             {
-                // Unknown mnemonics, operands the instruction does not take and unreadable text
-                // all give no bytes, which the caller reads as a failure.
                 return new BitData();
             }
+            MemoryStream stream = new MemoryStream();
+            assembler.Assemble(new StreamCodeWriter(stream), 0);
+            byte[] bytes = stream.ToArray();
+            return new BitData(bytes.Length * 8, bytes);
         }
 
         private static int _Bitness(EInstrType instrType)
@@ -167,7 +159,7 @@ namespace Intel.DAL.Services.AsmDasm
                 object[] arguments = _Arguments(method.GetParameters(), operands);
                 if (arguments != null)
                 {
-                    method.Invoke(assembler, arguments);
+                    method.Invoke(assembler, BindingFlags.DoNotWrapExceptions, null, arguments, null);
                     return;
                 }
             }
@@ -292,7 +284,7 @@ namespace Intel.DAL.Services.AsmDasm
             {
                 throw new FormatException("Unsupported memory operand");
             }
-            return method.Invoke(null, new[] { left, right });
+            return method.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new[] { left, right }, null);
         }
 
         // "0x1f", "1fh" (hex) or "31" (decimal), with an optional sign.

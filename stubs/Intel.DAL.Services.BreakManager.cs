@@ -98,9 +98,6 @@ namespace Intel.DAL.Services.BreakManager
     /// </summary>
     internal static class BreakScopes
     {
-        // Breaks of the whole platform, whatever node asks for them.
-        private static readonly string[] _platformNames = { "BREAKALL", "RESETBREAK" };
-
         /// <summary>
         /// The node's own list: a thread's or the uncore's; the platform's for other nodes.
         /// </summary>
@@ -140,12 +137,13 @@ namespace Intel.DAL.Services.BreakManager
         }
 
         /// <summary>
-        /// Where a requested break goes: software, break-all and reset breaks to the platform's
-        /// list, the others to the node's own.
+        /// Where a requested break goes: software and break-all breaks to the platform's list, a
+        /// reset break to the platform's unless a thread asks for it, the others to the node's own.
         /// </summary>
         public static SimBreakScope ForRequest(Node node, Break rBreak)
         {
-            bool platform = rBreak is SoftwareBreak || rBreak is BreakAllBreak || _platformNames.Contains(rBreak.Name, StringComparer.OrdinalIgnoreCase);
+            bool reset = String.Equals(rBreak.Name, "RESETBREAK", StringComparison.OrdinalIgnoreCase);
+            bool platform = rBreak is SoftwareBreak || rBreak is BreakAllBreak || (reset && !(node is LNodeThread));
             return platform ? node.Topology.Target.PlatformBreaks : Own(node);
         }
     }

@@ -285,13 +285,26 @@ namespace Intel.DAL.Services.Job
         {
             try
             {
+                int running = 0;
                 foreach (Node device in devices)
                 {
                     OperationContext context = new OperationContext(device, _root, _cancel.Token);
-                    foreach (Operation operation in operations)
+                    try
                     {
-                        context.ThrowIfCanceled();
-                        operation.Run(context);
+                        foreach (Operation operation in operations)
+                        {
+                            context.ThrowIfCanceled();
+                            operation.Run(context);
+                        }
+                    }
+                    catch (ExecutionControlProcAlreadyRunningException)
+                    {
+                        // A go over several nodes starts the halted ones and refuses only when
+                        // all of them already run.
+                        if (++running == devices.Count)
+                        {
+                            throw;
+                        }
                     }
                 }
                 _status = EExecutionStatus.Completed;

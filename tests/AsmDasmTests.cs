@@ -52,8 +52,8 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                Assert.Equal("ok", library.Run("asmdasm Asm T0 0x1000L \"mov eax, ebx, 1\""));
-                Task<string> asmto = Task.Run(() => library.Run("asmdasm Asmto T0 0x1000L 0x1010L bogus"));
+                Assert.Equal("error: Cannot assemble 'bogus eax'", library.Run("asmdasm Asm T0 0x1000L \"bogus eax\""));
+                Task<string> asmto = Task.Run(() => library.Run("asmdasm Asmto T0 0x1000L 0x1010L \" \""));
                 Assert.Same(asmto, await Task.WhenAny(asmto, Task.Delay(5000)));
                 Assert.Equal(new byte[16], library.Target.Memory.Read(0x1000, 16));
             }

@@ -66,9 +66,11 @@ namespace Tests
             using (Library library = new Library())
             {
                 library.Run("control SetControlVariable resetbreak break");
+                library.Run("control SetControlVariable resetbreak restart T2");
                 library.Run("control SetControlVariable initbreak restart T2");
                 library.Run("control SetControlVariable internalresetbreak break T1");
-                Assert.Equal("[T0] 1 (hardware ID: 0x00000001)", library.RunLines("control GetControlVariable resetbreak").Split('\n')[0]);
+                Assert.Equal("[T0] 1 (hardware ID: 0x00000001)\n[T1] 1 (hardware ID: 0x00000001)\n[T2] 2 (hardware ID: 0x00000001)\n[T3] 1 (hardware ID: 0x00000001)\n",
+                    library.RunLines("control GetControlVariable resetbreak"));
                 Assert.Equal("[T2] restart ", library.Run("control GetControlVariableFormatted initbreak T2"));
                 Assert.Equal("1", library.Run("control GetControlVariable internalresetbreak T1"));
             }

@@ -88,7 +88,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                _Enclave(library.Target, true);
+                library.Target.SetEnclaveDebug(0x12000);
                 SimThread thread = library.Target.Threads.First();
                 library.Target.Memory.Write(0x3000 + (0x70001000 >> 22) * 4, BitConverter.GetBytes(0x4001));
                 library.Target.Memory.Write(0x4000 + ((0x70001000 >> 12) & 0x3FF) * 4, BitConverter.GetBytes(0x12001));
@@ -105,7 +105,6 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                _Enclave(library.Target, false);
                 library.Target.Memory.Write(0x14000 - 184 + 17 * 8, BitConverter.GetBytes(0x70001234ul));
                 Assert.Contains("SIZE = 0x0000000000003000", library.Run("se get_SECS T0 0x12000P"));
                 Assert.Contains("PT = 0x02", library.Run("se get_EPCM T0 0x12000P"));
@@ -121,24 +120,10 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                _Enclave(library.Target, false);
                 Assert.Equal("error: The enclave of 0x12000 is not a debug enclave", library.Run("se edbgread T0 0x12000P"));
                 Assert.Equal("ok", library.Run("se set_debugoptin T0 0x12000P"));
                 Assert.Equal("0x0000000000000000", library.Run("se edbgread T0 0x12000P"));
             }
-        }
-
-        // An enclave of three pages at linear 0x70000000: TCS at 0x11000, a regular page at
-        // 0x12000 and one SSA frame at 0x13000, with its SECS at physical 0x10000.
-        private static void _Enclave(SimTarget target, bool debug)
-        {
-            target.Memory.Write(0x10000, BitConverter.GetBytes(0x3000ul).Concat(BitConverter.GetBytes(0x70000000ul)).Concat(BitConverter.GetBytes(1u)).ToArray());
-            target.Memory.Write(0x10000 + 48, new byte[] { (byte)(debug ? 6 : 4) });
-            target.Memory.Write(0x11000 + 16, BitConverter.GetBytes(0x2000ul));
-            target.AddEpcPage(0x10000, SimEpcPageType.Secs, 0x10000, 0);
-            target.AddEpcPage(0x11000, SimEpcPageType.Tcs, 0x10000, 0x70000000);
-            target.AddEpcPage(0x12000, SimEpcPageType.Reg, 0x10000, 0x70001000);
-            target.AddEpcPage(0x13000, SimEpcPageType.Reg, 0x10000, 0x70002000);
         }
     }
 }

@@ -25,6 +25,7 @@ namespace Tests
         {
             using (Library library = _Start())
             {
+                library.Run("execution Go T0");
                 Assert.Equal("ok", library.Run("execution GoAll"));
                 Assert.Contains("Processor      : Running", library.Run("general Status T3"));
                 Assert.Equal("ok", library.Run("execution HaltAll"));

@@ -16,6 +16,7 @@ namespace Tests
             using (Library library = new Library())
             {
                 Assert.Equal("0x00000000", library.Run("vmcs Vmcsinfo T0 vmxmode"));
+                Assert.Equal("0x00000001", library.Run("vmcs Vmcsinfo T3 vmxmode"));
                 library.Target.Cores[0].Threads[0].EnterVmx(SimVmxMode.NonRoot, 0x5000);
                 Assert.Equal("0x00000003", library.Run("vmcs Vmcsinfo T0 vmxmode"));
                 Assert.Equal("0x00000004", library.Run("vmcs Vmcsinfo T0 vmcsrevision"));
@@ -30,10 +31,9 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                library.Target.Cores[0].Threads[0].EnterVmx(SimVmxMode.Root, 0x5000);
-                Assert.Equal("0x0000000000005000", library.Run("vmcs Vmcsptr T0 wptr"));
-                Assert.Equal("0xffffffffffffffff", library.Run("vmcs Vmcsptr T0 cptr"));
-                Assert.Equal("error: Updating the VMCS pointer 'wptr' is not supported.", library.Run("vmcs Vmcsptr T0 wptr 0x6000"));
+                Assert.Equal("0x0000000000005000", library.Run("vmcs Vmcsptr T3 wptr"));
+                Assert.Equal("0xffffffffffffffff", library.Run("vmcs Vmcsptr T3 cptr"));
+                Assert.Equal("error: Updating the VMCS pointer 'wptr' is not supported.", library.Run("vmcs Vmcsptr T3 wptr 0x6000"));
             }
         }
 
@@ -42,11 +42,10 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                library.Target.Cores[0].Threads[0].EnterVmx(SimVmxMode.Root, 0x5000);
-                Assert.Equal("error = 0x00000000", library.Run("vmcs Vmcswrite T0 0x4002 0x123456789"));
-                Assert.Equal("error = 0x00000000\n0x00000000", library.RunLines("vmcs Vmcswrite T0 0x6820,0x0800 0x2,0x10"));
-                Assert.Equal("data = 0x23456789\nerror = 0x00000000", library.RunLines("vmcs Vmcsread T0 0x4002"));
-                Assert.StartsWith("data = 0x0000000000000002\n0x0010", library.RunLines("vmcs Vmcsread T0 0x6820,0x0800"));
+                Assert.Equal("error = 0x00000000", library.Run("vmcs Vmcswrite T3 0x4002 0x123456789"));
+                Assert.Equal("error = 0x00000000\n0x00000000", library.RunLines("vmcs Vmcswrite T3 0x6820,0x0800 0x2,0x10"));
+                Assert.Equal("data = 0x23456789\nerror = 0x00000000", library.RunLines("vmcs Vmcsread T3 0x4002"));
+                Assert.StartsWith("data = 0x0000000000000002\n0x0010", library.RunLines("vmcs Vmcsread T3 0x6820,0x0800"));
             }
         }
 
@@ -55,12 +54,10 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                SimThread thread = library.Target.Cores[0].Threads[0];
                 Assert.Equal("data = 0x0000000000000000\nerror = 0x00001fe3", library.RunLines("vmcs Vmcsread T0 0x4002"));
-                thread.EnterVmx(SimVmxMode.Root, 0x5000);
-                Assert.Equal("error = 0x00001fe1", library.Run("vmcs Vmcswrite T0 0x8002 0x1"));
-                thread.Halted = false;
-                Assert.Equal("error = 0x00001fe2", library.Run("vmcs Vmcswrite T0 0x4002 0x1"));
+                Assert.Equal("error = 0x00001fe1", library.Run("vmcs Vmcswrite T3 0x8002 0x1"));
+                library.Target.Cores[1].Threads[1].Halted = false;
+                Assert.Equal("error = 0x00001fe2", library.Run("vmcs Vmcswrite T3 0x4002 0x1"));
             }
         }
 

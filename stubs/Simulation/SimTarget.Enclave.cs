@@ -1,6 +1,7 @@
 // The simulated target's enclave side: the enclave page cache map (EPCM) and the layouts of the
-// enclave structures kept in memory (SECS, TCS, SSA). It is not a real target: pages become
-// enclave pages by AddEpcPage; structures are read from and written to simulated memory.
+// enclave structures kept in memory (SECS, TCS, SSA). It is not a real target: it starts with one
+// enclave, other pages become enclave pages by AddEpcPage; structures are read from and written
+// to simulated memory.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -166,6 +167,19 @@ namespace Simulation
                 Memory.Write(physical, new BitData(64, data).ReadByteArray(0, 8));
             }
             return new BitData(64, Memory.Read(physical, 8));
+        }
+
+        // The enclave the target starts with, not opted into debug: three pages at linear
+        // 0x70000000 (TCS at 0x11000, a regular page at 0x12000 and one SSA frame at 0x13000),
+        // with its SECS at physical 0x10000.
+        private void _LoadEnclave()
+        {
+            Memory.Write(0x10000, BitConverter.GetBytes(0x3000ul).Concat(BitConverter.GetBytes(0x70000000ul)).Concat(BitConverter.GetBytes(1u)).ToArray());
+            Memory.Write(0x11000 + 16, BitConverter.GetBytes(0x2000ul));
+            AddEpcPage(0x10000, SimEpcPageType.Secs, 0x10000, 0);
+            AddEpcPage(0x11000, SimEpcPageType.Tcs, 0x10000, 0x70000000);
+            AddEpcPage(0x12000, SimEpcPageType.Reg, 0x10000, 0x70001000);
+            AddEpcPage(0x13000, SimEpcPageType.Reg, 0x10000, 0x70002000);
         }
 
         private ulong _SecsOf(ulong physical)

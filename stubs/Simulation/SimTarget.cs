@@ -37,6 +37,10 @@ namespace Simulation
                 Taps.Add(core.Tap = new SimTap(this, Taps.Count, "TAP_" + core.Name, 8, 0x0A0B0013u + ((uint)core.Index << 12)));
             }
             Taps.Add(Uncore.Tap = new SimTap(this, Taps.Count, "TAP_" + Uncore.Name, 8, 0x0C0D0013u));
+            // As the target's software left it: a monitor runs on the last thread (T3) in VMX root
+            // operation with its current VMCS at 0x5000, and one enclave is loaded.
+            Threads.Last().EnterVmx(SimVmxMode.Root, 0x5000);
+            _LoadEnclave();
         }
 
         /// <summary>

@@ -198,20 +198,19 @@ namespace Simulation
         /// <summary>
         /// The threads leave reset (reset pin released, power on): every thread gets its reset
         /// register values and then either stops at the reset vector (when asked for this reset, or
-        /// when an armed reset break is set) or runs.
+        /// when its reset break, else the platform's, is armed) or runs.
         /// </summary>
         public void ResetThreads()
         {
             List<SimRunEventArgs> changes = new List<SimRunEventArgs>();
             lock (Lock)
             {
-                RedirectionBreak resetBreak = PlatformBreaks.FindActive("RESETBREAK") as RedirectionBreak;
-                bool stop = StopAtNextReset || (resetBreak != null && resetBreak.Action == EBreakAction.Break);
-                StopAtNextReset = false;
                 foreach (SimThread thread in Threads)
                 {
-                    thread.ResetLocked(stop, changes);
+                    RedirectionBreak resetBreak = (thread.Breaks.FindActive("RESETBREAK") ?? PlatformBreaks.FindActive("RESETBREAK")) as RedirectionBreak;
+                    thread.ResetLocked(StopAtNextReset || (resetBreak != null && resetBreak.Action == EBreakAction.Break), changes);
                 }
+                StopAtNextReset = false;
             }
             RaiseRunStateChanged(changes);
         }
