@@ -52,9 +52,11 @@ namespace Example
             }
             catch (Exception e)
             {
-                return "error: " + e.Message;
+                // GetGdxcCommands() throws; its own message, not the invocation's, is printed.
+                return "error: " + (e.InnerException ?? e).Message;
             }
-            string[] args = words.Skip(2).ToArray();
+            // "\n" inside an argument stands for a newline (one control-variable value per thread).
+            string[] args = words.Skip(2).Select(w => w.Replace("\\n", "\n")).ToArray();
             // Overloads with parameters that take any text (object, then Address, then string)
             // are tried last, so typed ones (nodes, numbers, message handles) get the first try.
             List<MethodInfo> methods = _PublicMethods(target.GetType())
@@ -92,7 +94,8 @@ namespace Example
             return "error: " + conversionError;
         }
 
-        // Converts an argument's text to a parameter type; "null" is null for any type that takes it.
+        // Converts an argument's text to a parameter type; "null" is null for any type that takes it,
+        // and an object (or object[] item) typed as a 0x number is bit data.
         private object _Convert(string text, Type type)
         {
             if (type.IsByRef)
@@ -108,6 +111,10 @@ namespace Example
             {
                 return _Convert(text, underlying);
             }
+            if (type == typeof(object) && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            {
+                return _Convert(text, typeof(BitData));
+            }
             if (type == typeof(string) || type == typeof(object))
             {
                 return text;
@@ -122,7 +129,8 @@ namespace Example
                 string[] parts = text.Split(':');
                 return new ManualTap(parts[0], (uint)_Convert(parts[1], typeof(uint)), parts[2] == "none" ? null : (uint?)_Convert(parts[2], typeof(uint)));
             }
-            if (type.IsEnum)
+            // An enum takes names only, so a number goes to the overload taking a number (general Wait 2).
+            if (type.IsEnum && text.Length > 0 && Char.IsLetter(text, 0))
             {
                 return Enum.Parse(type, text.Replace('|', ','), true);
             }
@@ -231,11 +239,16 @@ namespace Example
                 return "error: " + e.InnerException.Message;
             }
             StringBuilder output = new StringBuilder();
+            ParameterInfo[] parameters = method.GetParameters();
             if (method.ReturnType != typeof(void))
             {
                 output.Append(Format(result));
             }
-            ParameterInfo[] parameters = method.GetParameters();
+            else if (parameters.Length > 0 && parameters[0].ParameterType == typeof(BitData))
+            {
+                // Bits(BitData value, ...) changes its value in place.
+                output.Append(Format(values[0]));
+            }
             for (int i = 0; i < parameters.Length; i++)
             {
                 if (parameters[i].ParameterType.IsByRef)

@@ -38,10 +38,22 @@ namespace Example
         {
             DalControl control = Start(new SimTarget(), Console.WriteLine);
             CommandShell shell = new CommandShell(control);
+            // Ctrl-C while a command runs cancels it, and the next line is read; between commands it ends the example.
+            bool running = false;
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = running;
+                if (running)
+                {
+                    control.CancelOperation();
+                }
+            };
             string line;
             while ((line = Console.ReadLine()) != null)
             {
+                running = true;
                 Console.WriteLine(shell.Execute(line));
+                running = false;
             }
             control.Terminate();
         }

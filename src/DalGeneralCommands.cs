@@ -932,6 +932,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     }
                 }
                 
+                _control.IsOperationCanceled = false;  // a cancel of an earlier command is not this one's
                 try
                 {
                     // Reads in chunks of up to 1 MiB until count units are read, a chunk comes
@@ -1159,6 +1160,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         // The file is repeated from its start until length bytes are written. For
                         // example, a 3-byte file with length 8 writes the file twice and then its
                         // first 2 bytes.
+                        _control.IsOperationCanceled = false;  // a cancel of an earlier command is not this one's
                         while (bytesRead < (int)length && (!_control.IsOperationCanceled)) // break when asked to
                         {
                             // for loop read, check if we need to read the file from the beginning

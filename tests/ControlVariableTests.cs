@@ -91,7 +91,7 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                library.Control.SetControlVariable("keepprobemoderedirectionset", "[T0] 1\n[T1] 0\n[T2] on\n[T3] off");
+                library.Run(@"control SetControlVariable keepprobemoderedirectionset ""[T0] 1\n[T1] 0\n[T2] on\n[T3] off""");
                 library.Run("control SetControlVariable stepintoexception true T1");
                 Assert.Equal("[T0] True \n[T1] False \n[T2] True \n[T3] False \n", library.RunLines("control GetControlVariable keepprobemoderedirectionset"));
                 Assert.Equal("True", library.Run("control GetControlVariable stepintoexception T1"));

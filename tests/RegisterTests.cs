@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Intel.DAL.Builders;
-using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary.Common;
 using Intel.DAL.Services.Job;
 using Intel.DAL.Services.TargetTopology;
@@ -54,11 +53,9 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                LNodeThread thread = library.Control.GetThread("T1");
-                library.Control.SetStateValue(thread, "T1.archreg.ebx", new BitData(32, 0x5a));
-                Assert.Equal(0x5aUL, ((BitData)library.Control.GetStateValue(thread, "archreg.ebx")).ToUInt64());
-                string eflags = library.Control.GetFormattedStateWithValues(library.Control.GetStateForQuery(thread, "archreg.eflags"));
-                Assert.Contains("zf", eflags);
+                Assert.Equal("ok", library.Run("control SetStateValue T1 T1.archreg.ebx 0x5a"));
+                Assert.Equal("0x0000005a", library.Run("control GetStateValue T1 archreg.ebx"));
+                Assert.Contains("zf = 0x0", library.Run("control GetStateForQuery T1 archreg.eflags"));
             }
         }
 

@@ -116,6 +116,7 @@ namespace Tests
             using (Library library = _Start())
             {
                 library.Run("execution Go T0");
+                Assert.Equal("False", library.Run("general Wait 1"));
                 library.Run("execution Halt T0");
                 Assert.Equal("True", library.Run("general Wait TARGET"));
             }

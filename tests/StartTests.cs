@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 
-using Intel.DAL.Common.BinaryUtilities;
 using Intel.DAL.Services.CommandsLibrary;
-using Intel.DAL.Services.CommandsLibrary.Common;
 using Xunit;
 
 namespace Tests
@@ -68,10 +66,9 @@ namespace Tests
         {
             using (Library library = new Library())
             {
-                BitData packed = library.Control.ArrayToBitData(new object[] { (byte)1, (ushort)0x0203 });
-                Assert.Equal("0x020301", packed.ToHex());
-                Assert.Equal(32, library.Control.ArrayToBitData(32, new object[] { (byte)1 }).BitSize);
-                Assert.Throws<CommandsErrorException>(() => library.Control.ArrayToBitData(new object[] { "text" }));
+                Assert.Equal("0x020301", library.Run("control ArrayToBitData 0x01,0x0203"));
+                Assert.Equal("0x00000001", library.Run("control ArrayToBitData 32 0x01"));
+                Assert.Equal("error: Unsupported data type at index 0: System.String", library.Run("control ArrayToBitData text"));
             }
         }
     }

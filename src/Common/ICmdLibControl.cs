@@ -17,7 +17,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Common
         /// <summary>The host's service registry.</summary>
         IServiceRegistry ServiceBroker { get; }
 
-        /// <summary>Whether the running command was canceled; commands clear it when they end.</summary>
+        /// <summary>Whether the running command was canceled; the commands that check it clear it when they start and end.</summary>
         bool IsOperationCanceled { get; set; }
 
         /// <summary>Runs a job on a device and returns its state.</summary>
