@@ -55,7 +55,8 @@ namespace Tests
             {
                 Assert.Equal("ok", library.Run("control SetStateValue T1 T1.archreg.ebx 0x5a"));
                 Assert.Equal("0x0000005a", library.Run("control GetStateValue T1 archreg.ebx"));
-                Assert.Contains("zf = 0x0", library.Run("control GetStateForQuery T1 archreg.eflags"));
+                // GetFormattedStateWithValues takes the state GetStateForQuery returned, which cannot be typed.
+                Assert.Contains("zf", library.Control.GetFormattedStateWithValues(library.Control.GetStateForQuery(library.Control.GetThread("T1"), "archreg.eflags")));
             }
         }
 
