@@ -95,7 +95,7 @@ namespace Example
         }
 
         // Converts an argument's text to a parameter type; "null" is null for any type that takes it,
-        // and an object (or object[] item) typed as a 0x number is bit data.
+        // and an object (or object[] item) typed as 0x and hex digits only is bit data.
         private object _Convert(string text, Type type)
         {
             if (type.IsByRef)
@@ -111,7 +111,7 @@ namespace Example
             {
                 return _Convert(text, underlying);
             }
-            if (type == typeof(object) && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+            if (type == typeof(object) && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) && text.Skip(2).All(Uri.IsHexDigit))
             {
                 return _Convert(text, typeof(BitData));
             }

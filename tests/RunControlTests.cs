@@ -64,7 +64,8 @@ namespace Tests
             using (Library library = _Start())
             {
                 library.Run("execution Brnew T0 null 0xF0200L exe null null");
-                Assert.Equal("ok", library.Run("execution Go T0 0xF0109L ANY"));
+                // the list form: a type of null is ANY, and the thread stops at the first address it reaches
+                Assert.Equal("ok", library.Run("execution Go T0 0xF0400L null 0xF0300L,0xF0109L"));
                 Assert.Equal("True", library.Run("general Wait T0 5"));
                 Assert.Equal("0x00000109", library.Run("control GetRegister T0 eip"));
                 Assert.True(Library.Until(() => library.Run("execution Brget").Contains("0xF0200L exe global")));
