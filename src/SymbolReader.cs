@@ -125,8 +125,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 				SymbolType fieldSymType = null;
 
 				string fieldName = symf.Name;
-				// Each field starts from a copy of the struct address, so struct, pointer and base
-				// fields read at that copy's offset; only an Array field moves the shared addr.
+				// Each field starts from a copy of the struct address, moved by the size consumed by
+				// earlier fields, so the shared addr is never moved.
 				TargAddr2FldVirtual fieldAddr = new TargAddr2FldVirtual(addr.SegSelector, addr.Offset);
 				if (symf.DefinedAsType != null)
 				{
@@ -135,7 +135,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 					{
 						case "Array":
 							string baseType = "Unknown";
-							fieldValue = _processArray(thread, symf.DefinedAsType, ref addr, ref baseType);
+							fieldAddr.Offset += totalOffset;
+							fieldValue = _processArray(thread, symf.DefinedAsType, ref fieldAddr, ref baseType);
 							SymbolType arrayType = LookupType(baseType);
 							if (arrayType != null)
 							{
@@ -162,6 +163,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
 							break;
 						case "Pointer":
+							fieldAddr.Offset += totalOffset;
 							fieldValue = _processPointer(thread, symf.Name, symf.DefinedAsType, fieldAddr).value;
 							totalOffset += symf.DefinedAsType.SizeInBytes;
 							fieldSymType = new SymbolType(symf.Name, SymbolTypes.POINTER);
@@ -172,6 +174,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 							{
 								fieldSymType = new SymbolType(ref fieldType);
 							}
+							fieldAddr.Offset += totalOffset;
 							fieldValue = _memoryReader.ReadMemory(thread, fieldAddr, 0, (int) symf.DefinedAsType.SizeInBytes);
 							totalOffset += symf.DefinedAsType.SizeInBytes;
 							break;
@@ -197,6 +200,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 			{
 				values[i] = valueList[i];
 			}
+			offset = totalOffset;
 			return values;
 		}
 
@@ -265,8 +269,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 		{
 			string baseType = isym.Name;
 			SymbolType bType = LookupType(baseType);
-			// An unregistered base type gives size 0, so the read requests zero bytes.
-			int size = (bType != null) ? bType.Size() : 0;
+			// An unregistered base type, such as float or short, takes the size of the symbol.
+			int size = (bType != null) ? bType.Size() : (int) isym.SizeInBytes;
 			SymbolValue bValue = new SymbolValue(_memoryReader.ReadMemory(thread, variableAddress, 0, size));
 			SymbolAddress bAddr = new SymbolAddress(variableAddress.SegSelector, variableAddress.Offset);
 
@@ -326,7 +330,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 		private Symbol ISymbolToSymbol(LNodeThread thread, ISymbol isym, bool isFromStackFrame)
 		{
 			Symbol sym = null;
-			_log.DebugFormat("ISymbolToSymbol: ISymbol:%s,%s,%8x,%8x", isym.Name, isym.SymbolType, isym.Address, isym.Value);
+			_log.DebugFormat("ISymbolToSymbol: ISymbol:{0},{1},{2},{3}", isym.Name, isym.SymbolType, isym.Address, isym.Value);
 			switch (isym.SymbolType)
 			{
 			case "Module":

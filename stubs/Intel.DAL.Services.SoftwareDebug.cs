@@ -438,8 +438,8 @@ namespace Intel.DAL.Services.SoftwareDebug
 
         // The variables and functions of the ELF symbol table get the DWARF type of their DIE, and
         // functions their parameters and locals (DW_OP_fbreg offsets from a frame base taken as
-        // ebp). Only base types, pointers and structs are read: variables of other types keep the
-        // type of their size, parameters and locals of other types are left out.
+        // ebp). Only base types, pointers, arrays and structs are read: variables of other types
+        // keep the type of their size, parameters and locals of other types are left out.
         private static void _ReadDebugInfo(DwarfFile dwarf, SimSymbol module)
         {
             Dictionary<DwarfDIE, SimSymbol> types = new Dictionary<DwarfDIE, SimSymbol>();
@@ -475,9 +475,9 @@ namespace Intel.DAL.Services.SoftwareDebug
             }
         }
 
-        // A DWARF type as a symbol: "BaseType", "Pointer" (named "*") or "Struct" with its
-        // "Member" children; null for other kinds. A struct is known before its members are read,
-        // so a member may point to the struct itself.
+        // A DWARF type as a symbol: "BaseType", "Pointer" (named "*"), "Array" (of its first
+        // dimension) or "Struct" with its "Member" children; null for other kinds. A struct is
+        // known before its members are read, so a member may point to the struct itself.
         private static SimSymbol _Type(DwarfDIE die, Dictionary<DwarfDIE, SimSymbol> types)
         {
             SimSymbol type = null;
@@ -488,6 +488,7 @@ namespace Intel.DAL.Services.SoftwareDebug
             DwarfDIEBaseType baseType = die as DwarfDIEBaseType;
             DwarfDIEPointerType pointer = die as DwarfDIEPointerType;
             DwarfDIEStructureType structure = die as DwarfDIEStructureType;
+            DwarfDIEArrayType array = die as DwarfDIEArrayType;
             if (baseType != null)
             {
                 type = new SimSymbol(baseType.Name, "BaseType", null);
@@ -503,15 +504,28 @@ namespace Intel.DAL.Services.SoftwareDebug
                 type = new SimSymbol(structure.Name, "Struct", null);
                 type.Size = structure.ByteSize.HasValue ? structure.ByteSize.Value.AsValue.U64 : 0;
             }
+            else if (array != null)
+            {
+                type = new SimSymbol("Array", "Array", null);
+            }
             types[die] = type;
             if (pointer != null)
             {
                 type.Type = _Type(pointer.Type, types);
             }
+            if (array != null)
+            {
+                DwarfDIESubrangeType range = array.Children.OfType<DwarfDIESubrangeType>().FirstOrDefault();
+                type.Type = _Type(array.Type, types);
+                type.Elements = range == null ? 0 : range.Count.HasValue ? (int)range.Count.Value.AsValue.U64
+                    : range.UpperBound.HasValue ? (int)range.UpperBound.Value.AsValue.U64 + 1 : 0;
+                type.Size = type.Type == null ? 0 : (ulong)type.Elements * type.Type.Size;
+            }
             foreach (DwarfDIEMember member in structure != null ? structure.Children.OfType<DwarfDIEMember>() : new DwarfDIEMember[0])
             {
                 SimSymbol field = new SimSymbol(member.Name, "Member", type);
                 field.Type = _Type(member.Type, types);
+                field.Size = field.Type == null ? 0 : field.Type.Size;
                 field.Offset = member.DataMemberLocation.HasValue ? (int)member.DataMemberLocation.Value.AsValue.U64 : 0;
             }
             return type;

@@ -99,6 +99,17 @@ namespace Tests
         }
 
         [Fact]
+        public void APointerToAStructWithAnArrayAndBaseTypesOfOtherSizesAreRead()
+        {
+            using (Library library = _InLeaf())
+            {
+                Assert.Equal("0x8:0x1031", library.Run("session Eval T0 recp"));
+                Assert.Equal("0x3FC00000", library.Run("session Eval T0 ratio"));
+                Assert.Equal("0xFFFE", library.Run("session Eval T0 delta"));
+            }
+        }
+
+        [Fact]
         public void AddressesNameTheirSymbolProcedureAndLine()
         {
             using (Library library = _InLeaf())

@@ -11,6 +11,10 @@
 # 11 {
 # 12     return leaf(counter);
 # 13 }
+# 14 struct rec { int id; unsigned char tag[4]; };
+# 15 struct rec *recp = 0;
+# 16 float ratio = 1.5f;
+# 17 short delta = -2;
 # x86_64-linux-gnu-as --32 --gdwarf-4 -o sym.o sym.s
 # x86_64-linux-gnu-ld -m elf_i386 -N -Ttext=0x1000 -e main -o sym.elf sym.o
         .intel_syntax noprefix
@@ -52,6 +56,16 @@ head:   .long head, 7
         .type counter, @object
 counter: .long 41
         .size counter, 4
+        .globl recp, ratio, delta
+        .type recp, @object
+recp:   .long 0
+        .size recp, 4
+        .type ratio, @object
+ratio:  .long 0x3fc00000
+        .size ratio, 4
+        .type delta, @object
+delta:  .short -2
+        .size delta, 2
 
         .section .debug_abbrev,"",@progbits
         .uleb128 1, 0x11, 1     # compile_unit
@@ -70,6 +84,10 @@ counter: .long 41
         .uleb128 0x03, 0x08, 0x49, 0x13, 0x11, 0x01, 0x12, 0x06, 0x40, 0x18, 0, 0
         .uleb128 8, 0x05, 0     # formal_parameter
         .uleb128 0x03, 0x08, 0x49, 0x13, 0x02, 0x18, 0, 0
+        .uleb128 9, 0x01, 1     # array_type
+        .uleb128 0x49, 0x13, 0, 0
+        .uleb128 10, 0x21, 0    # subrange_type
+        .uleb128 0x2f, 0x0b, 0, 0
         .byte 0
 
         .section .debug_info,"",@progbits
@@ -102,6 +120,35 @@ counter: .long 41
 .Lptr:  .uleb128 5
         .byte 4
         .long .Lnode - .debug_info
+.Luchar: .uleb128 2
+        .string "unsigned char"
+        .byte 1, 8
+.Lrec:  .uleb128 3
+        .string "rec"
+        .byte 8
+        .uleb128 4
+        .string "id"
+        .long .Lint - .debug_info
+        .byte 0
+        .uleb128 4
+        .string "tag"
+        .long .Ltag - .debug_info
+        .byte 4
+        .byte 0
+.Ltag:  .uleb128 9
+        .long .Luchar - .debug_info
+        .uleb128 10
+        .byte 3
+        .byte 0
+.Lrecp: .uleb128 5
+        .byte 4
+        .long .Lrec - .debug_info
+.Lfloat: .uleb128 2
+        .string "float"
+        .byte 4, 4
+.Lshort: .uleb128 2
+        .string "short int"
+        .byte 2, 5
         .uleb128 6
         .string "head"
         .long .Lnode - .debug_info
@@ -114,6 +161,24 @@ counter: .long 41
         .uleb128 5
         .byte 3
         .long counter
+        .uleb128 6
+        .string "recp"
+        .long .Lrecp - .debug_info
+        .uleb128 5
+        .byte 3
+        .long recp
+        .uleb128 6
+        .string "ratio"
+        .long .Lfloat - .debug_info
+        .uleb128 5
+        .byte 3
+        .long ratio
+        .uleb128 6
+        .string "delta"
+        .long .Lshort - .debug_info
+        .uleb128 5
+        .byte 3
+        .long delta
         .uleb128 7
         .string "leaf"
         .long .Lint - .debug_info, leaf, main - leaf
