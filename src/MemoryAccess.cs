@@ -324,8 +324,14 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             
             // Execute the job.
             IExecutionReceipt job_receipt = job.Execute(thread);
-            job_receipt.WaitCompletion();
-            job_receipt.Dispose();
+            try
+            {
+                job_receipt.WaitCompletion();
+            }
+            finally
+            {
+                job_receipt.Dispose();
+            }
 
             _log.DebugFormat("WriteMemory()");
         }
@@ -529,7 +535,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     dataCountPerLine = 2;
                     break;
                 case 16:
-                    format = "{0:x32} ";
+                    format = "{1:x16}{0:x16} ";
                     dataCountPerLine = 1;
                     break;
                 // Any size other than 2, 4, 8 or 16 falls back to the byte layout.
@@ -553,8 +559,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // Write indexed address for each line.
                 int dataStart = dataIndex;
                 buff.AppendFormat("{0:20}: ", targetAddress);
-                // Widths below 8 bytes go through Extract; 8 and 16 byte units are read with
-                // ReadUInt64 instead.
+                // Widths below 8 bytes go through Extract; 8 byte units are read with ReadUInt64,
+                // and 16 byte units as two of them, the high half printed first.
                 if (dataSize < 8)
                 {
                     // Print data characters for lower widths.
@@ -596,7 +602,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 {
                     for (uint j = 0; j < dataCountPerLine && j + i < count; ++j)
                     {
-                        buff.AppendFormat(format, data.ReadUInt64(dataIndex));
+                        buff.AppendFormat(format, data.ReadUInt64(dataIndex),
+                                          (dataSize == 16) ? data.ReadUInt64(dataIndex + 64) : 0);
                         dataIndex += bitDataSize;
                     }
                 }
