@@ -276,6 +276,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 throw new CommandsErrorException(String.Format("Unrecognized convertToSubtype: '{0}'", convertToSubtype));
             }
+            // The validators ignore case, so the comparisons below see the lower-case form.
+            convertToType = (convertToType == null) ? null : convertToType.ToLowerInvariant();
+            convertToSubtype = (convertToSubtype == null) ? null : convertToSubtype.ToLowerInvariant();
 
             TargAddr sourceAddress = _FromAddress(thread, expression, control);
 
@@ -326,6 +329,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 throw new CommandsErrorException(String.Format("Unrecognized convertToSubtype: '{0}'", convertToSubtype));
             }
+            // The validators ignore case, so the comparisons below see the lower-case form.
+            convertToType = (convertToType == null) ? null : convertToType.ToLowerInvariant();
+            convertToSubtype = (convertToSubtype == null) ? null : convertToSubtype.ToLowerInvariant();
 
             // With no convertToType, the destination type is the source's own type.
             EAddressType destAddrType = address.AddressType;
