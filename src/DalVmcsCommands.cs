@@ -235,11 +235,15 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             return outData;
         }
         /// <summary>
-        /// Updating a VMCS pointer has no builder operation: throws CommandsErrorException.
+        /// Writes the selected VMCS pointer; the short forms map to the builder's names as above.
         /// </summary>
         public void Vmcsptr(LNodeThread thread, string ptrKind, ulong newValue)
         {
-            throw new Common.CommandsErrorException(string.Format("Updating the VMCS pointer '{0}' is not supported.", ptrKind));
+            string ptr = (ptrKind == "wptr") ? "workingpointer" : ((ptrKind == "cptr") ? "controllingpointer" : ptrKind);
+            IJobService jobService = _serviceBroker.GetService<IJobService>();
+            IJob job = jobService.CreateJob("VMCSPtr");
+            jobService.GetBuilder<IBuilderMemAddr>(job.Main).WriteVMCSPointer(ptr, new BitData(64, newValue));
+            _control.ExecuteJobNoData(job, thread);
         }
         #endregion
 

@@ -91,6 +91,9 @@ namespace Intel.DAL.Builders.MemAddr
 
         /// <inheritdoc/>
         public void VMWrite(BitData encoding, BitData data) { Add(new VmcsOperation(null, encoding, data)); }
+
+        /// <inheritdoc/>
+        public void WriteVMCSPointer(string ptr, BitData value) { Add(new VmcsOperation(ptr, null, value)); }
     }
 
     /// <summary>
@@ -484,8 +487,8 @@ namespace Intel.DAL.Builders.MemAddr
     }
 
     /// <summary>
-    /// Reads a VMCS pointer into "PDR" (pointer set), reads a VMCS field into "PDR" (data null)
-    /// or writes one.
+    /// Reads a VMCS pointer into "PDR" (pointer set, data null) or writes it, reads a VMCS field
+    /// into "PDR" (data null) or writes one.
     /// </summary>
     [Serializable]
     public class VmcsOperation : Operation
@@ -508,7 +511,11 @@ namespace Intel.DAL.Builders.MemAddr
             SimThread thread = context.RequireThread();
             lock (context.Target.Lock)
             {
-                if (_pointer != null)
+                if ((_pointer != null) && (_data != null))
+                {
+                    thread.WriteVmcsPointer(_pointer, _data.ToUInt64());
+                }
+                else if (_pointer != null)
                 {
                     context.Add("PDR", new BitData(64, thread.ReadVmcsPointer(_pointer)));
                 }

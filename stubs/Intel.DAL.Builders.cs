@@ -574,6 +574,9 @@ namespace Intel.DAL.Builders
 
         /// <summary>Writes a VMCS field.</summary>
         void VMWrite(BitData encoding, BitData data);
+
+        /// <summary>Writes a VMCS pointer.</summary>
+        void WriteVMCSPointer(string ptr, BitData value);
     }
 
     /// <summary>Pod hook pins.</summary>

@@ -27,13 +27,14 @@ namespace Tests
         }
 
         [Fact]
-        public void VmcsPointersAreReadAndUpdateIsRefused()
+        public void VmcsPointersAreReadAndUpdated()
         {
             using (Library library = new Library())
             {
                 Assert.Equal("0x0000000000005000", library.Run("vmcs Vmcsptr T3 wptr"));
                 Assert.Equal("0xffffffffffffffff", library.Run("vmcs Vmcsptr T3 cptr"));
-                Assert.Equal("error: Updating the VMCS pointer 'wptr' is not supported.", library.Run("vmcs Vmcsptr T3 wptr 0x6000"));
+                Assert.Equal("ok", library.Run("vmcs Vmcsptr T3 wptr 0x6000"));
+                Assert.Equal("0x0000000000006000", library.Run("vmcs Vmcsptr T3 wptr"));
             }
         }
 

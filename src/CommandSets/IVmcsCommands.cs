@@ -18,7 +18,7 @@ namespace Intel.DAL.Services.CommandsLibrary
         /// <summary>Reads a VMCS pointer of a thread.</summary>
         BitData Vmcsptr(LNodeThread thread, string ptrKind);
 
-        /// <summary>Updates a VMCS pointer of a thread (not supported: throws).</summary>
+        /// <summary>Writes a VMCS pointer of a thread.</summary>
         void Vmcsptr(LNodeThread thread, string ptrKind, ulong newValue);
 
         /// <summary>Reads VMCS fields by encoding, with an error value per field.</summary>

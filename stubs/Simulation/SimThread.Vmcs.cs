@@ -63,6 +63,15 @@ namespace Simulation
         }
 
         /// <summary>
+        /// Writes a VMCS pointer by name, with the checks of a read.
+        /// </summary>
+        public void WriteVmcsPointer(string name, ulong value)
+        {
+            ReadVmcsPointer(name);
+            VmcsPointers[name] = value;
+        }
+
+        /// <summary>
         /// Reads a field of the current VMCS (vmread); the value has the field's width.
         /// </summary>
         public BitData VmRead(uint encoding)
