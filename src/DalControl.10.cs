@@ -298,7 +298,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
 
             // Reinstall permanent/temporary interleave breakpoints if we're breaking at an IPForTemporaryBreakpoint.
-            _ReinstallPermanentBreakpoints(breakThread, msg);
+            ReinstallPermanentBreakpoints(breakThread, msg);
         }
 
         /// <summary>Called by CommandsLibrary module when an error event occurs.</summary>

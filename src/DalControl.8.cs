@@ -287,9 +287,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         /// <summary>
         /// Removes any temporary breakpoints tracked for the thread and reinstalls its permanent breakpoints.
         /// </summary>
-        private void _ReinstallPermanentBreakpoints(LNodeThread thread, string msg)
+        internal void ReinstallPermanentBreakpoints(LNodeThread thread, string msg)
         {
-            _log.DebugFormat("_ReinstallPermanentBreakpoints(msg = '{0}') in", msg);
+            _log.DebugFormat("ReinstallPermanentBreakpoints(msg = '{0}') in", msg);
 
             int iThreadIndex = 0;
             if (thread != null)
@@ -305,9 +305,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 if (_log.IsDebugEnabled)
                 {
-                    _log.Debug("_ReinstallPermanentBreakpoints(): removing temporary breakpoints...");
+                    _log.Debug("ReinstallPermanentBreakpoints(): removing temporary breakpoints...");
                     StringBuilder sb = new StringBuilder();
-                    sb.AppendFormat("_ReinstallPermanentBreakpoints(): Temporary breakpoints being removed:{0}", Environment.NewLine);
+                    sb.AppendFormat("ReinstallPermanentBreakpoints(): Temporary breakpoints being removed:{0}", Environment.NewLine);
                     foreach (Break bp in _tempBreakpoints[iThreadIndex])
                     {
                         sb.AppendFormat("  {0}{1}", bp, Environment.NewLine);
@@ -325,7 +325,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     breakBuilder.ReleaseBreak(bp.Name);
 
                     ExecuteJobNoData(job, thread);
-                    _log.Debug("_ReinstallPermanentBreakpoints(): Temporary breakpoints removed");
+                    _log.Debug("ReinstallPermanentBreakpoints(): Temporary breakpoints removed");
                 }
                 // Clearing happens only after every release job has succeeded. An exception part
                 // way leaves all entries listed, including those already released.
@@ -340,7 +340,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // cleared.
                 RestorePermanentBreakpoints(thread);
             }
-            _log.Debug("_ReinstallPermanentBreakpoints() out");
+            _log.Debug("ReinstallPermanentBreakpoints() out");
         }
 
         /// <summary>

@@ -1256,7 +1256,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
     /// <summary>
     /// Run-until: creates a temporary hardware breakpoint on the thread for each address and type
     /// pair, then calls Go(thread). The user's own breakpoints are hidden first, and on a creation
-    /// failure they are restored before the exception is rethrown.
+    /// failure the temporary ones set so far are removed and they are restored before the
+    /// exception is rethrown.
     /// </summary>
     public virtual void Go(LNodeThread thread, Address address, GoTilType? gotilType, params object[] args)
     {
@@ -1316,7 +1317,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
           try
           {
             _log.Debug( "Go(): Error creating temporary breakpoint.  Restoring pre-existing breakpoints.");
-            ((DalControl)_control).RestorePermanentBreakpoints( thread );
+            ((DalControl)_control).ReinstallPermanentBreakpoints( thread, ex.Message );
           }
           catch( Exception )
           {
@@ -1802,7 +1803,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
             try
             {
               _log.Debug("GoAll(): Error creating temporary breakpoint.  Restoring pre-existing breakpoints.");
-              ((DalControl)_control).RestorePermanentBreakpoints( thread );
+              foreach (var done in threads.Take(Array.IndexOf(threads, thread) + 1))
+              {
+                ((DalControl)_control).ReinstallPermanentBreakpoints( done, ex.Message );
+              }
             }
             catch( Exception )
             {
@@ -1826,9 +1830,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
     }
 
     /// <summary>
-    /// Multi-address form of GoAll. Unlike Go(thread, ...), a failure while creating a breakpoint
-    /// here is not caught, so the permanent breakpoints already hidden on that thread are not
-    /// restored by this method.
+    /// Multi-address form of GoAll. As in Go(thread, ...), a failure while creating a breakpoint
+    /// removes the temporary ones set so far and restores the hidden permanent breakpoints of
+    /// every thread done so far before the exception is rethrown.
     /// </summary>
     public virtual void GoAll(Address address, GoTilType? gotilType, params object[] args)
     {
@@ -1875,8 +1879,31 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
           // Create the breakpoints on this thread.
           foreach (var pair in gotilParameters)
           {
-            EHwBreakType hwBreakType = _GetHwBreakType(pair.goTilType);
-            Breakpoint breakpoint = _CreateHWBreakpoint(thread, new Breakpoint(pair.address), hwBreakType, EHwBreakScope.Thread);
+            Breakpoint breakpoint;
+            try
+            {
+              EHwBreakType hwBreakType = _GetHwBreakType(pair.goTilType);
+              breakpoint = _CreateHWBreakpoint(thread, new Breakpoint(pair.address), hwBreakType, EHwBreakScope.Thread);
+            }
+            catch( Exception ex )
+            {
+              _log.Error(ex);
+              try
+              {
+                _log.Debug("GoAll(): Error creating temporary breakpoint.  Restoring pre-existing breakpoints.");
+                LNodeThread[] threads = _control.GetGlobalContextEnabledThreads();
+                foreach (var done in threads.Take(Array.IndexOf(threads, thread) + 1))
+                {
+                  ((DalControl)_control).ReinstallPermanentBreakpoints( done, ex.Message );
+                }
+              }
+              catch( Exception )
+              {
+                _log.ErrorFormat("An exception encountered in GoAll");
+              }
+
+              throw;
+            }
 
             ((DalControl)_control).SaveTemporaryBreakpoint(_FindBreakByID(thread, breakpoint.BreakID.Value).breakpoint, thread);
           }

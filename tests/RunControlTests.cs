@@ -73,6 +73,30 @@ namespace Tests
         }
 
         [Fact]
+        public void GoTilThatCannotSetItsBreakpointsTakesThemOffAndGivesTheUserBreakpointsBack()
+        {
+            // DR0..DR2 of every thread and DR3 of T2 hold disabled breakpoints, and T0's own one
+            // (hidden while the run-until sets its own) holds T0's DR3: T0's second address or
+            // T2's first finds no free debug register.
+            foreach (string goTil in new[] { "Go T0 0xF0300L null 0xF0400L", "GoAll 0xF0300L BRANCH", "GoAll 0xF0300L null 0xF0400L" })
+            {
+                using (Library library = _Start())
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        library.Run("execution Brnew 0x1000L exe null false");
+                    }
+                    library.Run("execution Brnew T2 null 0x1000L exe null false");
+                    library.Run("execution Brnew T0 user 0xF0200L exe null null");
+                    Assert.EndsWith("has no free debug register.", library.Run("execution " + goTil));
+                    string breakpoints = library.Run("execution Brget");
+                    Assert.Contains("[T0] br[\"user\"] = 0xF0200L exe global dbreg = 3, enabled = True", breakpoints);
+                    Assert.DoesNotContain("local", breakpoints);
+                }
+            }
+        }
+
+        [Fact]
         public void StepsMoveTheInstructionPointerByTheInstructionsInMemory()
         {
             using (Library library = _Start())
