@@ -363,9 +363,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
                 if (raw)
                 {
-                    // In raw mode with a null offset, targAddress is still null here and this line
-                    // throws.
-                    Address address = new Address(targAddress.ToString());
+                    // In raw mode with a null offset there is no address, and Memload refuses it as
+                    // the Address overload's raw path does.
+                    Address address = (null == targAddress) ? null : new Address(targAddress.ToString());
 
                     ((IServiceCommandsLibrary)_control).CommandSets.GetGeneralCommands().Memload(thread, filename, address);
                 }

@@ -55,6 +55,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ARawLoadWithoutAnOffsetAsksForTheAddressAsWithAnAddress()
+        {
+            using (Library library = new Library())
+            {
+                Assert.Equal("error: Value cannot be null. (Parameter 'address')", library.Run("sourcedebug Load T0 " + _image + " null true null"));
+                Assert.Equal("ok", library.Run("sourcedebug Load T0 " + _image + " 0x3000 true null"));
+                Assert.Equal(0x7f, library.Target.Memory.Read(0x3000, 1)[0]);
+            }
+        }
+
+        [Fact]
         public void UnloadedSymbolsAreNotLookedUp()
         {
             using (Library library = new Library())
