@@ -89,7 +89,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // The queue is drained below, so the returned frames are consumed by this call.
             Queue<IStackFrame> frames = callStack.GetCallStack();
 
-            while (frames.Count > 0)
+            while (frames.Count > 0 && frameCount != 0)
             {
                 IStackFrame frame = frames.Dequeue();
                 // With noParams the short function name is printed, otherwise the canonical name,
@@ -113,8 +113,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // reach the output even if the service returns more.
                 if (frameCount.HasValue)
                 {
-                    // A frameCount of zero is decremented to uint.MaxValue before the test, so it
-                    // never reaches zero here and all frames are printed.
+                    // A frameCount of zero never enters the loop, so no frame is printed for it.
                     if ((--frameCount) == 0)
                     {
                         break;
