@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Intel.DAL.Builders;
@@ -159,6 +160,26 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             public bool scanClosed;
             public byte lastState;
             public uint scanDataSize;
+        }
+
+        /// <summary>
+        /// Lets a loaded message hold only what <see cref="Msgsave"/> writes: its data size, the
+        /// host's job procedure with its recorded operations (builder types), their bit data, and
+        /// lists of these; any other type is refused before it is created.
+        /// </summary>
+        private class MessageBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                Type item = type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : type;
+                bool builderType = item != null && item.Assembly == typeof(IProcedure).Assembly && item.FullName.StartsWith("Intel.DAL.Builders.", StringComparison.Ordinal);
+                if (!builderType && item != typeof(UInt32) && item != typeof(BitData))
+                {
+                    throw new SerializationException(String.Format("A saved message cannot hold '{0}'.", typeName));
+                }
+                return type;
+            }
         }
 
         #region DalScanCommands constructors
@@ -1386,7 +1407,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             int amountOfData = (int)bitCount;
             BitData wv;
-            if (isBroadcast)
+            // A write-only scan of a message opened without devices is written once, not per device.
+            if (isBroadcast && scanObject.devices != null)
             {
                 amountOfData = (int)bitCount * scanObject.devices.Length;
                 wv = new BitData();
@@ -1499,7 +1521,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             int amountOfData = (int)bitCount;
             BitData wv;
-            if (isBroadcast)
+            // A write-only scan of a message opened without devices is written once, not per device.
+            if (isBroadcast && scanObject.devices != null)
             {
                 amountOfData = (int)bitCount * scanObject.devices.Length;
                 wv = new BitData();
@@ -1674,7 +1697,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             int amountOfData = (int)bitCount;
             BitData wv;
-            if (isBroadcast)
+            // A write-only scan of a message opened without devices is written once, not per device.
+            if (isBroadcast && scanObject.devices != null)
             {
                 amountOfData = (int)bitCount * scanObject.devices.Length;
                 wv = new BitData();
@@ -1757,7 +1781,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             int amountOfData = (int)bitCount;
             BitData wv;
-            if (isBroadcast)
+            // A write-only scan of a message opened without devices is written once, not per device.
+            if (isBroadcast && scanObject.devices != null)
             {
                 amountOfData = (int)bitCount * scanObject.devices.Length;
                 wv = new BitData();
@@ -1828,8 +1853,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
             try
             {
-                Stream stream = File.Open(filename, System.IO.FileMode.Open);
+                using Stream stream = File.Open(filename, System.IO.FileMode.Open);
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new MessageBinder();
                 String name = (String)formatter.Deserialize(stream);
                 uint scanDataSize = (uint)formatter.Deserialize(stream);
                 IProcedure main = (IProcedure)formatter.Deserialize(stream);
@@ -2100,7 +2126,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 ScanObjects scanObject = _HandleToScanObjects(msgHandle.Handle);
 
-                Stream stream = File.Open(filename, System.IO.FileMode.Create);
+                using Stream stream = File.Open(filename, System.IO.FileMode.Create);
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(stream, scanObject.job.Name);
                 formatter.Serialize(stream, scanObject.scanDataSize);

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 
+using Intel.DAL.Common.BinaryUtilities;
+using Intel.DAL.Services.CommandsLibrary;
+using Intel.DAL.Services.CommandsLibrary.Common;
 using Xunit;
 
 namespace Tests
@@ -104,17 +109,46 @@ namespace Tests
                     string h = library.Run("scan Msgopen T0");
                     library.Run("scan Msgir " + h + " 0x10");
                     library.Run("scan Msgdr " + h + " 16 0xbeef");
+                    library.Run("scan Msgtimedelay " + h + " 100");
                     Assert.Equal("0x0000", library.Run("scan Msgscan " + h));
                     Assert.Equal("0xbeef", library.Run("scan Msgscan " + h));
                     Assert.Equal("ok", library.Run("scan Msgsave " + h + " " + file));
                     string loaded = library.Run("scan Msgload " + file + " T0");
                     library.Run("scan Msgdr " + loaded + " 16");
                     Assert.Equal("0xbeefbeef", library.Run("scan Msgscan " + loaded));
+                    // A file holding what no saved message holds is refused while it is read.
+                    using (Stream stream = File.Create(file))
+                    {
+                        BinaryFormatter formatter = new BinaryFormatter();
+                        formatter.Serialize(stream, "ScanJob");
+                        formatter.Serialize(stream, 0u);
+                        formatter.Serialize(stream, new StringBuilder("no procedure"));
+                    }
+                    Assert.Equal("error: A saved message cannot hold 'System.Text.StringBuilder'.", library.Run("scan Msgload " + file + " T0"));
                 }
             }
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void WriteOnlyBroadcastsNeedNoDevicesAtOpen()
+        {
+            using (Library library = new Library())
+            {
+                string h = library.Run("scan Msgopen");
+                Assert.Equal("ok", library.Run("scan Msgir " + h + " 8 0x10 0 null null null null"));
+                Assert.Equal("ok", library.Run("scan Msgdr " + h + " 16 0 0xcafe null null null null"));
+                library.Run("scan Msgdr " + h + " 16");
+                Assert.Equal("0xcafe", library.Run("scan Msgscan " + h + " T0"));
+                IScanCommands scan = library.Control.CommandSets.GetScanCommands();
+                MsgHandle m = scan.Msgopen();
+                scan.Msgir(m, 8, new BitData(8, 0x10), 0, null, null, null, null);
+                scan.Msgdr(m, 16, 0, new object[] { (ushort)0xbeef }, null, null, null, null);
+                scan.Msgdr(m, 16);
+                Assert.Equal("0xbeef", scan.Msgscan(m, library.Control.GetThread("T0")).ToHex());
             }
         }
 
