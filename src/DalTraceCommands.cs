@@ -64,7 +64,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             EDebugPortInterfaceType interfaceType;
             // Matching ignores case, so "JTAG" and "Jtag" both select JTAG; a null portType throws
             // here, since only deviceNode is checked.
-            string ptype = portType.ToLower();
+            string ptype = portType.ToLowerInvariant();
             switch (ptype)
             {
                 case "obs":
@@ -86,11 +86,13 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // The status object is fetched before the in-progress check and is then read while the
             // work runs; the list of passed devices is keyed by this object.
             ICalibrationStatus calStatus = _calibrationService.GetStatus(deviceNode, interfaceType);
+            bool calibrating = false;
             try
             {
-                // Refuses a second run on a device and port that is already calibrating, without
-                // raising an exception.
-                if (calStatus.CalibrationStatus == ECalibrationStatus.eInProgress)
+                // Refuses a second run on a device and port that is already calibrating, here or
+                // elsewhere, without raising an exception.
+                Monitor.TryEnter(calStatus, ref calibrating);
+                if (!calibrating || calStatus.CalibrationStatus == ECalibrationStatus.eInProgress)
                 {
                     _log.Info("Another calibration is in progress. Multiple calibration to same device is not supported");
                     _control.PublishWarning("Error: Another calibration is in progress. Multiple calibration to same device is not supported");
@@ -105,8 +107,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // full calibration next time.
                 if (_isCalibrationDone(calStatus))
                     _markCalibrationStatusFailed(calStatus);
-                // Rethrowing with "throw ex" resets the exception's stack trace to this line.
-                throw ex;
+                throw;
+            }
+            finally
+            {
+                if (calibrating)
+                    Monitor.Exit(calStatus);
             }
             // The result is whether the status is in the passed record, not the raw status, so a
             // verify error reports false.
@@ -185,9 +191,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             {
                 progress = calStatus.Progress;
 
-                // A stall is counted only once progress is above zero, so a run that stays at 0%
-                // is never stopped by this loop.
-                if (progress == progressPrev && progress != 0)
+                // A stall is counted at any progress, so a run that stays at 0% is stopped too.
+                if (progress == progressPrev)
                 {
                     progressStopCount++;
                     // Progress has not been changed, Waiting for progress to Stop
@@ -197,14 +202,16 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         _control.PublishWarning("Stopping calibration: no progress made in last 30 seconds");
                         _log.Info("Wait: Stopping calibration no progress made in last 30 seconds");
                         _calibrationService.Stop(deviceNode, interfaceType);
-                        // Spins until the service reports eStopped; if it never does, this call
-                        // does not return.
-                        while (calStatus.CalibrationStatus != ECalibrationStatus.eStopped)
+                        // Waits until the service leaves the running states (stopped, failed or
+                        // error), at most another 30 seconds, and then ends the wait.
+                        for (uint stopCount = 0; stopCount < sleepCount && (calStatus.CalibrationStatus == ECalibrationStatus.eInitializing ||
+                                        calStatus.CalibrationStatus == ECalibrationStatus.eInProgress); stopCount++)
                         {
-                            Thread.Sleep(1);
+                            Thread.Sleep(sleepDelay);
                         }
                         _control.PublishWarning("Calibration has been stopped");
                         _log.Info("Wait: Calibration has been stopped");
+                        break;
                     }
                 }
                 else
@@ -262,19 +269,22 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         /// </summary>
         private void _markCalibrationStatusPassed(ICalibrationStatus calStatus)
         {
-            if (!_lstCalibrationStatus.Contains(calStatus))
-                _lstCalibrationStatus.Add(calStatus);
+            lock (_lstCalibrationStatus)
+                if (!_lstCalibrationStatus.Contains(calStatus))
+                    _lstCalibrationStatus.Add(calStatus);
         }
 
         private void _markCalibrationStatusFailed(ICalibrationStatus calStatus)
         {
-            if (_lstCalibrationStatus.Contains(calStatus))
-                _lstCalibrationStatus.Remove(calStatus);
+            lock (_lstCalibrationStatus)
+                if (_lstCalibrationStatus.Contains(calStatus))
+                    _lstCalibrationStatus.Remove(calStatus);
         }
 
         private bool _isCalibrationDone(ICalibrationStatus calStatus)
         {
-            return (_lstCalibrationStatus.Contains(calStatus)) ? true : false;
+            lock (_lstCalibrationStatus)
+                return (_lstCalibrationStatus.Contains(calStatus)) ? true : false;
         }
         
         #endregion

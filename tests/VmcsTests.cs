@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using Simulation;
 using Xunit;
@@ -71,6 +72,20 @@ namespace Tests
                 Assert.Equal("False", library.Run("trace Calibrate T0 JTAG"));
                 Assert.Contains(library.Printed, p => p.Contains("Calibration Error: Target power is off."));
                 Assert.Equal("error: Unknown port type passed: usb expected: obs, jtag, i2c", library.Run("trace Calibrate T0 usb"));
+            }
+        }
+
+        [Fact]
+        public void CalibrationMakingNoProgressIsStopped()
+        {
+            using (Library library = new Library())
+            {
+                // The device hangs at 0%: after 30 polls of 1 s without progress the run is stopped.
+                library.Target.DebugPort.Calibration("eDebugPortInterfaceJtagTck", true).Hangs = true;
+                Task<string> calibrate = Task.Run(() => library.Run("trace Calibrate T0 jtag"));
+                Assert.True(calibrate.Wait(TimeSpan.FromSeconds(40)), "Calibrate did not return");
+                Assert.Equal("False", calibrate.Result);
+                Assert.Contains(library.Printed, p => p.Contains("Calibration has been stopped"));
             }
         }
     }

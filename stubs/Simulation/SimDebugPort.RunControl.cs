@@ -1,5 +1,6 @@
 // Run-control settings and link calibration of the simulated debug port. It is not a real probe:
-// settings are kept as given, and a calibration runs its steps at once from the port's state.
+// settings are kept as given, and a calibration runs its steps at once from the port's state
+// (a hanging device leaves a full calibration in progress until it is stopped).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -48,13 +49,20 @@ namespace Simulation
         /// <summary>Whether a full calibration succeeded since the link last failed.</summary>
         public bool Passed { get; private set; }
 
+        /// <summary>Whether the device hangs: a full calibration then stays in progress at 0% until stopped.</summary>
+        public bool Hangs { get; set; }
+
         /// <summary>
         /// Runs a full calibration: it needs target power and a wired interface.
         /// </summary>
         public void Start()
         {
             Progress = 0;
-            if (_Check())
+            if (Hangs)
+            {
+                State = SimCalibrationState.InProgress;
+            }
+            else if (_Check())
             {
                 Progress = 100;
                 Passed = true;
