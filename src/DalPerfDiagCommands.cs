@@ -444,8 +444,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // CPU info
             try
             {
-                ManagementObjectSearcher search = new ManagementObjectSearcher("select * from Win32_Processor");
-                ManagementObject proc = search.Get().Cast<ManagementObject>().First();
+                using ManagementObjectSearcher search = new ManagementObjectSearcher("select * from Win32_Processor");
+                using ManagementObjectCollection found = search.Get();
+                ManagementObject proc = found.Cast<ManagementObject>().First();
                 cupPr.Result = proc["Name"].ToString();
                 cupPr.Warning = false;
                 // get host max processor speed details
@@ -477,8 +478,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             // OS, memory info
             try
             {
-                ManagementObjectSearcher search = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
-                ManagementObject os = search.Get().Cast<ManagementObject>().First();
+                using ManagementObjectSearcher search = new ManagementObjectSearcher("select * from Win32_OperatingSystem");
+                using ManagementObjectCollection found = search.Get();
+                ManagementObject os = found.Cast<ManagementObject>().First();
 
                 // Caption and architecture are joined directly, with no separator.
                 osPr.Result = os["Caption"].ToString() + os["OSArchitecture"].ToString();
@@ -487,12 +489,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 // format memory
                 float AvailPhyBytes = 1024f * (UInt64)os["FreePhysicalMemory"];
                 availPr.Result = _StringValueWithByteScale(AvailPhyBytes, "B");
-                availPr.Warning = AvailPhyBytes < 500000;
+                availPr.Warning = AvailPhyBytes < 1024f * 500000;
 
                 // format memory
                 float totalPhyBytes = 1024f * (UInt64)os["TotalVisibleMemorySize"];
                 totalPr.Result = _StringValueWithByteScale(totalPhyBytes, "B");
-                totalPr.Warning = totalPhyBytes < 4000000;
+                totalPr.Warning = totalPhyBytes < 1024f * 4000000;
             }
             catch (Exception)
             {
