@@ -654,10 +654,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             catch (ArchRegShadowRegisterException)
             {
                 _log.ErrorFormat("An exception encountered in SetStateValue(ArchRegShadowRegisterException)");
+                throw;
             }
             catch (ShadowRegisterException)
             {
                 _log.ErrorFormat("An exception encountered in SetStateValue(ShadowRegisterException)");
+                throw;
             }
         }
 

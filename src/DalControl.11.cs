@@ -84,7 +84,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
         /// <summary>
         /// Accepts only BitData, StateNode or IStateNav values. Shadow-register failures are logged
-        /// and swallowed, so the call returns as if the write succeeded.
+        /// and rethrown, so the caller learns that the write failed.
         /// </summary>
         public void SetStateValue(Node device, string stateQuery, object value)
         {
@@ -158,10 +158,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             catch (ArchRegShadowRegisterException)
             {
                 this._log.ErrorFormat("An exception encountered in SetStateValue(ArchRegShadowRegisterException)");
+                throw;
             }
             catch (ShadowRegisterException)
             {
                 this._log.ErrorFormat("An exception encountered in SetStateValue(ShadowRegisterException)");
+                throw;
             }
 
             _log.Debug("SetStateValue() out");

@@ -343,13 +343,14 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 IJobService jobService = ServiceBroker.GetService<IJobService>();
                 IJob job = jobService.CreateJob("SetExecAddressJob");
                 jobService.GetBuilder<IBuilderExecutionControl>(job.Main).SetExecutionPoint(address);
-                // Only a ShadowRegisterException is caught. It is logged and the address change is
-                // dropped without telling the caller. Any other exception still propagates.
+                // A ShadowRegisterException is logged and rethrown, so the caller learns that the
+                // address was not changed.
                 ExecuteJobNoData(job, thread);
             }
             catch (ShadowRegisterException)
             {
                 _log.Error("An exception encountered in _SetExecutionAddress()");
+                throw;
             }
         }
 
