@@ -182,10 +182,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         public LNode GetDeviceNodeForID(uint deviceID)
         {
             LNode retval = null;
-            _AcquireDevicesReaderLock("Getting a device node for a device ID.");
+            _AcquireDevicesWriterLock("Getting a device node for a device ID.");
             try
             {
-                // The ID map is built once, on first use, while the reader lock is held, and stays
+                // The ID map is built once, on first use, while the writer lock is held, and stays
                 // cached from then on; an unknown ID gives null rather than an exception.
                 if (_nodesByDeviceID == null)
                 {
@@ -199,7 +199,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             finally
             {
-                _ReleaseDevicesReaderLock();
+                _ReleaseDevicesWriterLock();
             }
             return retval;
         }

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Threading;
 
 using Intel.DAL.Services.CommandsLibrary;
+using Intel.DAL.Services.TargetTopology;
 using Xunit;
 
 namespace Tests
@@ -35,6 +37,28 @@ namespace Tests
                 Assert.Equal("CG0", library.Run("control GetCoreGroups"));
                 Assert.Contains("did=5, procid=4294967295, alias=UC0, bustype=JTAG", library.Run("control GetDevices"));
                 Assert.Equal("(null)", library.Run("control GetThread T9"));
+            }
+        }
+
+        [Fact]
+        public void DeviceNodeIsFoundByIdFromTwoThreadsAtOnce()
+        {
+            using (Library library = new Library())
+            {
+                IServiceTargetTopology topology = library.Control.ServiceBroker.GetService<IServiceTargetTopology>();
+                // Each reconfiguration drops the ID map, so the two lookups race to build it again.
+                for (int i = 0; i < 200; i++)
+                {
+                    topology.Autoconfig();
+                    Barrier start = new Barrier(2);
+                    LNode[] found = new LNode[2];
+                    Thread other = new Thread(() => { start.SignalAndWait(); found[1] = library.Control.GetDeviceNodeForID(5); });
+                    other.Start();
+                    start.SignalAndWait();
+                    found[0] = library.Control.GetDeviceNodeForID(5);
+                    other.Join();
+                    Assert.Equal("UC0 UC0", found[0] + " " + found[1]);
+                }
             }
         }
 
