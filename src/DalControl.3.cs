@@ -56,8 +56,9 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             var cv = _GetControlVariableDefinition(varName);
 
             // The global context covers every thread; thread holds the first one only so that
-            // single-valued CVs (cip, globalpath, keepturbodisandfreezeiafrequserdefined) can read
-            // it. It stays null when the context has no threads.
+            // single-valued CVs (cip, globalpath, releaseallthreadswhilestepping,
+            // keepturbodisandfreezeiafrequserdefined, fastmemoryreadenable) can read it. It stays
+            // null when the context has no threads.
             IEnumerable<LNodeThread> threads = GetGlobalContextThreads();
             LNodeThread thread = null;
             if (threads.Count() > 0)
@@ -338,9 +339,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (string.Compare(cv.Name, "releaseallthreadswhilestepping") == 0)
             {
-                // Reads the setting from the first thread only; with no threads ElementAt throws
-                // ArgumentOutOfRangeException.
-                rs = _GetBreakManagerReleaseAllThreadsWhileStepping(threads.ElementAt(0));
+                // Reads the setting from the first thread only; with no threads it stays empty.
+                if (thread != null)
+                {
+                    rs = _GetBreakManagerReleaseAllThreadsWhileStepping(thread);
+                }
             }
             else if (string.Compare(cv.Name, "keepprobemoderedirectionset") == 0)
             {
@@ -539,7 +542,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (string.Compare(cv.Name, "fastmemoryreadenable") == 0)
             {
-                rs = thread.GetService<Intel.DAL.Services.MemAddr.IServiceMemAddr>().FastReadMemoryEn.ToString();
+                if (thread != null)
+                {
+                    rs = thread.GetService<Intel.DAL.Services.MemAddr.IServiceMemAddr>().FastReadMemoryEn.ToString();
+                }
             }
 
             return rs;

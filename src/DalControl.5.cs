@@ -29,9 +29,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         {
             string result = string.Empty;
             ControlVariableDefinition controlVariableDef = _GetControlVariableDefinition(varName);
-            // The thread set may be empty. Branches that go through "first" skip their work when
-            // it is null and return an empty string, but branches that index the collection
-            // directly do not.
+            // The thread set may be empty. Branches that read one thread go through "first" and
+            // skip their work when it is null, returning an empty string.
             IEnumerable<LNodeThread> threads = GetGlobalContextThreads();
             LNodeThread first = null;
             if (threads.Count() > 0)
@@ -148,9 +147,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (string.Compare(controlVariableDef.Name, "releaseallthreadswhilestepping") == 0)
             {
-                // This reads element 0 directly rather than going through "first", so with no
-                // global context threads it throws instead of returning an empty string.
-                result = this._GetBreakManagerReleaseAllThreadsWhileStepping(threads.ElementAt(0));
+                if (first != null)
+                {
+                    result = this._GetBreakManagerReleaseAllThreadsWhileStepping(first);
+                }
             }
             else if (string.Compare(controlVariableDef.Name, "keepprobemoderedirectionset") == 0)
             {
@@ -436,9 +436,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             else if (string.Compare(controlVariableDef.Name, "fastmemoryreadenable") == 0)
             {
-                // This uses "first" without a null check, so with no global context threads it
-                // throws a NullReferenceException instead of returning an empty string.
-                result = first.GetService<IServiceMemAddr>().FastReadMemoryEn.ToString();
+                if (first != null)
+                {
+                    result = first.GetService<IServiceMemAddr>().FastReadMemoryEn.ToString();
+                }
             }
 
             return result;
