@@ -47,12 +47,15 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     int intVal = 0;
                     try
                     {
-                        // An overflowing number such as "99999999999" throws OverflowException. It
-                        // is not wrapped in CommandsErrorException, because only FormatException
-                        // is caught.
+                        // An overflowing number such as "99999999999" gets the same parse error as
+                        // text that is no number.
                         intVal = Convert.ToInt32(value);
                     }
                     catch (FormatException)
+                    {
+                        throw new CommandsErrorException(string.Format("Cannot parse string as a Boolean value: '{0}'", value));
+                    }
+                    catch (OverflowException)
                     {
                         throw new CommandsErrorException(string.Format("Cannot parse string as a Boolean value: '{0}'", value));
                     }
@@ -680,12 +683,15 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                             }
 
                             // The number is ORed in as given, so bits outside the table are kept.
-                            // An out-of-range number throws OverflowException, which is not
-                            // wrapped like the format error is.
+                            // An out-of-range number is rejected like one in a bad format.
                             ulong aliasValue = Convert.ToUInt64(alias, digits);
                             resultVal |= aliasValue;
                         }
                         catch (FormatException)
+                        {
+                            aliasFound = false;
+                        }
+                        catch (OverflowException)
                         {
                             aliasFound = false;
                         }

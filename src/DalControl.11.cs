@@ -795,8 +795,12 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                             tt.FindAllThreadsOnTheSameDebugPort(dP, EEnabledType.All).Cast<Node>().ToList();
                         job.Name.Insert(job.Name.Count(), "- Pod " + dP.HardwareID.ToString());
 
-                        // The same receipt variable is overwritten for each pod, and only the last
+                        // The previous pod's receipt is disposed before the next pod runs; the last
                         // one is disposed in finally.
+                        if (jobReceipt != null)
+                        {
+                            jobReceipt.Dispose();
+                        }
                         jobReceipt = job.Execute(devicesToExecOn);
                         this._SetCurrentJobReceipt(jobReceipt);
                         jobReceipt.WaitCompletion();

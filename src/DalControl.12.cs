@@ -92,6 +92,11 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         // Strings are immutable, so this Insert builds a new string that is
                         // dropped; the job name is left as it was.
                         job.Name.Insert(job.Name.Count(), "- Pod " + debugPort.HardwareID.ToString());
+                        // The previous port's receipt is disposed before the next port runs.
+                        if (jobReceipt != null)
+                        {
+                            jobReceipt.Dispose();
+                        }
                         jobReceipt = job.Execute(Threads);
                         // The receipt is published before WaitCompletion so that CancelOperation,
                         // called during the wait, can reach the running job.
@@ -132,8 +137,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             }
             finally
             {
-                // Only the receipt from the last job started is disposed; on the per-port path,
-                // earlier receipts are replaced without being disposed.
+                // The receipt from the last job started is disposed here; on the per-port path,
+                // earlier receipts were disposed in the loop.
                 if (jobReceipt != null)
                 {
                     _log.Debug("ExecuteJob(IJob, List<Node>): Disposing of job receipt.");
