@@ -153,11 +153,17 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                         prescanBuilder.ForceState(preSc.Name, "Enabled");
                     }
 
-                    // The job is built even when the core is disabled, but it is only executed and
-                    // disposed when the core is enabled.
-                    if (activeCore.Enabled)
+                    // The job is built even when the core is disabled, but it is only executed when
+                    // the core is enabled; it is disposed either way.
+                    try
                     {
-                        job.Execute(p).WaitCompletion();
+                        if (activeCore.Enabled)
+                        {
+                            job.Execute(p).WaitCompletion();
+                        }
+                    }
+                    finally
+                    {
                         job.Dispose();
                     }
                 }
@@ -168,11 +174,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 			// see if the number or configuration of devices has changed
 			// we'll have devices to iterate at the moment of writing devices list, so
 			// we have to remind core group objects active status to compare it
-			GNodeCoreGroup[] activeCoreGroups = new GNodeCoreGroup[_coreGroupsActive.Count];
+			GNodeCoreGroup[] activeCoreGroups = null;
 			// The previous active core groups are snapshotted under the writer lock before the
 			// lists are cleared, so the later SequenceEqual can tell whether the active set
-			// changed. The array is sized before the lock is taken, so if the count changes in
-			// between, CopyTo throws.
+			// changed.
 			_AcquireDevicesWriterLock("Updating device lists");
 
 			try
@@ -182,7 +187,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                 _uncores.Clear();
 				_debugPorts.Clear();
 				_coreGroups.Clear();
-				_coreGroupsActive.CopyTo(activeCoreGroups);
+				activeCoreGroups = _coreGroupsActive.ToArray();
 				_coreGroupsActive.Clear();
                 if (_nodesByDeviceID != null)
                 {
@@ -220,7 +225,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 				}
 
 				List<LNodeThread> threads = null;
-				threads = domain != null ? domain.FindDescendants<LNodeThread>(EEnabledType.False) : null;
+				threads = domain != null ? domain.FindDescendants<LNodeThread>(EEnabledType.False) : new List<LNodeThread>();
 				_log.DebugFormat("_UpdateDeviceLists(): Found {0} threads in the device tree", threads != null ? threads.Count : 0);
 				// The threads are found with EEnabledType.False, so disabled threads are listed
 				// too. Their positions give the indexes used for the per-thread temporary
@@ -230,7 +235,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 					_threads.Add(thd);
 				}
                 List<LNodeUncore> uncores = null;
-                uncores = domain != null ? domain.FindDescendants<LNodeUncore>(EEnabledType.False) : null;
+                uncores = domain != null ? domain.FindDescendants<LNodeUncore>(EEnabledType.False) : new List<LNodeUncore>();
                 _log.DebugFormat("_UpdateDeviceLists(): Found {0} uncores in the device tree", uncores != null ? uncores.Count : 0);
                 foreach (LNodeUncore uncore in uncores)
                 {
@@ -481,10 +486,10 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
-        /// If the query starts with the LNode's name (case-insensitive), the name plus one
-        /// separator character is removed. For example, "core0.eax" becomes "eax" for a node named
-        /// "core0", and a query equal to the name becomes empty. Only the prefix is checked, so
-        /// "core01.x" would lose "core01" as well.
+        /// If the query starts with the LNode's name (case-insensitive) followed by a '.' or
+        /// nothing, the name plus the separator is removed. For example, "core0.eax" becomes "eax"
+        /// for a node named "core0", a query equal to the name becomes empty, and "core01.x" is
+        /// kept as it is.
         /// </summary>
         private string _StripDeviceNameFromSNLQuery(Node device, string stateQuery)
         {
@@ -496,7 +501,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
                     {
                         string tmpStr = (device as LNode).Name;
 
-                        if (stateQuery.IndexOf(tmpStr, StringComparison.OrdinalIgnoreCase) == 0)
+                        if (stateQuery.IndexOf(tmpStr, StringComparison.OrdinalIgnoreCase) == 0
+                            && (stateQuery.Length == tmpStr.Length || stateQuery[tmpStr.Length] == '.'))
                         {
                             int i = tmpStr.Length + 1;
 
@@ -682,18 +688,26 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
-        /// The threads of the active core groups. No lock is held, and because this is lazily
-        /// evaluated, enumeration happens when ToArray runs.
+        /// The threads of the active core groups. Because this is lazily evaluated, enumeration
+        /// happens when ToArray runs, and the device reader lock is held until it ends.
         /// </summary>
         private IEnumerable<LNodeThread> _GetGlobalContextThreads(EEnabledType eEnabledType)
         {
-            // Global context should not allow accessing threads in uncore, so only return core threads
-            foreach (GNodeCoreGroup group in _coreGroupsActive)
+            _AcquireDevicesReaderLock("Get list of LNodeThread objects by Global Context");
+            try
             {
-                foreach (LNodeThread t in group.FindRelatedLNodeThreads(eEnabledType))
+                // Global context should not allow accessing threads in uncore, so only return core threads
+                foreach (GNodeCoreGroup group in _coreGroupsActive)
                 {
-                    yield return t;
+                    foreach (LNodeThread t in group.FindRelatedLNodeThreads(eEnabledType))
+                    {
+                        yield return t;
+                    }
                 }
+            }
+            finally
+            {
+                _ReleaseDevicesReaderLock();
             }
             yield break;
         }
@@ -758,13 +772,14 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
         }
 
         /// <summary>
-        /// This reads _threads without the reader lock. It makes two passes, so the array size
-        /// matches the number of enabled threads.
+        /// This reads a copy of _threads taken under the reader lock (GetThreads). It makes two
+        /// passes, so the array size matches the number of enabled threads.
         /// </summary>
         public LNodeThread[] GetEnabledThreads()
         {
+            LNodeThread[] threads = GetThreads();
             int enabledCount = 0;
-            foreach (LNodeThread aThread in _threads)
+            foreach (LNodeThread aThread in threads)
             {
                 if (aThread.Enabled == true)
                 {
@@ -775,7 +790,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
             LNodeThread[] enabledThreads = new LNodeThread[enabledCount];
             int j = 0;
 
-            foreach (LNodeThread aThread in _threads)
+            foreach (LNodeThread aThread in threads)
             {
                 if (aThread.Enabled == true)
                 {
