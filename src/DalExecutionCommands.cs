@@ -1870,7 +1870,8 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
       AddressGoTilPair[] gotilParameters = _GetGotilParamPairs(address, gotilType, args);
 
       // Set a breakpoint on all threads
-      foreach (var thread in _control.GetGlobalContextEnabledThreads())
+      LNodeThread[] threads = _control.GetGlobalContextEnabledThreads();
+      foreach (var thread in threads)
       {
         if (thread.Enabled)
         {
@@ -1891,7 +1892,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands {
               try
               {
                 _log.Debug("GoAll(): Error creating temporary breakpoint.  Restoring pre-existing breakpoints.");
-                LNodeThread[] threads = _control.GetGlobalContextEnabledThreads();
                 foreach (var done in threads.Take(Array.IndexOf(threads, thread) + 1))
                 {
                   ((DalControl)_control).ReinstallPermanentBreakpoints( done, ex.Message );

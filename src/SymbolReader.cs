@@ -127,7 +127,7 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 				string fieldName = symf.Name;
 				// Each field starts from a copy of the struct address, moved by the size consumed by
 				// earlier fields, so the shared addr is never moved.
-				TargAddr2FldVirtual fieldAddr = new TargAddr2FldVirtual(addr.SegSelector, addr.Offset);
+				TargAddr2FldVirtual fieldAddr = new TargAddr2FldVirtual(addr.SegSelector, addr.Offset + totalOffset);
 				if (symf.DefinedAsType != null)
 				{
 						
@@ -135,7 +135,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 					{
 						case "Array":
 							string baseType = "Unknown";
-							fieldAddr.Offset += totalOffset;
 							fieldValue = _processArray(thread, symf.DefinedAsType, ref fieldAddr, ref baseType);
 							SymbolType arrayType = LookupType(baseType);
 							if (arrayType != null)
@@ -149,9 +148,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 							totalOffset += symf.SizeInBytes;
 							break;
 						case "Struct":
-							// A nested struct's address is taken from the size consumed by earlier
-							// fields.
-							fieldAddr.Offset += totalOffset;
 							ulong structOffset = 0;
 							fieldSymType = new SymbolType(symf.Name, SymbolTypes.STRUCT);
 							fieldValue = _processStruct(thread, symf.DefinedAsType, ref fieldAddr, ref structOffset, ref fieldSymType);
@@ -163,7 +159,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 
 							break;
 						case "Pointer":
-							fieldAddr.Offset += totalOffset;
 							fieldValue = _processPointer(thread, symf.Name, symf.DefinedAsType, fieldAddr).value;
 							totalOffset += symf.DefinedAsType.SizeInBytes;
 							fieldSymType = new SymbolType(symf.Name, SymbolTypes.POINTER);
@@ -174,7 +169,6 @@ namespace Intel.DAL.Services.CommandsLibrary.Private.DalCommands
 							{
 								fieldSymType = new SymbolType(ref fieldType);
 							}
-							fieldAddr.Offset += totalOffset;
 							fieldValue = _memoryReader.ReadMemory(thread, fieldAddr, 0, (int) symf.DefinedAsType.SizeInBytes);
 							totalOffset += symf.DefinedAsType.SizeInBytes;
 							break;
